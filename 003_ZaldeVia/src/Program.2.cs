@@ -32,7 +32,7 @@ namespace ZaldeVia
     {
         private static readonly string[] RuleFiles = {"kr.txt", "seoul-cloud.txt", "snapshot.meta"};
         public const string SnapshotVersion = "20261101-kr-20261012-cloud-20261031";
-        public const string PinnedManifestSha256 = "a93d73b3077ae04110f8d7189bc8b05da67a5508d9bbfe21a14c0bd21652c99f";
+        public const string PinnedManifestSha256 = "5fd2e8215d1c8097bc4f03917308e8302443becc266a3a26595c23eb8e6aa7a2";
         private static readonly object UpdateGate = new object();
         public const int MaximumDownloadBytes = 8 * 1024 * 1024;
 
@@ -246,7 +246,7 @@ namespace ZaldeVia
             if (source == null || !source.IsAbsoluteUri || source.Scheme != "https" ||
                 !source.IsDefaultPort || !string.IsNullOrEmpty(source.UserInfo) ||
                 !string.IsNullOrEmpty(source.Query) || !string.IsNullOrEmpty(source.Fragment) ||
-                !source.Host.Equals("updates.example", StringComparison.OrdinalIgnoreCase) ||
+                !source.Host.Equals("rules-update.example", StringComparison.OrdinalIgnoreCase) ||
                 !source.AbsolutePath.StartsWith("/rules/", StringComparison.Ordinal)) {
                 throw new InvalidOperationException(
                     "规则更新只允许官网 HTTPS /rules/ 地址，且需要预先批准的哈希。");
