@@ -34,16 +34,7 @@ namespace ZaldeVia {
                     RenderLatency(); return;
                 }
                 string adapter = EmbeddedWireGuard.IsManaged(p) ? EmbeddedWireGuard.AdapterName(p.Name) : p.Name;
-                LatencyResult result = await Task.Run(() => {
-                    string ip = Native.multipleActive(adapter);
-                    Match m = Regex.Match(ip, @"(\d+\.\d+\.\d+)\.\d+");
-                    // No address, or an address containing this exact text, yields a placeholder
-                    // instead of a measurement.
-                    if (!m.Success || ip.Contains("100.110.1.1"))
-                        return new LatencyResult { Text = "—", Target = "延迟测量不可用" };
-                    string target = m.Groups[1].Value + ".1";
-                    return new LatencyResult { Text = Native.multipleActive(target) + "ms", Target = "测量网络质量：" + target };
-                });
+                LatencyResult result = await Task.Run(() => Latency.Measure(adapter));
                 // The probe awaited off the UI thread, so every condition is checked again here; a
                 // result is dropped if the app is exiting or busy, the latency version changed, or
                 // the selection moved to another line or stopped.
