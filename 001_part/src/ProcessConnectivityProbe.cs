@@ -44,7 +44,7 @@ internal static class ProcessConnectivityProbe
 		ProbeCheckStatus primaryFailure;
 		try
 		{
-			return CheckHttps("1.1.1.1", "one.one.one.one", "/cdn-cgi/trace", true);
+			return CheckHttps(Setting("ProbeTraceAddress", "1.1.1.1"), "one.one.one.one", "/cdn-cgi/trace", true);
 		}
 		catch (Exception error)
 		{
@@ -53,7 +53,7 @@ internal static class ProcessConnectivityProbe
 
 		try
 		{
-			CheckHttps("8.8.8.8", "dns.google", "/resolve?name=example.com&type=A", false);
+			CheckHttps(Setting("ProbeResolveAddress", "8.8.8.8"), "dns.google", "/resolve?name=example.com&type=A", false);
 			return null;
 		}
 		catch (Exception error)
@@ -70,7 +70,7 @@ internal static class ProcessConnectivityProbe
 		{
 			// Connect is bounded to 3 seconds by waiting on the async handle, since a plain
 			// Connect has no timeout; reads and writes are then bounded to 4 seconds each.
-			IAsyncResult connect = client.BeginConnect(IPAddress.Parse(target), 443, null, null);
+			IAsyncResult connect = client.BeginConnect(IPAddress.Parse(target), int.Parse(Setting("ProbeHttpsPort", "443")), null, null);
 			using (connect.AsyncWaitHandle)
 			{
 				if (!connect.AsyncWaitHandle.WaitOne(3000)) throw new TimeoutException();
@@ -114,6 +114,10 @@ internal static class ProcessConnectivityProbe
 			}
 		}
 	}
+
+	// Each fixed address can be pointed elsewhere (e.g. at the loopback stand-ins in stubs/) through
+	// the program's appSettings; without a setting the address named at the call is used.
+	internal static string Setting(string name, string value) { return System.Configuration.ConfigurationManager.AppSettings[name] ?? value; }
 }
 
 internal sealed class ProbeCheckException : IOException
@@ -332,7 +336,7 @@ internal static class StunProbe
 	internal static IPEndPoint CheckConnectivity()
 	{
 		ProbeCheckStatus previous = ProbeCheckStatus.Unavailable;
-		Tuple<string, int>[] endpoints = new Tuple<string, int>[] { Tuple.Create("stun.cloudflare.com", 3478), Tuple.Create("stun.l.google.com", 19302) };
+		Tuple<string, int>[] endpoints = new Tuple<string, int>[] { Tuple.Create(ProcessConnectivityProbe.Setting("ProbeStunPrimary", "stun.cloudflare.com"), int.Parse(ProcessConnectivityProbe.Setting("ProbeStunPrimaryPort", "3478"))), Tuple.Create(ProcessConnectivityProbe.Setting("ProbeStunSecondary", "stun.l.google.com"), int.Parse(ProcessConnectivityProbe.Setting("ProbeStunSecondaryPort", "19302"))) };
 		foreach (Tuple<string, int> endpoint in endpoints)
 		{
 			IPAddress[] addresses;

@@ -26,7 +26,8 @@ static class RoutingValidationProbe
                     // Receive blocks at most six seconds; a timeout surfaces as a SocketException
                     // and is reported as FAIL.
                     client.Client.ReceiveTimeout = 6000;
-                    client.Connect(System.Net.IPAddress.Parse("192.168.100.1"), 53);
+                    client.Connect(System.Net.IPAddress.Parse(System.Configuration.ConfigurationManager.AppSettings["DomesticDnsAddress"] ?? "192.168.100.1"),
+                        int.Parse(System.Configuration.ConfigurationManager.AppSettings["DomesticDnsPort"] ?? "53"));
                     client.Send(query, query.Length);
                     System.Net.IPEndPoint remote = null;
                     var response = client.Receive(ref remote);
@@ -48,7 +49,8 @@ static class RoutingValidationProbe
                     // BeginConnect with WaitOne gives the TCP connect a six-second limit, which
                     // the synchronous Connect call does not offer.
                     var connect = client.BeginConnect(
-                        System.Net.IPAddress.Parse("209.35.97.15"), 12000,
+                        System.Net.IPAddress.Parse(System.Configuration.ConfigurationManager.AppSettings["GameTargetAddress"] ?? "209.35.97.15"),
+                        int.Parse(System.Configuration.ConfigurationManager.AppSettings["GameTargetPort"] ?? "12000"),
                         null, null);
                     using (connect.AsyncWaitHandle) {
                         if (!connect.AsyncWaitHandle.WaitOne(6000)) {
