@@ -30,9 +30,6 @@ namespace ZaldeVia
 
         internal NativeRoutingEngine(string directory, InterfaceSocksProxy proxy, string[] applications)
         {
-            if (string.IsNullOrEmpty(directory)) throw new ArgumentNullException("directory");
-            if (proxy == null) throw new ArgumentNullException("proxy");
-            if (applications == null) throw new ArgumentNullException("applications");
             this.directory = directory;
             this.proxy = proxy;
             this.applications = (string[])applications.Clone();
@@ -56,8 +53,6 @@ namespace ZaldeVia
 
         internal void SetNetworks(string[] ipv4, string[] blockedIpv6, string[] direct, ulong version)
         {
-            if (ipv4 == null || blockedIpv6 == null || direct == null)
-                throw new IOException("分流引擎拒绝了不完整的网络策略。");
             string[] four, six, excluded;
             try
             {

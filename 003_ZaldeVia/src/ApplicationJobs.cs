@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -309,12 +308,6 @@ namespace ZaldeVia
         internal bool Contains(Process process)
         {
             lock (gate) return job.Contains(process);
-        }
-
-        /// <summary>Whether process is one this group launched itself, by id and start time.</summary>
-        internal bool Owns(Process process)
-        {
-            lock (gate) return launched.Any(item => IsSameProcess(item, process));
         }
 
         internal ApplicationLaunchedProcess[] Launched

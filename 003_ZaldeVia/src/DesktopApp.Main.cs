@@ -15,8 +15,6 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using System.Xml;
-using System.Xml.Serialization;
 using Forms = System.Windows.Forms;
 using WpfApplication = System.Windows.Application;
 
@@ -73,7 +71,6 @@ namespace ZaldeVia
             new[] { "WindowBg", "#191B1F", "#F5F6F8" },
             new[] { "CardBg", "#23262C", "#FFFFFF" },
             new[] { "ControlBg", "#2C3038", "#ECEEF2" },
-            new[] { "ControlHover", "#363B45", "#E2E5EA" },
             new[] { "Divider", "#343842", "#DDE5F2" },
             new[] { "TextPrimary", "#E9EAEC", "#202224" },
             new[] { "TextSecondary", "#9AA0AA", "#6B7280" },
@@ -81,7 +78,6 @@ namespace ZaldeVia
             new[] { "AccentText", "#FFFFFF", "#FFFFFF" },
             new[] { "Selection", "#2A3A66", "#DCE5FD" },
             new[] { "Warning", "#E5A33B", "#B86E00" },
-            new[] { "Danger", "#E04D5F", "#E04D5F" },
             new[] { "Success", "#3CB878", "#1E9E5A" },
             new[] { "NoticeBg", "#2E2A22", "#FFF4E0" },
         };
@@ -99,7 +95,7 @@ namespace ZaldeVia
         internal DesktopApp(bool preview)
         {
             this.preview = preview;
-            prefs = LoadPrefs();
+            prefs = Preferences.Load(PrefsPath);
             selectedName = prefs.Selected;
             using (Stream stream = typeof(DesktopApp).Assembly.GetManifestResourceStream("MainWindow.xaml"))
             {
@@ -135,8 +131,8 @@ namespace ZaldeVia
                 pollTimer.Stop();
                 updateTimer.Stop();
                 if (tray != null) { tray.Visible = false; tray.Dispose(); tray = null; }
-                // Only this side's handle on the job closes; the routing service keeps its own while
-                // it runs, so games and routing outlive the window as the help text promises.
+                // The job is kill-on-close, so whatever still runs in it ends with this handle; exit
+                // is refused while launched games run, as the help text asks.
                 if (launchGroup != null) launchGroup.Dispose();
             }
         }
@@ -422,16 +418,19 @@ namespace ZaldeVia
 
         async Task CopyDiagnosticsAsync()
         {
+            RoutingSessionStatus status = displayedRoutingStatus;
+            // Four-part versions have the form of an IPv4 address, so this line stays outside the
+            // privacy filter that the rest goes through.
+            string versions = "杰克网络 " + RoutingRuntimeVersion.Current + " · " + Environment.OSVersion.VersionString + " · " + (Environment.Is64BitProcess ? "x64" : "x86") + " · 管理员=" + Core.Admin +
+                (status != null ? " · backend=" + status.BackendVersion : "");
             var text = new StringBuilder();
-            text.AppendLine("杰克网络 " + RoutingRuntimeVersion.Current + " · " + Environment.OSVersion.VersionString + " · " + (Environment.Is64BitProcess ? "x64" : "x86") + " · 管理员=" + Core.Admin);
             text.AppendLine("连接模式=" + (prefs.ConnectionMode == "programs" ? "游戏模式" : "全局模式") + " 程序=" + prefs.Applications.Count + " 韩国网络=" + prefs.Korea + " 首尔云服务=" + prefs.SeoulCloud);
             Profile p = Selected;
             text.AppendLine("线路=" + (p == null ? "未选择" : p.Name + (p.Running ? " 已连接" : " 未连接") + (EmbeddedWireGuard.IsManaged(p) ? " 内置引擎" : " 旧版")));
             if (snapshotError.Length > 0) text.AppendLine("线路状态=" + snapshotError);
-            RoutingSessionStatus status = displayedRoutingStatus;
             if (status != null)
                 text.AppendLine("游戏分流 phase=" + status.Phase + " health=" + status.HealthCode + " probe=" + status.ProbeFailures + " recovery=" + status.RecoveryAttempts +
-                    " rules=" + status.Rules + " destinations=" + status.DestinationRules + " apps=" + status.Applications + " exit=" + status.Exit + " backend=" + status.BackendVersion);
+                    " rules=" + status.Rules + " destinations=" + status.DestinationRules + " apps=" + status.Applications + " exit=" + status.Exit);
             else if (processSession != null) text.AppendLine("游戏分流 状态暂不可读");
             string recent = await Task.Run(() => RoutingDiagnosticReader.Recent());
             text.AppendLine("—— 运行记录 ——");
@@ -439,7 +438,7 @@ namespace ZaldeVia
             if (recent.Length > 0) { text.AppendLine("—— 分流服务记录 ——"); text.AppendLine(recent); }
             text.AppendLine("—— 窗口 ——");
             text.Append(WindowTheme.Diagnostics(window));
-            Clipboard.SetText(UiPrivacy.Text(text.ToString()));
+            Clipboard.SetText(versions + Environment.NewLine + UiPrivacy.Text(text.ToString()));
             notice = "诊断信息已复制。";
             Log(notice);
             SetNotice();
@@ -735,10 +734,9 @@ namespace ZaldeVia
             if (fromTray && tray != null) tray.ShowBalloonTip(5000, "杰克网络", notice, Forms.ToolTipIcon.Warning);
         }
 
-        /// <summary>One short line for the user: the innermost cause, addresses redacted.</summary>
+        /// <summary>One short line for the user, addresses redacted.</summary>
         string SafeError(Exception ex)
         {
-            while ((ex is AggregateException || ex is TargetInvocationException) && ex.InnerException != null) ex = ex.InnerException;
             string message = ex.Message;
             if (string.IsNullOrWhiteSpace(message)) message = "操作未完成（" + ex.GetType().Name + "）。";
             message = message.Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' ').Trim();
@@ -1032,11 +1030,6 @@ namespace ZaldeVia
         }
 
         // ---------------------------------------------------------------- preferences
-
-        static Preferences LoadPrefs()
-        {
-            return Preferences.Load(PrefsPath);
-        }
 
         void SavePrefs()
         {

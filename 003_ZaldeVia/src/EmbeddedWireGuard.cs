@@ -637,13 +637,14 @@ namespace ZaldeVia
             var owner = security.GetOwner(typeof(SecurityIdentifier)) as SecurityIdentifier;
             if (owner == null || !TrustedAccount(owner)) throw new InvalidOperationException("组件或数据路径的所有者不受信任：" + path);
             // Generic write and all bits that allow changing content, deleting or re-permissioning.
+            // Inherit-only entries (CREATOR OWNER under Program Files) do not apply to the path itself.
             const FileSystemRights unsafeRights = FileSystemRights.WriteData | FileSystemRights.AppendData | FileSystemRights.WriteExtendedAttributes |
                 FileSystemRights.WriteAttributes | FileSystemRights.Delete | FileSystemRights.DeleteSubdirectoriesAndFiles |
                 FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership | (FileSystemRights)0x50000000;
             foreach (FileSystemAccessRule rule in security.GetAccessRules(true, true, typeof(SecurityIdentifier)))
             {
                 var sid = rule.IdentityReference as SecurityIdentifier;
-                if (rule.AccessControlType == AccessControlType.Allow && (sid == null || !TrustedAccount(sid)) && (rule.FileSystemRights & unsafeRights) != 0)
+                if (rule.AccessControlType == AccessControlType.Allow && (rule.PropagationFlags & PropagationFlags.InheritOnly) == 0 && (sid == null || !TrustedAccount(sid)) && (rule.FileSystemRights & unsafeRights) != 0)
                     throw new InvalidOperationException("组件或数据路径权限不安全，非管理员账户可以修改：" + path);
             }
         }

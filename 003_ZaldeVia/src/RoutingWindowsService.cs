@@ -137,19 +137,15 @@ namespace ZaldeVia
         /// </summary>
         private static string[] EndpointExclusions(string config)
         {
-            List<string> endpoint;
-            if (!Peers(config)[0].TryGetValue("endpoint", out endpoint)) return new string[0];
-            string value = endpoint[0];
+            string value = ConfigVault.Endpoint(config);
+            if (value.Length == 0) return new string[0];
             string host = value.Substring(0, value.LastIndexOf(':'));
-            // The capture is IPv4 only, so a bracketed IPv6 endpoint is never captured anyway.
+            // The capture is IPv4 only, so an IPv6 endpoint is never captured anyway.
             if (host.StartsWith("[")) return new string[0];
             IPAddress literal;
             IPAddress[] addresses = IPAddress.TryParse(host, out literal) ? new[] { literal } : Dns.GetHostAddresses(host);
-            string[] exclusions = addresses.Where(ip => ip.AddressFamily == AddressFamily.InterNetwork)
+            return addresses.Where(ip => ip.AddressFamily == AddressFamily.InterNetwork)
                 .Select(ip => ip + "/32").Distinct(StringComparer.Ordinal).ToArray();
-            if (exclusions.Length == 0 && addresses.Length > 0 && literal == null)
-                throw new InvalidOperationException("线路服务器没有 IPv4 地址，无法启用游戏分流。");
-            return exclusions;
         }
 
         /// <summary>

@@ -221,7 +221,7 @@ internal static class UpdateFiles {
     /// </summary>
     static void CheckAcl(FileSystemSecurity security) {
         const FileSystemRights change = FileSystemRights.WriteData | FileSystemRights.AppendData | FileSystemRights.WriteExtendedAttributes | FileSystemRights.WriteAttributes | FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.Delete | FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership;
-        var allowed = new[] { new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), new SecurityIdentifier("S-1-5-80-956008885-3429003389-3414416720-2584706236-8839519") };
+        var allowed = new[] { new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), new SecurityIdentifier("S-1-5-80-956008885-3418522649-1831038044-1853292631-2271478464") };
         Func<IdentityReference, bool> trusted = id => allowed.Any(a => a.Equals(id));
         if (!trusted(security.GetOwner(typeof(SecurityIdentifier)))) throw new InvalidOperationException("更新目录权限不安全，请重新安装。");
         foreach (FileSystemAccessRule rule in security.GetAccessRules(true, true, typeof(SecurityIdentifier)))
