@@ -20,6 +20,12 @@ namespace ZaldeVia.Tests
         }
 
         [Fact]
+        public void RoutingDnsSuite()
+        {
+            RoutingDnsTests.Run((ok, name) => Assert.True(ok, name));
+        }
+
+        [Fact]
         public void StunProbeSuite()
         {
             StunProbeTests.Run((ok, name) => Assert.True(ok, name));
