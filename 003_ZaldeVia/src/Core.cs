@@ -237,7 +237,13 @@ namespace ZaldeVia
         public static void Stop(Profile p)
         {
             if (EmbeddedWireGuard.IsManaged(p)) { EmbeddedWireGuard.Stop(p); return; }
-            using (ServiceController sc = FindService(ServicePrefix + p.Name))
+            StopService(ServicePrefix + p.Name);
+        }
+
+        /// <summary>Stopping an absent or stopped service is a no-op.</summary>
+        internal static void StopService(string name)
+        {
+            using (ServiceController sc = FindService(name))
             {
                 if (sc == null) return;
                 sc.Refresh();

@@ -336,16 +336,7 @@ namespace ZaldeVia
         /// <summary>Stopping an absent or stopped tunnel is a no-op; tunnel.dll removes its adapter on stop.</summary>
         public static void Stop(Profile p)
         {
-            using (ServiceController sc = Core.FindService(ServiceName(p.Name)))
-            {
-                if (sc == null) return;
-                sc.Refresh();
-                if (sc.Status == ServiceControllerStatus.Stopped) return;
-                if (sc.Status == ServiceControllerStatus.StartPending) sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(15));
-                sc.Refresh();
-                if (sc.Status != ServiceControllerStatus.StopPending) sc.Stop();
-                sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(20));
-            }
+            Core.StopService(ServiceName(p.Name));
         }
 
         /// <summary>Also the cleanup path: parts that are already gone are skipped.</summary>
