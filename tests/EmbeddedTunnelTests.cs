@@ -22,6 +22,25 @@ namespace ZaldeVia.Tests
             EmbeddedTests.Run((ok, name) => Assert.True(ok, name));
         }
 
+        /// <summary>The sequence Tests.Run checks: ConfigVault is current-user DPAPI, which Mono provides.</summary>
+        [Fact]
+        public void ConfigVaultKeepsReplacesAndRemovesTheAccountCopy()
+        {
+            string key = Convert.ToBase64String(Enumerable.Range(1, 32).Select(n => (byte)n).ToArray());
+            string config = "[Interface]\nPrivateKey = " + key + "\nAddress = 172.30.230.2/32\nDNS = 1.1.1.1\nMTU = 1380\n[Peer]\nPublicKey = " + key + "\nAllowedIPs = 0.0.0.0/0, ::/0\nEndpoint = vpn.example.com:28080\nPersistentKeepalive = 25\n";
+            string name = "JN-Unit-" + Guid.NewGuid().ToString("N");
+            try
+            {
+                ConfigVault.Save(name, config);
+                Assert.Equal(config, ConfigVault.Read(name));
+                ConfigVault.Save(name, config.Replace("MTU = 1380", "MTU = 1400"));
+                Assert.Contains("MTU = 1400", ConfigVault.Read(name));
+                Assert.Equal("vpn.example.com:28080", ConfigVault.Endpoint(config));
+            }
+            finally { ConfigVault.Delete(name); }
+            Assert.Null(ConfigVault.Read(name));
+        }
+
         [Fact]
         public void ValidateConfigAcceptsStandardAndRejectsEverythingElse()
         {

@@ -15,26 +15,22 @@ namespace ZaldeVia.Tests
     public class UpdateSuiteTests
     {
         /// <summary>
-        /// UpdateTests.Run ends in UpdatePresentation, which builds a WPF DesktopApp; Mono has no
-        /// WPF, so there the suite is skipped with this reason (README lists it) and runs on Windows.
-        /// </summary>
-        public sealed class WpfFactAttribute : FactAttribute
-        {
-            public WpfFactAttribute() { if (Type.GetType("Mono.Runtime") != null) Skip = "UpdateTests.Run constructs a WPF DesktopApp (UpdatePresentation); Mono has no WPF."; }
-        }
-
-        /// <summary>
         /// WPF windows need an STA thread and xunit runs tests on MTA threads, so the suite runs on
-        /// its own STA thread and its first failure is rethrown here.
+        /// its own STA thread and its first failure is rethrown here. The suite ends in
+        /// UpdatePresentation, which builds a WPF DesktopApp; Mono has no WPF, so there only the
+        /// missing WPF assembly, met after the last check before UpdatePresentation, may end it.
         /// </summary>
-        [WpfFact]
+        [Fact]
         public void UpdateSuite()
         {
             Exception error = null;
-            var thread = new Thread(() => { try { UpdateTests.Run((ok, name) => Assert.True(ok, name)); } catch (Exception e) { error = e; } });
+            string last = null;
+            var thread = new Thread(() => { try { UpdateTests.Run((ok, name) => { Assert.True(ok, name); last = name; }); } catch (Exception e) { error = e; } });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             thread.Join();
+            var missing = error as FileNotFoundException;
+            if (Type.GetType("Mono.Runtime") != null && last == "updater quotes executable paths and trailing backslashes safely" && missing != null && missing.FileName.StartsWith("PresentationFramework", StringComparison.Ordinal)) return;
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 

@@ -93,7 +93,7 @@ internal sealed class DnsPolicyResolver{
  static bool Suffix(string name,string suffix){return name.Equals(suffix,StringComparison.OrdinalIgnoreCase)||name.EndsWith("."+suffix,StringComparison.OrdinalIgnoreCase);}
  internal static bool DefaultGameDomain(string domain){return new[]{"plaync.com","ncsoft.com","ncpurple.com","nc.com"}.Any(suffix=>Suffix(domain,suffix));}
  internal static bool IsDirectDomain(string domain){
-   if(string.Equals(domain,"relay.service.example",StringComparison.OrdinalIgnoreCase))return true;
+   if(string.Equals(domain,"update-host.example",StringComparison.OrdinalIgnoreCase))return true;
    // Single-label names and the listed local and domestic suffixes resolve directly. Matching is
    // case-insensitive on whole labels.
    if(domain==null)return false;if(domain.IndexOf('.')<0||new[]{"cn","lan","local","home.arpa","localhost"}.Any(suffix=>Suffix(domain,suffix)))return true;

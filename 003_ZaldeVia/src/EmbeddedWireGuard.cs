@@ -246,7 +246,8 @@ namespace ZaldeVia
         /// <summary>
         /// Restarting a running line is a no-op, as for legacy lines. withoutDefaultRoute is the
         /// routing service's mode: the tunnel installs no routes ("Table = off"), because
-        /// InterfaceRouteLease refuses a tunnel that already carries the default traffic.
+        /// InterfaceRouteLease refuses a tunnel that already carries the default traffic, and sets
+        /// no DNS servers.
         /// </summary>
         public static void Start(Profile p, bool withoutDefaultRoute)
         {
@@ -315,7 +316,9 @@ namespace ZaldeVia
             string temp = Path.Combine(TunnelDirectory, Guid.NewGuid().ToString("N") + ".tmp");
             RejectReparsePath(target);
             string content = Read(name);
-            if (withoutDefaultRoute) content = Regex.Replace(content, "^[ \\t]*\\[Interface\\][^\\n]*\\n", "$0Table = off\n", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+            // The routing service resolves DNS itself, so the route-less copy also leaves out the
+            // line's DNS servers, which the tunnel would otherwise set on its adapter.
+            if (withoutDefaultRoute) content = Regex.Replace(Regex.Replace(content, "^[ \\t]*DNS[ \\t]*=[^\\n]*(\\n|\\z)", "", RegexOptions.IgnoreCase | RegexOptions.Multiline), "^[ \\t]*\\[Interface\\][^\\n]*\\n", "$0Table = off\n", RegexOptions.IgnoreCase | RegexOptions.Multiline);
             byte[] plain = Encoding.UTF8.GetBytes(content), cipher = null;
             try
             {
