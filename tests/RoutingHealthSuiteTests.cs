@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Xml.Serialization;
 using Xunit;
 using ZaldeVia;
@@ -41,18 +43,20 @@ namespace ZaldeVia.Tests
             }
         }
 
-        // The health fields the service's heartbeat copies from its controller.
+        // The service's heartbeat fills the status through RoutingWindowsService.Fill. A real
+        // session needs the Windows packet engine, so this one holds only what Fill reads: no
+        // destination rules and no verified exit.
         private static RoutingSessionStatus Heartbeat(RoutingHealthController health, TimeSpan now)
         {
-            return Carried(new RoutingSessionStatus
-            {
-                Phase = health.IsSuspended ? "suspended" : "ready",
-                Message = health.Message(now),
-                HealthCode = health.HealthCode,
-                ProbeFailures = health.ProbeFailures,
-                RecoveryAttempts = health.RecoveryAttempts,
-                BackendVersion = RoutingRuntimeVersion.Current
-            });
+            var session = (LayeredRoutingSession)FormatterServices.GetUninitializedObject(typeof(LayeredRoutingSession));
+            Action<string, object> set = (name, value) => typeof(LayeredRoutingSession).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(session, value);
+            set("policyGate", new object());
+            set("four", new string[0]);
+            set("six", new string[0]);
+            set("policy", new PolicySnapshot("test", new string[0], new string[0]));
+            var status = new RoutingSessionStatus { BackendVersion = RoutingRuntimeVersion.Current };
+            RoutingWindowsService.Fill(status, session, health, now);
+            return Carried(status);
         }
 
         [Fact]

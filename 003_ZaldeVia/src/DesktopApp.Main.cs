@@ -57,7 +57,7 @@ namespace ZaldeVia
         readonly DispatcherTimer pollTimer;
         Snapshot snapshot;
         string snapshotError = "";
-        bool polling, rendering, trayHintShown;
+        bool polling, rendering;
         Forms.NotifyIcon tray;
         Forms.ToolStripItem trayToggle;
         readonly List<string> logLines = new List<string>();
@@ -264,10 +264,6 @@ namespace ZaldeVia
             var menu = new ContextMenu { PlacementTarget = anchor, Placement = PlacementMode.Bottom };
             menu.Items.Add(MenuEntry("检查更新", UpdateMenuItem_Click));
             menu.Items.Add(MenuEntry("导入专用线路码…", delegate { if (!preview && !busy) Do(() => InteractivePreviewAsync(null)); }));
-            menu.Items.Add(MenuEntry("复制诊断", delegate { Do(CopyDiagnosticsAsync); }));
-            menu.Items.Add(new Separator());
-            menu.Items.Add(MenuEntry("帮助", delegate { Page("Help"); }));
-            menu.Items.Add(MenuEntry("关于", delegate { Page("About"); }));
             menu.Items.Add(new Separator());
             menu.Items.Add(MenuEntry(preview ? "关闭预览" : "退出程序", delegate { ExitApp(); }));
             menu.IsOpen = true;
@@ -288,11 +284,6 @@ namespace ZaldeVia
             e.Cancel = true;
             SaveBounds();
             window.Hide();
-            if (!trayHintShown && tray != null)
-            {
-                trayHintShown = true;
-                tray.ShowBalloonTip(4000, "杰克网络", "窗口已收起到系统托盘，连接保持。需要停止时点击「断开」。", Forms.ToolTipIcon.Info);
-            }
         }
 
         void CreateTray()
@@ -528,7 +519,6 @@ namespace ZaldeVia
             string edited = EditText("显示名称 · " + p.Name, Label(p.Name));
             if (edited == null) return;
             string label = edited.Replace("\r", " ").Replace("\n", " ").Trim();
-            if (label.Length > 64) label = label.Substring(0, 64);
             prefs.Line(p.Name).Label = label.Length == 0 || label == p.Name ? null : label;
             SavePrefs();
             Get<ListBox>("ProfileList").Tag = null;
@@ -541,7 +531,6 @@ namespace ZaldeVia
             string edited = EditText("备注 · " + Label(p.Name), Note(p.Name) ?? "");
             if (edited == null) return;
             string note = edited.Trim();
-            if (note.Length > 500) note = note.Substring(0, 500);
             prefs.Line(p.Name).Note = note.Length == 0 ? null : note;
             SavePrefs();
             Get<ListBox>("ProfileList").Tag = null;
@@ -734,13 +723,12 @@ namespace ZaldeVia
             if (fromTray && tray != null) tray.ShowBalloonTip(5000, "杰克网络", notice, Forms.ToolTipIcon.Warning);
         }
 
-        /// <summary>One short line for the user, addresses redacted.</summary>
+        /// <summary>One line for the user, addresses redacted.</summary>
         string SafeError(Exception ex)
         {
             string message = ex.Message;
             if (string.IsNullOrWhiteSpace(message)) message = "操作未完成（" + ex.GetType().Name + "）。";
             message = message.Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' ').Trim();
-            if (message.Length > 300) message = message.Substring(0, 300) + "…";
             return UiPrivacy.Text(message);
         }
 
@@ -1046,11 +1034,7 @@ namespace ZaldeVia
                 window.Width = prefs.Width;
                 window.Height = prefs.Height;
             }
-            // A position is restored only while it is still on one of the screens (Left may be
-            // negative on a monitor left of the primary one).
-            if (prefs.Width > 0 &&
-                prefs.Left >= SystemParameters.VirtualScreenLeft - 40 && prefs.Left <= SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth - 100 &&
-                prefs.Top >= SystemParameters.VirtualScreenTop - 10 && prefs.Top <= SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight - 100)
+            if (prefs.Width > 0)
             {
                 window.WindowStartupLocation = WindowStartupLocation.Manual;
                 window.Left = prefs.Left;

@@ -59,7 +59,7 @@ namespace ZaldeVia
                 if (new FileInfo(path).Length > 1024 * 1024) return new Preferences();
                 Preferences loaded;
                 using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
-                using (XmlReader reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 1024 * 1024 }))
+                using (XmlReader reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
                     loaded = (Preferences)new XmlSerializer(typeof(Preferences)).Deserialize(reader);
                 if (loaded == null) return new Preferences();
                 if (loaded.Applications == null) loaded.Applications = new List<string>();

@@ -407,7 +407,7 @@ namespace ZaldeVia
             session.Suspend();
         }
 
-        private static void Fill(RoutingSessionStatus status, LayeredRoutingSession session,
+        internal static void Fill(RoutingSessionStatus status, LayeredRoutingSession session,
             RoutingHealthController health, TimeSpan now)
         {
             status.Phase = health.IsSuspended ? "suspended" : "ready";
