@@ -150,60 +150,68 @@ namespace ZaldeVia {
               }
               // At most 4096 subkeys per uninstall key are examined, to bound the scan.
               foreach (string name in uninstall.GetSubKeyNames().Take(4096)) {
-                using (var app = uninstall.OpenSubKey(name, false)) {
-                  if (app == null) {
-                    continue;
-                  }
-                  string publisher = app.GetValue("Publisher") as string ?? "";
-                  string displayName = app.GetValue("DisplayName") as string ?? "";
-                  if (publisher.IndexOf("NCSOFT", StringComparison.OrdinalIgnoreCase) < 0 &&
-                      publisher.IndexOf("NC SOFT", StringComparison.OrdinalIgnoreCase) < 0 &&
-                      publisher.IndexOf("엔씨소프트", StringComparison.OrdinalIgnoreCase) < 0) {
-                    continue;
-                  }
-                  bool purple = displayName.IndexOf("PURPLE", StringComparison.OrdinalIgnoreCase) >= 0;
-                  bool lineage =
-                    displayName.IndexOf("Lineage Classic", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    displayName.IndexOf("LineageClassic", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    displayName.IndexOf("리니지 클래식", StringComparison.OrdinalIgnoreCase) >= 0;
-                  if (!purple && !lineage) {
-                    continue;
-                  }
-                  string installLocation = app.GetValue("InstallLocation") as string;
-                  // UNC install locations starting with \\ are skipped, so only local rooted paths
-                  // are combined.
-                  if (!string.IsNullOrWhiteSpace(installLocation) && Path.IsPathRooted(installLocation) &&
-                      !installLocation.StartsWith("\\\\", StringComparison.Ordinal)) {
-                    if (purple) {
-                      found.Add(Path.Combine(installLocation, "Purple.exe"));
+                // A subkey that cannot be read or holds a malformed path is skipped alone, so the
+                // entries after it in the same view are still examined.
+                try {
+                  using (var app = uninstall.OpenSubKey(name, false)) {
+                    if (app == null) {
+                      continue;
                     }
-                    if (lineage) {
-                      found.Add(Path.Combine(installLocation, "LC.exe"));
-                      found.Add(Path.Combine(installLocation, "Lineage Classic", "LC.exe"));
+                    string publisher = app.GetValue("Publisher") as string ?? "";
+                    string displayName = app.GetValue("DisplayName") as string ?? "";
+                    if (publisher.IndexOf("NCSOFT", StringComparison.OrdinalIgnoreCase) < 0 &&
+                        publisher.IndexOf("NC SOFT", StringComparison.OrdinalIgnoreCase) < 0 &&
+                        publisher.IndexOf("엔씨소프트", StringComparison.OrdinalIgnoreCase) < 0) {
+                      continue;
                     }
-                  }
-                  string displayIcon = app.GetValue("DisplayIcon") as string;
-                  if (!string.IsNullOrWhiteSpace(displayIcon)) {
-                    displayIcon = displayIcon.Trim();
-                    // A quoted DisplayIcon keeps the text between the quotes; an unquoted one
-                    // drops a trailing ",index", e.g. "C:\P\Purple.exe,0" becomes
-                    // "C:\P\Purple.exe". An unclosed or empty quote leaves an empty string, which
-                    // then fails the name check.
-                    if (displayIcon[0] == '"') {
-                      int quote = displayIcon.IndexOf('"', 1);
-                      displayIcon = quote > 1 ? displayIcon.Substring(1, quote - 1) : "";
-                    } else {
-                      int comma = displayIcon.LastIndexOf(',');
-                      if (comma >= 0) {
-                        displayIcon = displayIcon.Substring(0, comma).Trim();
+                    bool purple = displayName.IndexOf("PURPLE", StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool lineage =
+                      displayName.IndexOf("Lineage Classic", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                      displayName.IndexOf("LineageClassic", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                      displayName.IndexOf("리니지 클래식", StringComparison.OrdinalIgnoreCase) >= 0;
+                    if (!purple && !lineage) {
+                      continue;
+                    }
+                    string installLocation = app.GetValue("InstallLocation") as string;
+                    // UNC install locations starting with \\ are skipped, so only local rooted paths
+                    // are combined.
+                    if (!string.IsNullOrWhiteSpace(installLocation) && Path.IsPathRooted(installLocation) &&
+                        !installLocation.StartsWith("\\\\", StringComparison.Ordinal)) {
+                      if (purple) {
+                        found.Add(Path.Combine(installLocation, "Purple.exe"));
+                      }
+                      if (lineage) {
+                        found.Add(Path.Combine(installLocation, "LC.exe"));
+                        found.Add(Path.Combine(installLocation, "Lineage Classic", "LC.exe"));
                       }
                     }
-                    if ((purple && IsPurple(displayIcon)) ||
-                        (lineage && Path.GetFileName(displayIcon)
-                                        .Equals("LC.exe", StringComparison.OrdinalIgnoreCase))) {
-                      found.Add(displayIcon);
+                    string displayIcon = app.GetValue("DisplayIcon") as string;
+                    if (!string.IsNullOrWhiteSpace(displayIcon)) {
+                      displayIcon = displayIcon.Trim();
+                      // A quoted DisplayIcon keeps the text between the quotes; an unquoted one
+                      // drops a trailing ",index", e.g. "C:\P\Purple.exe,0" becomes
+                      // "C:\P\Purple.exe". An unclosed or empty quote leaves an empty string, which
+                      // then fails the name check.
+                      if (displayIcon[0] == '"') {
+                        int quote = displayIcon.IndexOf('"', 1);
+                        displayIcon = quote > 1 ? displayIcon.Substring(1, quote - 1) : "";
+                      } else {
+                        int comma = displayIcon.LastIndexOf(',');
+                        if (comma >= 0) {
+                          displayIcon = displayIcon.Substring(0, comma).Trim();
+                        }
+                      }
+                      if ((purple && IsPurple(displayIcon)) ||
+                          (lineage && Path.GetFileName(displayIcon)
+                                          .Equals("LC.exe", StringComparison.OrdinalIgnoreCase))) {
+                        found.Add(displayIcon);
+                      }
                     }
                   }
+                } catch (System.Security.SecurityException) {
+                } catch (UnauthorizedAccessException) {
+                } catch (IOException) {
+                } catch (ArgumentException) {
                 }
               }
             }

@@ -720,7 +720,7 @@ namespace ZaldeVia
                 throw new ArgumentNullException("lines");
             LineCodeImportPlan plan = new LineCodeImportPlan();
             HashSet<string> names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            HashSet<string> ids = new HashSet<string>(StringComparer.Ordinal);
+            HashSet<string> ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             HashSet<string> identities = new HashSet<string>(StringComparer.Ordinal);
             HashSet<string> addresses = new HashSet<string>(StringComparer.Ordinal);
             // Existing entries seed every duplicate set. A stored entry that cannot be parsed

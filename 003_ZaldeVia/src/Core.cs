@@ -210,9 +210,10 @@ namespace ZaldeVia
                     sc.Refresh();
                     if (sc.Status == ServiceControllerStatus.Running) return;
                     // A service that is stopping must reach Stopped before Start succeeds. After
-                    // 15 seconds WaitForStatus throws.
+                    // 15 seconds WaitForStatus throws. One that is already starting is only
+                    // waited for.
                     if (sc.Status == ServiceControllerStatus.StopPending) sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(15));
-                    sc.Start();
+                    if (sc.Status == ServiceControllerStatus.Stopped) sc.Start();
                     sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(20));
                     return;
                 }

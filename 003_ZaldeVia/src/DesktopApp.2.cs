@@ -150,7 +150,7 @@ namespace ZaldeVia
                 var existing=new HashSet<String>(Core.ReadSnapshot().Profiles.Select(x=>x.Name),StringComparer.OrdinalIgnoreCase);
                 // Tries basis-JN, then basis-JN2 up to basis-JN999, comparing without case; past
                 // that it stops and asks for a rename.
-                string newName=basis+"-JN"; for(int i=2;existing.Contains(newName);){newName=basis+"-JN"+i.ToString(System.Globalization.CultureInfo.InvariantCulture);if(++i>999)throw new InvalidOperationException("无法分配迁移名称，请重命名原始文件后导入。");}
+                string newName=basis+"-JN"; for(int i=2;existing.Contains(newName);){newName=basis+"-JN"+i.ToString(System.Globalization.CultureInfo.InvariantCulture);if(++i>1000)throw new InvalidOperationException("无法分配迁移名称，请重命名原始文件后导入。");}
                 busy=true;Render();
                 await Task.Run(()=>{
                     // The snapshot is read again just before importing, because another profile

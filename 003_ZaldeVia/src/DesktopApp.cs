@@ -49,7 +49,7 @@ namespace ZaldeVia {
             // A line counts as running if its tunnel is up or it owns the current game session, so
             // either case disconnects.
             bool stop = p.Running || processSession != null && processProfile == p.Name;
-            if (stop && !ConfirmStopGameGroup()) return;
+            if (stop && processProfile == p.Name && !ConfirmStopGameGroup()) return;
             busy = true; notice = ""; ClearLatency(); Render();
             Log((stop ? "正在断开：" : "正在连接：") + p.Name + "。");
             try {
@@ -76,8 +76,10 @@ namespace ZaldeVia {
                     });
                     await Task.Run(() => StartProgramSession(p, rules));
                 } else {
-                    // When stopping, a game session is ended instead of calling Core.Stop.
-                    Action operation = stop ? (Action)(() => { if (processSession != null) StopProgramSession(); else Core.Stop(p); }) : () => Core.Start(p);
+                    // When stopping the line that owns the game session (or any line, when a
+                    // session taken over after a restart named none), the session is ended
+                    // instead of calling Core.Stop.
+                    Action operation = stop ? (Action)(() => { if (processSession != null && (processProfile == null || processProfile == p.Name)) StopProgramSession(); else Core.Stop(p); }) : () => Core.Start(p);
                     await Task.Run(operation);
                 }
                 Log(stop ? "隧道已停止。" : processSession != null ? "游戏线路已连接。" : "线路已启动，正在确认连接。");
