@@ -21,7 +21,7 @@ namespace ZaldeVia
     /// Builds the import dialog: a title, an intro, a paste box capped at 16 MiB, a status line and
     /// an action row.
     /// </summary>
-    private async Task InteractivePreviewAsync(string previewOutput) {
+    private async Task ImportDedicatedCodesDialog(string previewOutput) {
         var importDialog=Dialog("导入本程序专用线路码",470);
         importDialog.Width=520;
         var importRoot=new Grid{Margin=new Thickness(22)};
@@ -56,22 +56,22 @@ namespace ZaldeVia
         };
         // Closing is refused while a file read or import is still running, so its continuation
         // never writes to a closed dialog.
-        importDialog.Closing+=delegate(object _,System.ComponentModel.CancelEventArgs _1){if(working)_1.Cancel=true;};
+        importDialog.Closing+=delegate(object sender,System.ComponentModel.CancelEventArgs e){if(working)e.Cancel=true;};
         save.Click+=async delegate{
             string raw=input.Text;
-            var names=raw.Split(new[]{"\r\n","\n","\r",";"},StringSplitOptions.RemoveEmptyEntries).Select(x=>x.Trim()).Where(x=>x.Length>0).ToArray();
+            var codes=raw.Split(new[]{"\r\n","\n","\r",";"},StringSplitOptions.RemoveEmptyEntries).Select(x=>x.Trim()).Where(x=>x.Length>0).ToArray();
             // When the per-line split yields none or more than 1000 entries, the text is re-split
             // on commas, spaces, tabs, semicolons and their full-width forms, so codes pasted on
             // one line still separate.
-            if(names.Length<1||names.Length>1000)names=raw.Split(new[]{"\r","\n",","," ",";","，","；","、","\t","='"},StringSplitOptions.RemoveEmptyEntries).Select(x=>x.Trim()).Where(x=>x.Length>0).ToArray();
-            if(names.Length<1||names.Length>1000){status.Foreground=Brush("Warning");status.Text="请粘贴或打开至少一条、最多 1000 条线路码。";return;}
+            if(codes.Length<1||codes.Length>LineCodes.MaximumBatchItems)codes=raw.Split(new[]{"\r","\n",","," ",";","，","；","、","\t","='"},StringSplitOptions.RemoveEmptyEntries).Select(x=>x.Trim()).Where(x=>x.Length>0).ToArray();
+            if(codes.Length<1||codes.Length>LineCodes.MaximumBatchItems){status.Foreground=Brush("Warning");status.Text="请粘贴或打开至少一条、最多 1000 条线路码。";return;}
             working=save.IsEnabled=fileImport.IsEnabled=false;
             status.Foreground=Brush("TextSecondary");
             status.Text="正在解码、验证并加密码…";
             try{
                 Result r=await Task.Run(()=>{
-                    if(names.Length==1)return EmbeddedWireGuard.ImportConfCode(names[0]);
-                    var results=names.Select(EmbeddedWireGuard.ImportConfCode).ToArray();
+                    if(codes.Length==1)return EmbeddedWireGuard.ImportConfCode(codes[0]);
+                    var results=codes.Select(EmbeddedWireGuard.ImportConfCode).ToArray();
                     // Duplicates are counted by matching the message prefix that ImportConfCode
                     // returns, so that wording must stay in step with it or they fall into the
                     // failed count.
@@ -181,7 +181,7 @@ namespace ZaldeVia
                 // Cancelling, or saving unchanged text, skips the write entirely.
                 if(edited==null||edited==content)return;
                 await Task.Run(()=>Management.Replace(p,edited));
-                // Clearing the list Tag appears to make the next render rebuild the profile list.
+                // Clearing the list Tag makes the next render rebuild the profile list.
                 SavePrefs();Get<ListBox>("ProfileList").Tag=null;Log("已保存线路配置："+p.Name+"。");
             }catch(Exception ex){Error(ex);}
             finally{busy=false;Render();}

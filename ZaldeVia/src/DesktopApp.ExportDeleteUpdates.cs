@@ -7,7 +7,7 @@ using System.Windows.Controls;
 
 namespace ZaldeVia {
     internal sealed partial class DesktopApp {
-        public async Task DownloadClick(Profile p) {
+        public async Task ExportConfigAsync(Profile p) {
             if (busy || preview) return;
             busy=true; Render();
             try {
@@ -121,12 +121,12 @@ namespace ZaldeVia {
                     // The mutex name is machine-wide, so only one process on the machine can
                     // prepare an update at a time; WaitOne(0) does not wait, and a second attempt
                     // fails at once with "another update is running".
-                    using (var instanceLock=new Mutex(false,"Global\\ZaldeVia_Client_Update_v1")) {
+                    using (var updateLock=new Mutex(false,"Global\\ZaldeVia_Client_Update_v1")) {
                         bool locked=false;
                         try {
                             // An abandoned mutex still hands ownership to this thread, so it
                             // counts as locked and must be released in the finally.
-                            try { locked=instanceLock.WaitOne(0); } catch (AbandonedMutexException) {locked=true;}
+                            try { locked=updateLock.WaitOne(0); } catch (AbandonedMutexException) {locked=true;}
                             if (!locked) throw new IOException("另一个更新任务正在运行。");
                             Updates.UpdateFiles.Initialize();
                             var state=Updates.UpdateFiles.LoadState();
@@ -142,7 +142,7 @@ namespace ZaldeVia {
                             // A leftover archive is reused only when both its length and its
                             // SHA-256 match the release; otherwise it is downloaded again.
                             if (!File.Exists(archive) || new FileInfo(archive).Length!=current.size || Updates.UpdatePolicy.Hash(archive)!=current.sha256)
-                                Updates.UpdateNetwork.Download(current,archive,delegate(int p){ window.Dispatcher.BeginInvoke(new Action(delegate { if(!exiting && updateDownloading){updateMessage="正在下载更新 "+p+"%";RenderUpdates();}})); });
+                                Updates.UpdateNetwork.Download(current,archive,delegate(int percent){ window.Dispatcher.BeginInvoke(new Action(delegate { if(!exiting && updateDownloading){updateMessage="正在下载更新 "+percent+"%";RenderUpdates();}})); });
                             Updates.UpdateFiles.Install(archive,envelope,current);
                             // State is saved only after Install succeeds, so a failed install
                             // never marks a version as pending.
@@ -152,7 +152,7 @@ namespace ZaldeVia {
                             state.highestRevision=Math.Max(state.highestRevision,current.revision);
                             Updates.UpdateFiles.SaveState(state);
                             File.Delete(archive);
-                        } finally { if (locked) instanceLock.ReleaseMutex(); }
+                        } finally { if (locked) updateLock.ReleaseMutex(); }
                     }
                 });
                 updateReady=true;

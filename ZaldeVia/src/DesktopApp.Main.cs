@@ -152,7 +152,7 @@ namespace ZaldeVia
             string dialogPath = Path.Combine(Path.GetDirectoryName(fullPath), Path.GetFileNameWithoutExtension(fullPath) + "-import" + Path.GetExtension(fullPath));
             // With an output path the dialog is only built and saved, so the task has already
             // completed here.
-            InteractivePreviewAsync(dialogPath).GetAwaiter().GetResult();
+            ImportDedicatedCodesDialog(dialogPath).GetAwaiter().GetResult();
         }
 
         async Task StartAsync()
@@ -263,7 +263,7 @@ namespace ZaldeVia
         {
             var menu = new ContextMenu { PlacementTarget = anchor, Placement = PlacementMode.Bottom };
             menu.Items.Add(MenuEntry("检查更新", UpdateMenuItem_Click));
-            menu.Items.Add(MenuEntry("导入专用线路码…", delegate { if (!preview && !busy) Do(() => InteractivePreviewAsync(null)); }));
+            menu.Items.Add(MenuEntry("导入专用线路码…", delegate { if (!preview && !busy) Do(() => ImportDedicatedCodesDialog(null)); }));
             menu.Items.Add(new Separator());
             menu.Items.Add(MenuEntry(preview ? "关闭预览" : "退出程序", delegate { ExitApp(); }));
             menu.IsOpen = true;
@@ -506,7 +506,7 @@ namespace ZaldeVia
             menu.Items.Add(new Separator());
             if (!EmbeddedWireGuard.IsManaged(p)) menu.Items.Add(MenuEntry("迁移到内置引擎", delegate { Do(() => Migrate(p)); }));
             menu.Items.Add(MenuEntry("编辑配置…", delegate { Do(() => EditConfigAsync(p)); }));
-            menu.Items.Add(MenuEntry("导出配置…", delegate { Do(() => DownloadClick(p)); }));
+            menu.Items.Add(MenuEntry("导出配置…", delegate { Do(() => ExportConfigAsync(p)); }));
             menu.Items.Add(new Separator());
             menu.Items.Add(MenuEntry("删除线路", delegate { Do(() => DeleteClick(p)); }));
             foreach (object item in menu.Items) { var entry = item as MenuItem; if (entry != null) entry.IsEnabled = !preview; }

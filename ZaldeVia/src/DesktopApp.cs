@@ -94,8 +94,7 @@ namespace ZaldeVia {
             importingLines = true;
             try {
                 Window choice = ImportChoiceDialog();
-                bool? selected = choice.ShowDialog();
-                if (selected != true) return;
+                if (choice.ShowDialog() != true) return;
                 // The choice dialog's Tag holds a bool that picks line-code import over a
                 // configuration file.
                 if ((bool)choice.Tag) await ImportCodeDialog(null);
@@ -103,12 +102,11 @@ namespace ZaldeVia {
             } finally { importingLines = false; Render(); }
         }
         async Task ImportStandardConfiguration() {
-            var dialog2 = new Microsoft.Win32.OpenFileDialog { Title = "导入线路配置", Filter = "WireGuard 配置 (*.conf)|*.conf", CheckFileExists = true };
-            bool? selected = dialog2.ShowDialog(window);
-            if (selected != true) return;
+            var dialog = new Microsoft.Win32.OpenFileDialog { Title = "导入线路配置", Filter = "WireGuard 配置 (*.conf)|*.conf", CheckFileExists = true };
+            if (dialog.ShowDialog(window) != true) return;
             busy = true; notice = ""; Render();
             try {
-                string name = await Task.Run(() => Core.Import(dialog2.FileName));
+                string name = await Task.Run(() => Core.Import(dialog.FileName));
                 selectedName = name; prefs.Selected = name; SavePrefs();
                 Get<ListBox>("ProfileList").Tag = null; Page("Home"); Log("已导入线路：" + name + "。");
             }
@@ -124,18 +122,17 @@ namespace ZaldeVia {
             Button file = Btn("从文件导入", 108, 328, 132, 36, -1, "#FFFFFF", "#315EEF", 13); root.Children.Add(file);
             file.Click += delegate {
                 var dlg = new Microsoft.Win32.OpenFileDialog { Title = "打开专用线路文件", Filter = "专用线路文件 (*.jnet)|*.jnet|线路码文本 (*.txt)|*.txt", CheckFileExists = true };
-                bool? selected = dlg.ShowDialog(d);
-                if (selected != true) return;
+                if (dlg.ShowDialog(d) != true) return;
                 try {
                     var info = new FileInfo(dlg.FileName);
                     // The size is checked before reading so an oversized file is never loaded; 16
                     // MiB is the limit.
-                    if (info.Length > 16 * 1024 * 1024) throw new InvalidOperationException("线路文件过大，请分批导入。");
+                    if (info.Length > LineCodes.MaximumBatchBytes) throw new InvalidOperationException("线路文件过大，请分批导入。");
                     byte[] bytes = File.ReadAllBytes(dlg.FileName);
                     try {
                         // Checked again on the bytes actually read, in case the file grew after
                         // the first check.
-                        if (bytes.Length > 16 * 1024 * 1024) throw new InvalidOperationException("线路文件过大，请分批导入。");
+                        if (bytes.Length > LineCodes.MaximumBatchBytes) throw new InvalidOperationException("线路文件过大，请分批导入。");
                         // Strict UTF-8 throws on invalid bytes instead of inserting replacement
                         // characters; a leading BOM is removed.
                         input.Text = new UTF8Encoding(false, true).GetString(bytes).TrimStart('\uFEFF');
