@@ -310,10 +310,10 @@ namespace ZaldeVia
                 string key = line.Substring(0, split).Trim().ToLowerInvariant(), value = line.Substring(split + 1).Trim();
                 string[] allowed = section == "interface" ? new[] { "privatekey", "address", "dns", "mtu", "listenport" } : new[] { "publickey", "presharedkey", "endpoint", "allowedips", "persistentkeepalive" };
                 if (!allowed.Contains(key)) throw new InvalidOperationException("配置含有不支持的选项：" + key + "。本程序仅接受标准 Windows WireGuard 配置，不接受脚本钩子。");
-                bool list = key == "address" || key == "dns" || key == "allowedips";
+                bool repeatable = key == "address" || key == "dns" || key == "allowedips";
                 // Address, DNS and AllowedIPs may appear more than once. Any other key must be
                 // unique within its section.
-                if (!options.Add(key) && !list) throw new InvalidOperationException("配置中存在重复选项：" + key + "。");
+                if (!options.Add(key) && !repeatable) throw new InvalidOperationException("配置中存在重复选项：" + key + "。");
                 if (value.Length == 0) throw new InvalidOperationException("配置中存在空选项：" + key + "。");
                 if (key == "privatekey" || key == "publickey" || key == "presharedkey")
                 {
@@ -350,19 +350,19 @@ namespace ZaldeVia
                     // check.
                     int sep = value.LastIndexOf(':');
                     string host = sep > 0 ? value.Substring(0, sep) : "";
-                    bool host_ok = false;
+                    bool hostValid = false;
                     if (host.StartsWith("[") && host.EndsWith("]"))
                     {
                         System.Net.IPAddress v6;
-                        host_ok = System.Net.IPAddress.TryParse(host.Substring(1, host.Length - 2), out v6) &&
+                        hostValid = System.Net.IPAddress.TryParse(host.Substring(1, host.Length - 2), out v6) &&
                             v6.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6;
                     }
                     else
                     {
-                        host_ok = host.IndexOf(':') < 0 && Uri.CheckHostName(host) != UriHostNameType.Unknown;
+                        hostValid = host.IndexOf(':') < 0 && Uri.CheckHostName(host) != UriHostNameType.Unknown;
                     }
                     int port;
-                    if (!host_ok || !int.TryParse(value.Substring(sep + 1), out port) || port < 1 || port > 65535)
+                    if (!hostValid || !int.TryParse(value.Substring(sep + 1), out port) || port < 1 || port > 65535)
                         throw new InvalidOperationException("Endpoint 应为主机:端口，IPv6 地址请加方括号。");
                 }
             }

@@ -61,22 +61,22 @@ namespace ZaldeVia {
                 Management.Replace(profile, edited);
                 if (EmbeddedWireGuard.Read(name) != edited) throw new InvalidOperationException("Edited management copy mismatch");
                 report.AppendLine("PASS edit stopped embedded configuration");
-                bool invalid = false;
+                bool rejected = false;
                 // Only InvalidOperationException counts as rejection; any other exception falls to
                 // the outer catch and fails the run.
-                try { Management.Replace(profile, "invalid configuration"); } catch (InvalidOperationException) { invalid = true; }
-                if (!invalid || EmbeddedWireGuard.Read(name) != edited) throw new InvalidOperationException("Invalid edit changed configuration");
+                try { Management.Replace(profile, "invalid configuration"); } catch (InvalidOperationException) { rejected = true; }
+                if (!rejected || EmbeddedWireGuard.Read(name) != edited) throw new InvalidOperationException("Invalid edit changed configuration");
                 report.AppendLine("PASS invalid edit leaves saved configuration unchanged");
                 Core.Start(profile);
                 // The new address is read from the live adapter, which shows that the service
                 // loaded the edited file and not a cached copy.
                 var adapter = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(x => x.Name == EmbeddedWireGuard.AdapterName(name));
                 if (adapter == null || !adapter.GetIPProperties().UnicastAddresses.Any(x => x.Address.ToString() == "192.0.2.252")) throw new InvalidOperationException("Embedded service did not load edited address");
-                bool active = false;
-                // Deleting while running must throw; a silent delete would leave invalid false and
+                bool blocked = false;
+                // Deleting while running must throw; a silent delete would leave blocked false and
                 // fail the test.
-                try { Management.Delete(profile); } catch (InvalidOperationException) { active = true; }
-                if (!active) throw new InvalidOperationException("Active delete was not blocked");
+                try { Management.Delete(profile); } catch (InvalidOperationException) { blocked = true; }
+                if (!blocked) throw new InvalidOperationException("Active delete was not blocked");
                 report.AppendLine("PASS embedded service loads edited address and active deletion is blocked");
                 Core.Stop(profile);
                 Management.Delete(profile);
