@@ -50,7 +50,7 @@ namespace ZaldeVia
             get
             {
                 lock (policyGate)
-                    return four.Length + six.Length +
+                    return ipv4Cidrs.Length + blockedIpv6Cidrs.Length +
                         (state == null ? 0 : state.Count);
             }
         }
@@ -148,8 +148,8 @@ namespace ZaldeVia
             throw new ConnectivityProbeException(local);
         }
         private readonly object policyGate = new object();
-        private string[] four = new string[0];
-        private string[] six = new string[0];
+        private string[] ipv4Cidrs = new string[0];
+        private string[] blockedIpv6Cidrs = new string[0];
         private string[] direct = new string[0];
         private string lastLocalFailure = "";
         internal LayeredRoutingSession(int interfaceIndex,
@@ -167,10 +167,10 @@ namespace ZaldeVia
                     directory, "Rules"));
                 var snapshot = RoutingPolicy.ExportCidrSnapshot(policy, country,
                     cloud);
-                four = snapshot.Ipv4Cidrs.Concat(RoutingPolicy
+                ipv4Cidrs = snapshot.Ipv4Cidrs.Concat(RoutingPolicy
                     .ExportObservedGameCidrs(policy)).Distinct(
                         StringComparer.Ordinal).ToArray();
-                six = snapshot.BlockedIpv6Cidrs;
+                blockedIpv6Cidrs = snapshot.BlockedIpv6Cidrs;
                 direct = endpointExclusions ?? new string[0];
                 string probe = Path.Combine(directory,
                     "ZaldeVia.ProcessProbe.exe");
@@ -191,7 +191,7 @@ namespace ZaldeVia
                 {
                     // Learned DNS networks are appended on every update, so the static IPv4 list
                     // is never changed in place.
-                    engine.SetNetworks(four.Concat(learned).ToArray(), six,
+                    engine.SetNetworks(ipv4Cidrs.Concat(learned).ToArray(), blockedIpv6Cidrs,
                         direct, version);
                 }, engine.Block, CurrentRouteHealthy, policy.MatchesGameDomain,
                     null);
@@ -414,7 +414,7 @@ namespace ZaldeVia
             string directory = ProcessRouting.EngineDirectory;
             // A fresh random name for each run keeps a stale or concurrent result file from being
             // read as this probe's answer.
-            string result = Path.Combine(directory, "probe-" +
+            string resultFile = Path.Combine(directory, "probe-" +
                 Guid.NewGuid().ToString("N") + ".result");
             CheckCancellation(cancellation);
             EnsureLocalSafety();
@@ -431,7 +431,7 @@ namespace ZaldeVia
                 process = new Process();
                 process.StartInfo = new ProcessStartInfo(Path.Combine(
                     directory, "ZaldeVia.ProcessProbe.exe"),
-                    Core.Quote(result))
+                    Core.Quote(resultFile))
                 {
                     UseShellExecute = false,
                     CreateNoWindow = true,
@@ -465,7 +465,7 @@ namespace ZaldeVia
                             false, false, RoutingLocalHealth.Healthy));
                 CheckCancellation(cancellation);
                 EnsureLocalSafety();
-                ProbeWireResult observed = ReadProbeResult(result);
+                ProbeWireResult observed = ReadProbeResult(resultFile);
                 bool connectionsMatch;
                 bool udpMatch;
                 ConnectivityProbeResult outcome;
@@ -518,7 +518,7 @@ namespace ZaldeVia
                 }
                 try
                 {
-                    File.Delete(result);
+                    File.Delete(resultFile);
                 }
                 catch (IOException)
                 {
@@ -538,7 +538,7 @@ namespace ZaldeVia
         }
         public void Dispose()
         {
-            NativeRoutingEngine capture;
+            NativeRoutingEngine engine;
             InterfaceSocksProxy relay;
             ApplicationIpv6Block filters;
             InterfaceRouteLease lease;
@@ -555,7 +555,7 @@ namespace ZaldeVia
                     expiry.Dispose();
                     expiry = null;
                 }
-                capture = native;
+                engine = native;
                 relay = proxy;
                 filters = ipv6;
                 lease = route;
@@ -572,7 +572,7 @@ namespace ZaldeVia
                 try { if (relay != null) relay.Dispose(); }
                 finally
                 {
-                    try { if (capture != null) capture.Dispose(); }
+                    try { if (engine != null) engine.Dispose(); }
                     finally
                     {
                         try { if (filters != null) filters.Dispose(); }
@@ -743,7 +743,7 @@ namespace ZaldeVia
             {
                 // A null item also stops the import. Nothing has been published yet, so the rule
                 // of all or none still holds.
-                if (++count > 1000 || item == null)
+                if (++count > LineCodes.MaximumBatchItems || item == null)
                     throw new InvalidOperationException(
                         "一次最多导入 1000 条有效线路。");
                 EmbeddedWireGuard.ValidateName(item.Name);
@@ -771,9 +771,9 @@ namespace ZaldeVia
                 // fits in 32 characters.
                 while (names.Contains(selected))
                 {
-                    string marker = "-" + suffix++;
+                    string ending = "-" + suffix++;
                     selected = item.Name.Substring(0, Math.Min(item.Name.Length,
-                        32 - marker.Length)) + marker;
+                        32 - ending.Length)) + ending;
                 }
                 string content = Marker + item.Id + "\n" + item.Configuration;
                 // The size limit covers the marker line as well as the configuration, because the
