@@ -27,13 +27,13 @@ internal static class UpdateLauncher {
             string exe;
             // The same machine-wide lock as the window's download and install, so state.json is
             // never rewritten by both at once.
-            using (var instanceLock = new Mutex(false, "Global\\ZaldeVia_Client_Update_v1")) {
+            using (var updateLock = new Mutex(false, "Global\\ZaldeVia_Client_Update_v1")) {
                 bool locked = false;
                 try {
-                    try { locked = instanceLock.WaitOne(30000); } catch (AbandonedMutexException) { locked = true; }
+                    try { locked = updateLock.WaitOne(30000); } catch (AbandonedMutexException) { locked = true; }
                     if (!locked) throw new IOException("另一个更新任务正在运行。");
                     exe = Select(UpdatePolicy.Root, UpdatePolicy.PublicKey(), apply);
-                } finally { if (locked) instanceLock.ReleaseMutex(); }
+                } finally { if (locked) updateLock.ReleaseMutex(); }
             }
             // Program accepts exactly 32 lowercase hex characters after --managed-start.
             Process.Start(new ProcessStartInfo(exe, "--managed-start " + Guid.NewGuid().ToString("N")) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) });

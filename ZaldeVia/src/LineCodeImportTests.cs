@@ -64,14 +64,14 @@ namespace ZaldeVia
             check(LineCodeImport.Prepare(new[] { new LineCodeItem("Whitespace", whitespace, Guid.NewGuid().ToString("N")) }, plan.Entries).Duplicates == 1,
                 "base64 whitespace cannot bypass private identity de-duplication");
             // Flipping X25519 ignored bits changes only representation, not the one usable client identity.
-            var canonicalBytes = Convert.FromBase64String(Key(1));
+            var keyBytes = Convert.FromBase64String(Key(1));
             // XOR 7 on the first byte touches its three low bits and XOR 128 on the last byte
             // touches its top bit. X25519 clamping ignores exactly these bits, so both byte arrays
             // stand for the same private key and the import must count a duplicate.
-            canonicalBytes[0] ^= 7;
-            canonicalBytes[31] ^= 128;
-            var equivalentSeed = Configuration(1).Replace(Key(1), Convert.ToBase64String(canonicalBytes));
-            check(LineCodeImport.Prepare(new[] { new LineCodeItem("Equivalent", equivalentSeed, Guid.NewGuid().ToString("N")) }, plan.Entries).Duplicates == 1,
+            keyBytes[0] ^= 7;
+            keyBytes[31] ^= 128;
+            var equivalentConfig = Configuration(1).Replace(Key(1), Convert.ToBase64String(keyBytes));
+            check(LineCodeImport.Prepare(new[] { new LineCodeItem("Equivalent", equivalentConfig, Guid.NewGuid().ToString("N")) }, plan.Entries).Duplicates == 1,
                 "X25519 ignored bits cannot produce a duplicate client identity");
 
             check(Refuses(delegate {

@@ -102,8 +102,8 @@ namespace ZaldeVia
                 // Substring(6) drops the "JNET1:" prefix. The nonce sits right after the 22-byte
                 // fixed header and the key ID, whose length is big-endian at bytes 10..11.
                 byte[] envelope = LineCodes.Decode(LineCodes.Issue(config, "Random", Guid.NewGuid().ToString("N"), trust, rsa).Substring(6));
-                int header = (envelope[10] << 8) | envelope[11];
-                nonces.Add(Convert.ToBase64String(envelope.Skip(22 + header).Take(12).ToArray()));
+                int idLength = (envelope[10] << 8) | envelope[11];
+                nonces.Add(Convert.ToBase64String(envelope.Skip(22 + idLength).Take(12).ToArray()));
             }
             check(nonces.Count == 64, "each issued code uses a fresh randomly generated 96-bit GCM nonce");
             byte[] original = LineCodes.Decode(code.Substring(6));
@@ -184,7 +184,7 @@ namespace ZaldeVia
         {
             MemoryStream stream = new MemoryStream(); stream.WriteByte(1);
             foreach (string value in new[] { id, name }) { byte[] bytes = Encoding.UTF8.GetBytes(value); U16(stream, bytes.Length); stream.Write(bytes, 0, bytes.Length); }
-            byte[] config8 = Encoding.UTF8.GetBytes(config); U32(stream, config8.Length); stream.Write(config8, 0, config8.Length);
+            byte[] configBytes = Encoding.UTF8.GetBytes(config); U32(stream, configBytes.Length); stream.Write(configBytes, 0, configBytes.Length);
             return stream.ToArray();
         }
         /// <summary>

@@ -51,7 +51,7 @@ namespace ZaldeVia
             }
             // The import runs only to make the platform reject parameters it cannot load, before
             // the trust object exists.
-            using (RSA ignored = RSA.Create()) ignored.ImportParameters(publicKey);
+            using (RSA rsa = RSA.Create()) rsa.ImportParameters(publicKey);
             return new LineCodeTrust(keyId, encryptionKey, publicKey);
         }
 
@@ -118,8 +118,7 @@ namespace ZaldeVia
                 if (rsa.Attributes.Count != 0) throw new FormatException();
                 ExactElements(rsa, "Modulus", "Exponent");
                 string id = Text(root["KeyId"]);
-                string keyText = Text(root["EncryptionKey"]);
-                byte[] encryptionKey = Convert.FromBase64String(keyText);
+                byte[] encryptionKey = Convert.FromBase64String(Text(root["EncryptionKey"]));
                 try
                 {
                     return Create(id, encryptionKey, new RSAParameters

@@ -89,15 +89,15 @@ internal static class UpdateTests {
     /// DesktopApp breaks the test at run time, not at build time.
     /// </summary>
     static void UpdatePresentation(Action<bool, string> check) {
-        var engine = new DesktopApp(true);
+        var app = new DesktopApp(true);
         var type = typeof(DesktopApp);
-        var window = (System.Windows.Window)type.GetField("window", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(engine);
+        var window = (System.Windows.Window)type.GetField("window", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(app);
         // The window is closed even when a check throws, so a failed test does not leave a WPF
         // window open.
         try {
-            type.GetField("updateMessage", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(engine, "发现新版本 1.5.8.0。");
-            type.GetField("offeredUpdate", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(engine, new Release { version = "1.5.8.0" });
-            type.GetMethod("RenderUpdates", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(engine, null);
+            type.GetField("updateMessage", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(app, "发现新版本 1.5.8.0。");
+            type.GetField("offeredUpdate", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(app, new Release { version = "1.5.8.0" });
+            type.GetMethod("RenderUpdates", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(app, null);
             check(((System.Windows.Controls.TextBlock)window.FindName("UpdateStatusText")).Text.Contains("1.5.8.0"), "verified four-part release versions are displayed intact rather than redacted as IP addresses");
             // The status text must keep all four version parts, while the banner is expected to
             // show only three.
@@ -126,13 +126,13 @@ internal static class UpdateTests {
             // The last case has a safe layout but lacks elvivel.exe, so it checks that the required
             // executable must be present.
             foreach (var names in new[] { new[] { "../escape.exe" }, new[] { "a.exe", "A.exe" }, new[] { "a", "a/b.dll" }, new[] { "files.json" }, new[] { "runtime/a.dll" } }) {
-                var bad = package(names); var bad_dest = Path.Combine(root, Guid.NewGuid().ToString("N"));
-                check(Reject(new Action(() => UpdateFiles.ExtractCore(bad, bad_dest, p => Directory.CreateDirectory(p)))), "update rejects archive traversal, collisions, reserved metadata or missing executable: " + string.Join(",", names));
+                var bad = package(names); var badDest = Path.Combine(root, Guid.NewGuid().ToString("N"));
+                check(Reject(new Action(() => UpdateFiles.ExtractCore(bad, badDest, p => Directory.CreateDirectory(p)))), "update rejects archive traversal, collisions, reserved metadata or missing executable: " + string.Join(",", names));
             }
             // The traversal entry would have resolved to root\escape.exe if extraction had written
             // outside its destination.
             check(!File.Exists(Path.Combine(root, "escape.exe")), "malformed archive cannot write outside its staging directory");
-            var file_info = new FileInfo(good); var rel = Good(); rel.size = file_info.Length; rel.sha256 = UpdatePolicy.Hash(good);
+            var fileInfo = new FileInfo(good); var rel = Good(); rel.size = fileInfo.Length; rel.sha256 = UpdatePolicy.Hash(good);
             // VerifyPackage throws on a mismatch, so check(true) is reached only when both size
             // and hash match.
             UpdatePolicy.VerifyPackage(good, rel); check(true, "update checks both signed package size and SHA-256");
