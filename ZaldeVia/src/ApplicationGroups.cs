@@ -96,11 +96,11 @@ namespace ZaldeVia {
     /// Duplicates are checked only within this group's members, so a helper shared by two roots
     /// appears in both groups; ResolvePaths removes such repeats with Distinct.
     /// </summary>
-    private static void AddFile(List<string> members, HashSet<string> resolved, string path) {
+    private static void AddFile(List<string> members, HashSet<string> accepted, string path) {
       if (File.Exists(path) && !HasReparseComponent(path) &&
           !members.Contains(path, StringComparer.OrdinalIgnoreCase)) {
         members.Add(path);
-        resolved.Add(path);
+        accepted.Add(path);
       }
     }
 
@@ -119,9 +119,9 @@ namespace ZaldeVia {
           break;
         }
         try {
-          string[] fullPath = ProcessRouting.ValidateApplications(new[] { path }, true);
-          if (IsNcRoot(fullPath[0]) && !HasReparseComponent(fullPath[0])) {
-            safe.Add(fullPath[0]);
+          string[] validated = ProcessRouting.ValidateApplications(new[] { path }, true);
+          if (IsNcRoot(validated[0]) && !HasReparseComponent(validated[0])) {
+            safe.Add(validated[0]);
           }
         } catch (InvalidOperationException) {
         } catch (ArgumentException) {

@@ -38,7 +38,7 @@ namespace ZaldeVia {
         private IntPtr engine;
 
         internal ApplicationIpv6Block(IEnumerable<string> applications) {
-            // FWP_DYNAMIC: removed automatically if the helper dies, leaving IPv6 unblocked.
+            // FWPM_SESSION_FLAG_DYNAMIC: removed automatically if the helper dies, leaving IPv6 unblocked.
             Session session = new Session { Key = Guid.NewGuid(), Display = new Display { Name = "杰克网络进程模式 IPv6" }, Flags = 0x1 };
             // Any nonzero status leaves no engine open, so throwing here needs no cleanup.
             uint status = FwpmEngineOpen0(null, 10, IntPtr.Zero, ref session, out engine);

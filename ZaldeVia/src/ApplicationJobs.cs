@@ -99,11 +99,11 @@ namespace ZaldeVia
         internal EngineProcessJob(string name)
         {
             handle = CreateJobObjectW(IntPtr.Zero, name);
-            int created = Marshal.GetLastWin32Error();
-            if (handle == IntPtr.Zero) throw new Win32Exception(created);
+            int lastError = Marshal.GetLastWin32Error();
+            if (handle == IntPtr.Zero) throw new Win32Exception(lastError);
             try
             {
-                if (name != null && created == ERROR_ALREADY_EXISTS)
+                if (name != null && lastError == ERROR_ALREADY_EXISTS)
                     throw new InvalidOperationException("游戏分流作业已被其他程序占用，请重新连接线路。");
                 var limits = new JOBOBJECT_EXTENDED_LIMIT_INFORMATION();
                 limits.BasicLimitInformation.LimitFlags = JOB_OBJECT_LIMIT_KILL_ON_JOB_CLOSE;

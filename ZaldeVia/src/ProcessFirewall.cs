@@ -59,12 +59,12 @@ namespace ZaldeVia{
    // and a path that resolves to the same program. An empty pair of braces fails the split check.
    return split>prefix.Length&&Guid.TryParse(rule.Name.Substring(prefix.Length,split-prefix.Length),out identifier)&&SameProgram(rule.Name.Substring(split+1),program);}
   static bool Owned(Rule rule,Rule desired){
-   string realProgram=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"ZaldeVia","ProcessEngine","ProxiFyre.exe");
+   string legacyProgram=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"ZaldeVia","ProcessEngine","ProxiFyre.exe");
    // A rule that still points at ProxiFyre.exe counts as owned when the desired program is the
    // routing service. That lets Ensure rewrite such a rule in place instead of rejecting it as
    // foreign.
-   bool componentProgram=Path.GetFileName(desired.Program).Equals("ZaldeVia.RoutingService.exe",StringComparison.OrdinalIgnoreCase)&&SameProgram(rule.Program,realProgram);
-   return rule.Name==desired.Name&&rule.Grouping==Group&&(SameProgram(rule.Program,desired.Program)||componentProgram)&&
+   bool legacyRule=Path.GetFileName(desired.Program).Equals("ZaldeVia.RoutingService.exe",StringComparison.OrdinalIgnoreCase)&&SameProgram(rule.Program,legacyProgram);
+   return rule.Name==desired.Name&&rule.Grouping==Group&&(SameProgram(rule.Program,desired.Program)||legacyRule)&&
           rule.Direction==Inbound&&rule.Protocol==desired.Protocol&&rule.Action==Allow&&
           string.IsNullOrEmpty(rule.ServiceName);}
   static bool Any(string value){return string.IsNullOrEmpty(value)||value=="*";}

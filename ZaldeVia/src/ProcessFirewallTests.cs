@@ -98,8 +98,8 @@ static class ProcessFirewallTests
         object native = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule", true));
         try
         {
-            var stored = typeof(ProcessFirewall).GetNestedType("ComStore", BindingFlags.NonPublic);
-            stored.GetMethod("Apply", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { native, tcp });
+            var comStore = typeof(ProcessFirewall).GetNestedType("ComStore", BindingFlags.NonPublic);
+            comStore.GetMethod("Apply", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { native, tcp });
             int actionValue = Convert.ToInt32(native.GetType().InvokeMember("Action", BindingFlags.GetProperty, null, native, null));
             check(actionValue == 1, "detached INetFwRule accepts all COM properties without live policy writes");
         }
