@@ -162,13 +162,13 @@ namespace ZaldeVia {
             int directCalls = 0, tunnelCalls = 0;
             // The tunnel factory always throws, so any success could only have come through the
             // direct factory.
-            var failingTunnel = new DnsPolicyResolver(_ => { tunnelCalls++; throw new SocketException(10051); }, type => { directCalls++; var s = Bound(type); return s; }, new[] { new IPEndPoint(IPAddress.Loopback, 53535) }, new[] { new IPEndPoint(IPAddress.Loopback, 53535) }, null, null, 100);
+            var failingTunnel = new DnsPolicyResolver(_ => { tunnelCalls++; throw new SocketException(10051); }, type => { directCalls++; return Bound(type); }, new[] { new IPEndPoint(IPAddress.Loopback, 53535) }, new[] { new IPEndPoint(IPAddress.Loopback, 53535) }, null, null, 100);
             check(IsFailure(failingTunnel.HandleUdp(lineage)) && tunnelCalls == 1 && directCalls == 0, "tunnel DNS failure never falls back to direct sockets");
             // 4097 is one byte over the 4096 limit. tunnelCalls must stay at 1 from the previous
             // check.
             check(IsFailure(failingTunnel.HandleUdp(new byte[4097])) && tunnelCalls == 1, "oversized UDP DNS requests are rejected before any upstream socket");
             // A prior direct resolver configured on loopback would otherwise form an recursive local relay.
-            var loopbackResolver = new DnsPolicyResolver(_ => { throw new Exception("unexpected tunnel socket"); }, type => { directCalls++; var s = Bound(type); return s; }, new[] { IPAddress.Loopback }, null, null);
+            var loopbackResolver = new DnsPolicyResolver(_ => { throw new Exception("unexpected tunnel socket"); }, type => { directCalls++; return Bound(type); }, new[] { IPAddress.Loopback }, null, null);
             check(IsFailure(loopbackResolver.HandleUdp(Query("printer.local"))) && directCalls == 0, "loopback system DNS cannot create a recursive local DNS relay");
             // A 600-byte TXT (type 16) record exceeds 512, the assumed UDP size when the query
             // carries no EDNS.
@@ -203,7 +203,7 @@ namespace ZaldeVia {
                     }
                 });
                 // Tunnel DNS must go through tunnel-bound sockets only.
-                var resolver = new DnsPolicyResolver(type => { tunnel++; var s = Bound(type); return s; }, type => { direct++; var s = Bound(type); return s; }, new[] { endpoint }, new[] { endpoint }, a => { if (a.TtlSeconds != 45) throw new Exception("incorrect TTL"); learned++; }, null, 1500);
+                var resolver = new DnsPolicyResolver(type => { tunnel++; return Bound(type); }, type => { direct++; return Bound(type); }, new[] { endpoint }, new[] { endpoint }, a => { if (a.TtlSeconds != 45) throw new Exception("incorrect TTL"); learned++; }, null, 1500);
                 // Two framed queries arrive back to back on one client stream.
                 var clientBytes = Framed(query).Concat(Framed(query)).ToArray();
                 var clientStream = new DuplexMemoryStream(clientBytes);

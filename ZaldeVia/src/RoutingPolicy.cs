@@ -387,7 +387,7 @@ namespace ZaldeVia
 
         internal static void Send(Socket socket, byte[] buffer, int count, Func<bool> cancelled) {
             var sent = 0;
-            var deadline = Stopwatch.StartNew();
+            var timer = Stopwatch.StartNew();
             // With no SendTimeout configured, the whole send gets 12 s. The clock starts once per
             // call, not once per chunk.
             var timeout = socket.SendTimeout > 0 ? socket.SendTimeout : 12000;
@@ -401,8 +401,8 @@ namespace ZaldeVia
                     sent += n;
                 } catch (SocketException ex) {
                     if (ex.SocketErrorCode != SocketError.WouldBlock && ex.SocketErrorCode != SocketError.IOPending) throw;
-                    if (deadline.ElapsedMilliseconds >= timeout) throw new SocketException((int)SocketError.TimedOut);
-                    var remaining = timeout - (int)deadline.ElapsedMilliseconds;
+                    if (timer.ElapsedMilliseconds >= timeout) throw new SocketException((int)SocketError.TimedOut);
+                    var remaining = timeout - (int)timer.ElapsedMilliseconds;
                     // Poll takes microseconds. The wait is the remaining milliseconds × 1000,
                     // capped at 250000. For example, 100 ms left gives 100000 µs, and 0 or less
                     // gives 1000 µs.

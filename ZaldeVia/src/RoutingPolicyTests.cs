@@ -106,7 +106,7 @@ namespace ZaldeVia
             // The size limit is 8 MiB; one byte over must be rejected, even when every byte is
             // zero.
             check(Rejects(delegate { RoutingPolicy.ParseCidrFile(new byte[] { 0xff, 0xfe, 0xfd }); })
-                && Rejects(delegate { RoutingPolicy.ParseCidrFile(new byte[8 * 1024 * 1024 + 1]); }),
+                && Rejects(delegate { RoutingPolicy.ParseCidrFile(new byte[RoutingPolicy.MaximumDownloadBytes + 1]); }),
                 "country data rejects invalid UTF-8 and oversized payloads");
             // Only the https scheme, the one host, the default port and no query string are
             // accepted.
