@@ -72,12 +72,12 @@ namespace ZaldeVia {
                         // the WouldBlock path exists before the transport is tested against it.
                         client.Client.Blocking = false;
                         var receiveBuffer = new byte[32];
-                        var timedOut = false;
+                        var wouldBlock = false;
                         try { client.Client.Receive(receiveBuffer); }
                         catch (SocketException ex) {
-                            timedOut = ex.SocketErrorCode == SocketError.WouldBlock;
+                            wouldBlock = ex.SocketErrorCode == SocketError.WouldBlock;
                         }
-                        check(timedOut, "readiness regression begins with a real Winsock WouldBlock result on a live TCP socket");
+                        check(wouldBlock, "readiness regression begins with a real Winsock WouldBlock result on a live TCP socket");
 
                         // The reply is delayed 50 ms so RelaySocketTransport.Receive must meet
                         // WouldBlock and wait, rather than finding data already queued.
@@ -271,8 +271,8 @@ namespace ZaldeVia {
                 second.Client.ReceiveTimeout = 2000;
                 // The first server answers SERVFAIL (2) and the second success (0), so a success
                 // RCODE shows the resolver moved on to the second server.
-                var endpoints = new[] { Tuple.Create(first, 2), Tuple.Create(second, 0) };
-                var tasks = endpoints.Select(item => Task.Run(() => {
+                var servers = new[] { Tuple.Create(first, 2), Tuple.Create(second, 0) };
+                var tasks = servers.Select(item => Task.Run(() => {
                     IPEndPoint client = null;
                     var q = item.Item1.Receive(ref client);
                     var reply = Answer(q, item.Item2);
@@ -360,11 +360,11 @@ namespace ZaldeVia {
                         // The client's 800 ms receive timeout is shorter than the DNS stall, so
                         // the echo must come back while DNS is still blocked; a timeout lands in
                         // the SocketException catch and counts as failure.
-                        var reply_datagram = client.Receive(ref from);
+                        var replyDatagram = client.Receive(ref from);
                         IPEndPoint gameEndpoint;
                         byte[] gameData;
                         gameReplyArrived = InterfaceSocksProxy.TryParseDatagram(
-                            reply_datagram, reply_datagram.Length, out gameEndpoint, out gameData) &&
+                            replyDatagram, replyDatagram.Length, out gameEndpoint, out gameData) &&
                             gameData.SequenceEqual(payload);
                     }
                     catch (SocketException) { }

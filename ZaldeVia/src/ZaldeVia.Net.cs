@@ -39,16 +39,16 @@ internal sealed class InterfaceSocksProxy : IDisposable {
  /// </summary>
  void AcceptLoop(){while(!stopped){Socket client=null;try{client=listener.AcceptSocket();if(Interlocked.Increment(ref connections)>128){Interlocked.Decrement(ref connections);client.Dispose();continue;}if(!Track(client)){Interlocked.Decrement(ref connections);break;}Socket accepted=client;BlockingWorker(()=>Handle(accepted));}catch(SocketException){if(stopped)break;}catch(ObjectDisposedException){break;}}}
  internal Socket OpenTunnelSocket(SocketType type) { return Outbound(type); }
- void UdpAssociate(Socket control,NetworkStream io,int requestedPort){ var local=new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp); Socket remote=null; var remoteGate=new object(); if(!Track(local))return; Task download,upload;
-  try{ local.Bind(new IPEndPoint(IPAddress.Loopback,0));local.ReceiveTimeout=500;Reply(io,0,(IPEndPoint)local.LocalEndPoint); var remotes=new Dictionary<string,DateTime>(); IPEndPoint localClient=requestedPort==0?null:new IPEndPoint(IPAddress.Loopback,requestedPort); var life=new volatileFlag();
-   download=BlockingWorker(()=>{var buffer=new byte[65535];while(!stopped&&!life.Value){try{EndPoint remoteEndpoint=new IPEndPoint(IPAddress.Any,0);int n=local.ReceiveFrom(buffer,ref remoteEndpoint);var ep=(IPEndPoint)remoteEndpoint;if(!IPAddress.IsLoopback(ep.Address))continue;lock(remoteGate)if(localClient!=null&&!ep.Equals(localClient))continue;IPEndPoint dst;byte[] data;if(!TryParseDatagram(buffer,n,out dst,out data))continue;
+ void UdpAssociate(Socket control,NetworkStream io,int requestedPort){ var local=new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp); Socket remote=null; var remoteGate=new object(); if(!Track(local))return; Task upload,download;
+  try{ local.Bind(new IPEndPoint(IPAddress.Loopback,0));local.ReceiveTimeout=500;Reply(io,0,(IPEndPoint)local.LocalEndPoint); var remotes=new Dictionary<string,DateTime>(); IPEndPoint localClient=requestedPort==0?null:new IPEndPoint(IPAddress.Loopback,requestedPort); var ended=new VolatileFlag();
+   upload=BlockingWorker(()=>{var buffer=new byte[65535];while(!stopped&&!ended.Value){try{EndPoint remoteEndpoint=new IPEndPoint(IPAddress.Any,0);int n=local.ReceiveFrom(buffer,ref remoteEndpoint);var ep=(IPEndPoint)remoteEndpoint;if(!IPAddress.IsLoopback(ep.Address))continue;lock(remoteGate)if(localClient!=null&&!ep.Equals(localClient))continue;IPEndPoint dst;byte[] data;if(!TryParseDatagram(buffer,n,out dst,out data))continue;
     // DNS datagrams go to the resolver and never to the tunnel. At most 32 run at once, and extra
     // queries are dropped after undoing the increment. The first DNS sender becomes the
     // association's client if none was fixed yet.
     if(dst.Port==53 && DnsResolver!=null){ lock(remoteGate) { if(localClient==null)localClient=ep; } if(Interlocked.Increment(ref activeDns)<=32) { var resolver=DnsResolver; var question=data; var destination=dst; var recipient=ep; ThreadPool.QueueUserWorkItem(o=>{ try {
-         if(stopped||life.Value||resolver==null)return;
+         if(stopped||ended.Value||resolver==null)return;
          byte[] response=resolver.HandleUdp(question);
-         if(stopped||life.Value)return;
+         if(stopped||ended.Value)return;
          byte[] datagram=PackDatagram(destination,response,response.Length);
          local.SendTo(datagram,recipient);
         } catch(SocketException){} catch(ObjectDisposedException){} catch(IOException){} finally { Interlocked.Decrement(ref activeDns); } }); }
@@ -57,16 +57,16 @@ internal sealed class InterfaceSocksProxy : IDisposable {
     if(!AllowedDestination(dst.Address))continue;
     Socket target=null;
     // One outbound UDP socket is shared by all destinations and created lazily. Creating it wakes
-    // the upload worker waiting on remoteGate. Entries idle for more than 120 seconds are pruned.
+    // the download worker waiting on remoteGate. Entries idle for more than 120 seconds are pruned.
     // New destinations are dropped once 256 are tracked, but known ones still refresh.
-    try{lock(remoteGate){if(stopped||life.Value)break;if(localClient==null)localClient=ep;if(remote==null){var created=Outbound(SocketType.Dgram);try{created.ReceiveTimeout=500;if(!Track(created)){break;}}catch{ Untrack(created); throw; }remote=created;Monitor.PulseAll(remoteGate);}target=remote;foreach(string key in remotes.Where(x=>(DateTime.UtcNow-x.Value).TotalSeconds>120).Select(x=>x.Key).ToArray())remotes.Remove(key);if(remotes.Count>=256&&!remotes.ContainsKey(dst.ToString()))continue;remotes[dst.ToString()]=DateTime.UtcNow;}
+    try{lock(remoteGate){if(stopped||ended.Value)break;if(localClient==null)localClient=ep;if(remote==null){var created=Outbound(SocketType.Dgram);try{created.ReceiveTimeout=500;if(!Track(created)){break;}}catch{ Untrack(created); throw; }remote=created;Monitor.PulseAll(remoteGate);}target=remote;foreach(string key in remotes.Where(x=>(DateTime.UtcNow-x.Value).TotalSeconds>120).Select(x=>x.Key).ToArray())remotes.Remove(key);if(remotes.Count>=256&&!remotes.ContainsKey(dst.ToString()))continue;remotes[dst.ToString()]=DateTime.UtcNow;}
      target.SendTo(data,testDestination==null?dst:testDestination(dst));
      if(dst.Port==3478||dst.Port==19302)Interlocked.Increment(ref probeUdpPackets);
     }catch(SocketException){lock(remoteGate) if(remote==target)remote=null;Untrack(target);}catch(ObjectDisposedException){lock(remoteGate) if(remote==target)remote=null;Untrack(target);}}
    catch(SocketException se){if(se.SocketErrorCode!=SocketError.TimedOut&&se.SocketErrorCode!=SocketError.ConnectionReset)break;}catch(ObjectDisposedException){break;}}});
    // Waits in 500 ms slices so that stop and association end are noticed even when no outbound
    // socket exists yet.
-   upload=BlockingWorker(()=>{var receiveBuffer=new byte[65535];while(!stopped&&!life.Value){Socket current;lock(remoteGate){while(remote==null&&!stopped&&!life.Value)Monitor.Wait(remoteGate,500);current=remote;}
+   download=BlockingWorker(()=>{var receiveBuffer=new byte[65535];while(!stopped&&!ended.Value){Socket current;lock(remoteGate){while(remote==null&&!stopped&&!ended.Value)Monitor.Wait(remoteGate,500);current=remote;}
     if(current==null)continue;
     try{EndPoint remoteEndpoint=new IPEndPoint(IPAddress.Any,0);int n=current.ReceiveFrom(receiveBuffer,ref remoteEndpoint);var ep=(IPEndPoint)remoteEndpoint;IPEndPoint client;
      // Only forwards replies from endpoints this association has sent to in the last 120 seconds,
@@ -81,7 +81,7 @@ internal sealed class InterfaceSocksProxy : IDisposable {
    // The association lives as long as the TCP control connection does. A read of 0 or any error
    // other than a timeout ends it, and the 500 ms timeout lets stop be checked.
    try{control.ReceiveTimeout=500;var b=new byte[1];while(!stopped){try{if(control.Receive(b)==0)break;}catch(SocketException se){if(se.SocketErrorCode!=SocketError.TimedOut)break;}}}
-   finally{life.Value=true;Untrack(local);Socket toClose;lock(remoteGate){toClose=remote;remote=null;Monitor.PulseAll(remoteGate);}Untrack(toClose);try{Task.WaitAll(new[]{download,upload},1500);}catch{}}
+   finally{ended.Value=true;Untrack(local);Socket toClose;lock(remoteGate){toClose=remote;remote=null;Monitor.PulseAll(remoteGate);}Untrack(toClose);try{Task.WaitAll(new[]{upload,download},1500);}catch{}}
   }
   finally{Untrack(local);Socket toClose;lock(remoteGate){toClose=remote;remote=null;Monitor.PulseAll(remoteGate);}Untrack(toClose);}}
  void Handle(Socket client){Socket target=null;try{client.Blocking=true;client.ReceiveTimeout=12000;client.SendTimeout=12000;client.NoDelay=true;var io=new NetworkStream(client,false);var head=Read(io,2);if(head[0]!=5||head[1]==0)return;var methods=Read(io,head[1]);if(!methods.Contains((byte)2)){io.Write(new byte[]{5,255},0,2);return;}
@@ -146,7 +146,7 @@ internal sealed class InterfaceSocksProxy : IDisposable {
  /// disposal see the flag and exit.
  /// </summary>
  public void Dispose(){stopped=true;listener.Stop();Socket[]closing;lock(gate){closing=sockets.ToArray();sockets.Clear();}foreach(Socket s in closing){try{s.Dispose();}catch{}}}
- private sealed class volatileFlag { public volatile bool Value; }
+ private sealed class VolatileFlag { public volatile bool Value; }
  sealed class UnsupportedAddressException:IOException{}
  }
  }
