@@ -193,10 +193,10 @@ internal sealed class ProbeWireResult
 		// stray newline or control byte fails the parse.
 		if (text == null || text.Length > 160 || text.Any(c => c < 32 || c > 126)) return false;
 		string[] parts = text.Split(' ');
-		IPAddress success;
+		IPAddress address;
 		if (parts.Length == 4 && parts[0] == "OK" && parts[2] == "TCP" && parts[3] == "UDP")
 		{
-			if (parts[1] != "unavailable" && (!IPAddress.TryParse(parts[1], out success) || success.AddressFamily != AddressFamily.InterNetwork || success.ToString() != parts[1])) return false;
+			if (parts[1] != "unavailable" && (!IPAddress.TryParse(parts[1], out address) || address.AddressFamily != AddressFamily.InterNetwork || address.ToString() != parts[1])) return false;
 			result = new ProbeWireResult(ProbeCheckStatus.Success, ProbeCheckStatus.Success, parts[1] == "unavailable" ? null : parts[1]);
 			return true;
 		}
@@ -368,7 +368,7 @@ internal static class StunProbe
 						IPEndPoint remote = null;
 						byte[] response;
 						try { response = udp.Receive(ref remote); }
-						catch (SocketException timeout) { if (datagramSeen && timeout.SocketErrorCode == SocketError.TimedOut) throw new ProbeCheckException(ProbeCheckStatus.InvalidResponse); throw; }
+						catch (SocketException error) { if (datagramSeen && error.SocketErrorCode == SocketError.TimedOut) throw new ProbeCheckException(ProbeCheckStatus.InvalidResponse); throw; }
 						IPEndPoint mapped;
 						// Replies from another source or with a different transaction are ignored,
 						// and listening continues.

@@ -25,9 +25,9 @@ internal static class RoutingValidationProbe {
             }
             if (args[0] == "target") {
                 using (TcpClient client = new TcpClient(AddressFamily.InterNetwork)) {
-                    IAsyncResult async = client.BeginConnect(IPAddress.Parse("203.0.113.15"), 12000, null, null);
-                    using (async.AsyncWaitHandle) if (!async.AsyncWaitHandle.WaitOne(6000)) throw new TimeoutException();
-                    client.EndConnect(async);
+                    IAsyncResult connect = client.BeginConnect(IPAddress.Parse("203.0.113.15"), 12000, null, null);
+                    using (connect.AsyncWaitHandle) if (!connect.AsyncWaitHandle.WaitOne(6000)) throw new TimeoutException();
+                    client.EndConnect(connect);
                     File.WriteAllText(args[1], "PASS unselected executable connected game destination", Encoding.ASCII);
                     Thread.Sleep(1200);
                     return 0;

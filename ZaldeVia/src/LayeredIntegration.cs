@@ -60,23 +60,23 @@ namespace ZaldeVia {
                     true,
                     true,
                     null);
-                var running = session.Status;
-                Log("PASS service initialized: phase=" + running.Phase + " exit=" + running.Exit + " rules=" + running.DestinationRules + " apps=" + running.Applications);
+                var status = session.Status;
+                Log("PASS service initialized: phase=" + status.Phase + " exit=" + status.Exit + " rules=" + status.DestinationRules + " apps=" + status.Applications);
                 using (var loopback = new Ping()) {
                     var reply = loopback.Send(IPAddress.Loopback, 1000);
                     if (reply.Status != IPStatus.Success) throw new InvalidOperationException("Loopback became unavailable.");
                 }
-                IPAddress[] gameAny = Dns.GetHostAddresses("lineageclassic.plaync.com");
-                if (!gameAny.Any(ip => ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)) throw new InvalidOperationException("Game DNS did not provide an A record.");
+                IPAddress[] gameAddresses = Dns.GetHostAddresses("lineageclassic.plaync.com");
+                if (!gameAddresses.Any(ip => ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)) throw new InvalidOperationException("Game DNS did not provide an A record.");
                 Log("PASS game DNS resolved without changing system DNS settings");
-                IPAddress[] domesticAny = Dns.GetHostAddresses("www.baidu.com");
-                if (!domesticAny.Any(ip => ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)) throw new InvalidOperationException("Domestic DNS did not provide an A record.");
+                IPAddress[] domesticAddresses = Dns.GetHostAddresses("www.baidu.com");
+                if (!domesticAddresses.Any(ip => ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)) throw new InvalidOperationException("Domestic DNS did not provide an A record.");
                 Log("PASS domestic DNS resolution retained");
                 // The pause gives destination rules learned from the DNS lookups time to appear in
                 // the status.
                 Thread.Sleep(2500);
-                running = session.Status;
-                Log("Status after DNS: phase=" + running.Phase + " destinationRules=" + running.DestinationRules);
+                status = session.Status;
+                Log("Status after DNS: phase=" + status.Phase + " destinationRules=" + status.DestinationRules);
                 string helper = Path.Combine(ProcessRouting.EngineDirectory, "ZaldeVia.ValidationProbe.exe");
                 string artifact = Path.Combine(Path.GetDirectoryName(report), "routing130-validation-probe.txt");
                 // The probe is not one of the selected applications, so a zero exit shows a
@@ -98,8 +98,8 @@ namespace ZaldeVia {
                 EmbeddedWireGuard.Stop(profile);
                 // The loop polls for up to about 10 seconds (20 × 500 ms) for the service to
                 // notice that the tunnel is gone.
-                for (int i = 0; i < 20; i++) { Thread.Sleep(500); running = session.Status; if (running != null && running.Phase == "suspended") break; }
-                if (running == null || running.Phase != "suspended") throw new InvalidOperationException("WG loss did not suspend selected routing.");
+                for (int i = 0; i < 20; i++) { Thread.Sleep(500); status = session.Status; if (status != null && status.Phase == "suspended") break; }
+                if (status == null || status.Phase != "suspended") throw new InvalidOperationException("WG loss did not suspend selected routing.");
                 Log("PASS WG deliberately stopped; service retains suspended capture");
                 using (var outage = Process.Start(new ProcessStartInfo(helper, "dns " + Core.Quote(artifact)){UseShellExecute=false,CreateNoWindow=true})) {
                     if (!outage.WaitForExit(10000) || outage.ExitCode != 0) throw new InvalidOperationException("Domestic DNS failed while WG was down.");
