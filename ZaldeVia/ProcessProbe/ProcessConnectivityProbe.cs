@@ -117,7 +117,7 @@ internal static class ProcessConnectivityProbe
 
 	// Each fixed address can be pointed elsewhere (e.g. at the loopback stand-ins in stubs/) through
 	// the program's appSettings; without a setting the address named at the call is used.
-	internal static string Setting(string name, string value) { return System.Configuration.ConfigurationManager.AppSettings[name] ?? value; }
+	internal static string Setting(string name, string fallback) { return System.Configuration.ConfigurationManager.AppSettings[name] ?? fallback; }
 }
 
 internal sealed class ProbeCheckException : IOException

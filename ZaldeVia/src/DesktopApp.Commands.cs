@@ -70,9 +70,9 @@ namespace ZaldeVia
             status.Text="正在解码、验证并加密码…";
             try{
                 Result r=await Task.Run(()=>{
-                    if(codes.Length==1)return EmbeddedWireGuard.ImportConfCode(codes[0]);
-                    var results=codes.Select(EmbeddedWireGuard.ImportConfCode).ToArray();
-                    // Duplicates are counted by matching the message prefix that ImportConfCode
+                    if(codes.Length==1)return EmbeddedWireGuard.ImportLineCode(codes[0]);
+                    var results=codes.Select(EmbeddedWireGuard.ImportLineCode).ToArray();
+                    // Duplicates are counted by matching the message prefix that ImportLineCode
                     // returns, so that wording must stay in step with it or they fall into the
                     // failed count.
                     int ok=results.Count(x=>x.Ok),same=results.Count(x=>x.Message.StartsWith("该线路已在列表中："));

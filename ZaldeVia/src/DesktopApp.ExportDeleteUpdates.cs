@@ -19,7 +19,7 @@ namespace ZaldeVia {
             } catch (Exception exception) { Error(exception); } finally { busy=false; Render(); }
         }
 
-        public async Task DeleteClick(Profile p) {
+        public async Task DeleteLineAsync(Profile p) {
             if (busy || preview) return;
             fromTray=false;
             if (MessageBox.Show(window, "删除线路「"+Label(p.Name)+"」及本机保存的配置？此操作不会修改服务器。", "删除线路", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No)!=MessageBoxResult.Yes) return;

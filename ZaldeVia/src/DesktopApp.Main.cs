@@ -508,7 +508,7 @@ namespace ZaldeVia
             menu.Items.Add(MenuEntry("编辑配置…", delegate { Do(() => EditConfigAsync(p)); }));
             menu.Items.Add(MenuEntry("导出配置…", delegate { Do(() => ExportConfigAsync(p)); }));
             menu.Items.Add(new Separator());
-            menu.Items.Add(MenuEntry("删除线路", delegate { Do(() => DeleteClick(p)); }));
+            menu.Items.Add(MenuEntry("删除线路", delegate { Do(() => DeleteLineAsync(p)); }));
             foreach (object item in menu.Items) { var entry = item as MenuItem; if (entry != null) entry.IsEnabled = !preview; }
             return menu;
         }

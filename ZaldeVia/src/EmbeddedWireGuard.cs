@@ -189,7 +189,7 @@ namespace ZaldeVia
         }
 
         /// <summary>The batch dialog maps many codes through this, so a bad code gives a result, never an exception.</summary>
-        public static Result ImportConfCode(string code)
+        public static Result ImportLineCode(string code)
         {
             try
             {

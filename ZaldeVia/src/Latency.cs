@@ -49,16 +49,16 @@ namespace ZaldeVia
             return new LatencyResult{Text=milliseconds.HasValue?(milliseconds.Value==0?"<1 ms":milliseconds.Value+" ms"):"暂无响应",Target=text,Milliseconds=milliseconds};
         }
 
-        public static LatencyResult Measure(string profile)
+        public static LatencyResult Measure(string adapterName)
         {
             try
             {
                 foreach(NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
                 {
-                    // Only an adapter that is up, named exactly as the profile (case-insensitive)
+                    // Only an adapter that is up, named exactly adapterName (case-insensitive)
                     // and described as WireGuard counts. If none match, the result is "waiting for
                     // the route".
-                    if(!adapter.Name.Equals(profile,StringComparison.OrdinalIgnoreCase)||
+                    if(!adapter.Name.Equals(adapterName,StringComparison.OrdinalIgnoreCase)||
                        adapter.Description.IndexOf("WireGuard",StringComparison.OrdinalIgnoreCase)<0||
                        adapter.OperationalStatus!=OperationalStatus.Up) continue;
                     IPInterfaceProperties properties=adapter.GetIPProperties();

@@ -33,7 +33,7 @@ namespace ZaldeVia
         public List<LineInfo> Lines = new List<LineInfo>();
 
         /// <summary>
-        /// The entry of one line, created on first use. Names match exactly, as DeleteClick removes
+        /// The entry of one line, created on first use. Names match exactly, as DeleteLineAsync removes
         /// them.
         /// </summary>
         public LineInfo Line(string name)
