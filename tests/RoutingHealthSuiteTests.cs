@@ -51,8 +51,8 @@ namespace ZaldeVia.Tests
             var session = (LayeredRoutingSession)FormatterServices.GetUninitializedObject(typeof(LayeredRoutingSession));
             Action<string, object> set = (name, value) => typeof(LayeredRoutingSession).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(session, value);
             set("policyGate", new object());
-            set("four", new string[0]);
-            set("six", new string[0]);
+            set("ipv4Cidrs", new string[0]);
+            set("blockedIpv6Cidrs", new string[0]);
             set("policy", new PolicySnapshot("test", new string[0], new string[0]));
             var status = new RoutingSessionStatus { BackendVersion = RoutingRuntimeVersion.Current };
             RoutingWindowsService.Fill(status, session, health, now);
