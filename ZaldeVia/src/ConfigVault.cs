@@ -69,7 +69,7 @@ namespace ZaldeVia
             using (var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 // A stored configuration is at most 64 KiB before encryption.
-                if (input.Length > 262144) throw new InvalidDataException("本机保存的线路配置过大或已损坏。");
+                if (input.Length > EmbeddedWireGuard.MaximumStoredBytes) throw new InvalidDataException("本机保存的线路配置过大或已损坏。");
                 cipher = new byte[(int)input.Length];
                 int read = 0, count;
                 while (read < cipher.Length && (count = input.Read(cipher, read, cipher.Length - read)) > 0) read += count;

@@ -32,7 +32,7 @@ namespace ZaldeVia
         internal static readonly string RuntimeDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "ZaldeVia", "Tunnel");
         private static readonly string[] Components = { "ZaldeVia.Service.exe", "tunnel.dll", "wireguard.dll" };
         private const string StoreSuffix = ".conf.dpapi";
-        private const int MaximumStoredBytes = 262144;
+        internal const int MaximumStoredBytes = 262144;
         private static readonly UTF8Encoding StrictUtf8 = new UTF8Encoding(false, true);
         private static readonly object Gate = new object();
         private static readonly object LibraryGate = new object();

@@ -473,12 +473,12 @@ namespace ZaldeVia
                 EmbeddedWireGuard.EnsureTrustedPath(path);
                 // Files over 300000 bytes are skipped entirely, and lines over 256 characters are
                 // dropped.
-                if (new FileInfo(path).Length > 300000) continue;
+                if (new FileInfo(path).Length > RoutingWindowsService.LogFileLimit) continue;
                 using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 using (var reader = new StreamReader(stream)) {
                     string line;
                     while ((line = reader.ReadLine()) != null) {
-                        if (line.Length <= 256) lines.Add(line);
+                        if (line.Length <= RoutingWindowsService.LogLineLimit) lines.Add(line);
                     }
                 }
             }

@@ -63,7 +63,7 @@ static class RoutingValidationProbe
                     File.WriteAllText(args[1], "PASS unselected executable connected game destination",
                         System.Text.Encoding.ASCII);
                     // Keeps the process and its open connection alive briefly after writing PASS,
-                    // presumably so an observer can still see the live connection.
+                    // so that the job integration test can still find the running probe.
                     System.Threading.Thread.Sleep(1200);
                     return 0;
                 }

@@ -36,8 +36,8 @@ namespace ZaldeVia
         internal const string PreviousHealthLog = "health-events.previous.log";
         // RoutingDiagnosticReader skips longer lines and larger files, so the writer stays inside
         // both limits.
-        private const int LogLineLimit = 256;
-        private const long LogFileLimit = 300000;
+        internal const int LogLineLimit = 256;
+        internal const long LogFileLimit = 300000;
         private static readonly object logGate = new object();
 
         private readonly ManualResetEvent stopping = new ManualResetEvent(false);
