@@ -53,8 +53,8 @@ public static class UpdatePolicy {
     public static string Json(object value) { return new JavaScriptSerializer().Serialize(value); }
     public static T ReadJson<T>(string text) {
         // The length check runs before deserialization, and a null text is rejected too.
-        if (text == null || text.Length > 256 * 1024) throw new InvalidDataException("更新信息过大。");
-        return new JavaScriptSerializer { MaxJsonLength = 256 * 1024, RecursionLimit = 12 }.Deserialize<T>(text);
+        if (text == null || text.Length > UpdateFiles.MaxMetadata) throw new InvalidDataException("更新信息过大。");
+        return new JavaScriptSerializer { MaxJsonLength = UpdateFiles.MaxMetadata, RecursionLimit = 12 }.Deserialize<T>(text);
     }
     public static Version ParseVersion(string value) {
         // Each of the four parts may have at most 5 digits, so every part fits Version's int

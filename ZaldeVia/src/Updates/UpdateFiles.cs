@@ -19,7 +19,7 @@ internal static class UpdateFiles {
     /// Metadata that Install adds beside the package files; a package may not bring its own.
     /// </summary>
     internal const string ReleaseFile = "release.json", InventoryFile = "files.json";
-    const long MaxMetadata = 256 * 1024;
+    internal const int MaxMetadata = 256 * 1024;
 
     public static void Initialize() {
         // Root first, so the two sub-folders inherit its protected ACL when they are created.

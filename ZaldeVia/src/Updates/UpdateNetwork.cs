@@ -18,12 +18,12 @@ internal static class UpdateNetwork {
     public static string Feed() {
         string text = null;
         Get(new Uri(UpdatePolicy.Feed), response => {
-            if (response.ContentLength > 256 * 1024) throw new InvalidDataException("更新信息过大。");
+            if (response.ContentLength > UpdateFiles.MaxMetadata) throw new InvalidDataException("更新信息过大。");
             using (var stream = response.GetResponseStream())
             using (var output = new MemoryStream()) {
                 var buffer = new byte[8192]; int read;
                 while ((read = stream.Read(buffer, 0, buffer.Length)) > 0) {
-                    if (output.Length + read > 256 * 1024) throw new InvalidDataException("更新信息过大。");
+                    if (output.Length + read > UpdateFiles.MaxMetadata) throw new InvalidDataException("更新信息过大。");
                     output.Write(buffer, 0, read);
                 }
                 // The strict decoder throws on invalid UTF-8 instead of replacing bytes.
