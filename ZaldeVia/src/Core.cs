@@ -249,7 +249,7 @@ namespace ZaldeVia
                 if (sc == null) return;
                 sc.Refresh();
                 if (sc.Status == ServiceControllerStatus.Stopped) return;
-                // Stop is waited out on a starting service until it reaches Running. After the
+                // A starting service is first waited for until it reaches Running. After the
                 // refresh, Stop is skipped if the service is already stopping.
                 if (sc.Status == ServiceControllerStatus.StartPending) sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(15));
                 sc.Refresh();
@@ -276,7 +276,7 @@ namespace ZaldeVia
         {
             if (string.IsNullOrWhiteSpace(content) || content.Length > 65536 || content.IndexOf('\0') >= 0) throw new InvalidOperationException("配置文件为空、过大或格式无效。");
             string section = "";
-            bool haveInterface = false, privateKey = false, publicKey = false, allowedIps = false;
+            bool haveInterface = false, havePrivateKey = false, havePublicKey = false, haveAllowedIps = false;
             int peers = 0;
             HashSet<string> options = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string raw in content.Split('\n'))
@@ -288,7 +288,7 @@ namespace ZaldeVia
                 {
                     // A section header closes the previous peer, so that peer must already have
                     // PublicKey and AllowedIPs. The last peer is checked after the loop.
-                    if (section == "peer" && (!publicKey || !allowedIps)) throw new InvalidOperationException("每个 Peer 都需要 PublicKey 和 AllowedIPs。");
+                    if (section == "peer" && (!havePublicKey || !haveAllowedIps)) throw new InvalidOperationException("每个 Peer 都需要 PublicKey 和 AllowedIPs。");
                     if (line.Equals("[Interface]", StringComparison.OrdinalIgnoreCase))
                     {
                         if (haveInterface || peers > 0) throw new InvalidOperationException("配置只能有一个 Interface，且需要放在 Peer 之前。");
@@ -297,7 +297,7 @@ namespace ZaldeVia
                     else if (line.Equals("[Peer]", StringComparison.OrdinalIgnoreCase))
                     {
                         if (!haveInterface || ++peers > 128) throw new InvalidOperationException("Peer 顺序或数量无效。");
-                        section = "peer"; publicKey = false; allowedIps = false;
+                        section = "peer"; havePublicKey = false; haveAllowedIps = false;
                     }
                     else throw new InvalidOperationException("存在无法识别的配置节。");
                     // Duplicate tracking is per section, so each peer may repeat keys used by
@@ -321,8 +321,8 @@ namespace ZaldeVia
                     try { bytes = Convert.FromBase64String(value); } catch { throw new InvalidOperationException("配置中的密钥格式无效。"); }
                     // Keys must decode to exactly 32 bytes and must not be all zero.
                     if (bytes.Length != 32 || bytes.All(delegate(byte b) { return b == 0; })) throw new InvalidOperationException("配置中的密钥长度或值无效。");
-                    if (key == "privatekey") privateKey = true;
-                    if (key == "publickey") publicKey = true;
+                    if (key == "privatekey") havePrivateKey = true;
+                    if (key == "publickey") havePublicKey = true;
                 }
                 if (key == "address" || key == "allowedips")
                 {
@@ -334,7 +334,7 @@ namespace ZaldeVia
                             !int.TryParse(cidr[1], out prefix) || prefix < 0 || prefix > (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? 32 : 128))
                             throw new InvalidOperationException("配置中的 IP 地址或网段无效。");
                     }
-                    if (key == "allowedips") allowedIps = true;
+                    if (key == "allowedips") haveAllowedIps = true;
                 }
                 if (key == "mtu" || key == "listenport" || key == "persistentkeepalive")
                 {
@@ -366,7 +366,7 @@ namespace ZaldeVia
                         throw new InvalidOperationException("Endpoint 应为主机:端口，IPv6 地址请加方括号。");
                 }
             }
-            if (!haveInterface || !privateKey || peers == 0 || !publicKey || !allowedIps) throw new InvalidOperationException("配置缺少 Interface、PrivateKey、Peer、PublicKey 或 AllowedIPs。");
+            if (!haveInterface || !havePrivateKey || peers == 0 || !havePublicKey || !haveAllowedIps) throw new InvalidOperationException("配置缺少 Interface、PrivateKey、Peer、PublicKey 或 AllowedIPs。");
         }
 
         public static string Size(long bytes)

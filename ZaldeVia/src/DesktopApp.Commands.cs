@@ -33,7 +33,7 @@ namespace ZaldeVia
         importRoot.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
         importRoot.Children.Add(new TextBlock{Text="导入本程序专用线路码",FontSize=20,FontWeight=FontWeights.SemiBold,Margin=new Thickness(0,0,0,12)});
         var intro=new TextBlock{Text="粘贴收到的线路码，每行一条；也可以打开 .jnet 文件批量导入。",TextWrapping=TextWrapping.Wrap,Foreground=Brush("TextSecondary"),Margin=new Thickness(0,0,0,12)};Grid.SetRow(intro,1);importRoot.Children.Add(intro);
-        var input=new TextBox{AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,MaxLength=16*1024*1024,FontSize=12,FontFamily=new FontFamily("Consolas, Microsoft YaHei UI")};Grid.SetRow(input,2);importRoot.Children.Add(input);
+        var input=new TextBox{AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,MaxLength=LineCodes.MaximumBatchBytes,FontSize=12,FontFamily=new FontFamily("Consolas, Microsoft YaHei UI")};Grid.SetRow(input,2);importRoot.Children.Add(input);
         var status=new TextBlock{Text="",TextWrapping=TextWrapping.Wrap,Foreground=Brush("Warning"),Margin=new Thickness(0,10,0,0)};Grid.SetRow(status,3);importRoot.Children.Add(status);
         var actions=new Grid{Margin=new Thickness(0,16,0,0)};Grid.SetRow(actions,4);importRoot.Children.Add(actions);
         var fileImport=new Button{Content="打开线路文件…",HorizontalAlignment=HorizontalAlignment.Left};actions.Children.Add(fileImport);
@@ -120,7 +120,7 @@ namespace ZaldeVia
             int pid=await Task.Run(()=>{EnsureLauncherNotRunning(path);return CurrentLaunchGroup().Launch(path);});
             notice="已启动 "+Path.GetFileName(path)+"；新建子进程自动加入分流。";Log(notice+" PID "+pid+"。");
         }
-        catch(Exception ex){var win=ex as System.ComponentModel.Win32Exception;Error(win==null?ex:new InvalidOperationException(win.Message+"（Windows 代码 "+win.NativeErrorCode+"）。",win));}
+        catch(Exception ex){var win32=ex as System.ComponentModel.Win32Exception;Error(win32==null?ex:new InvalidOperationException(win32.Message+"（Windows 代码 "+win32.NativeErrorCode+"）。",win32));}
         finally{busy=false;launchingGame=false;Render();}
         await Poll();
     }

@@ -104,7 +104,7 @@ namespace ZaldeVia {
             panel.Children.Add(new TextBlock(){Text="elvivel "+offeredUpdate.version,FontSize=20,FontWeight=FontWeights.SemiBold,Margin=new Thickness(0,0,0,14)});
             panel.Children.Add(new ScrollViewer(){MaxHeight=180,Content=new TextBlock(){Text=offeredUpdate.notes,TextWrapping=TextWrapping.Wrap,LineHeight=22}});
             panel.Children.Add(new TextBlock(){Text="下载完成后自动更新并重启。游戏或线路仍在运行时会等待，不会强制断开。",TextWrapping=TextWrapping.Wrap,Foreground=Brush("TextSecondary"),Margin=new Thickness(0,16,0,16)});
-            StackPanel buttons; panel.Children.Add(buttons=new StackPanel(){Orientation=Orientation.Horizontal,HorizontalAlignment=System.Windows.HorizontalAlignment.Right});
+            StackPanel buttons; panel.Children.Add(buttons=new StackPanel(){Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Right});
             var later=new Button(){Content="稍后",Margin=new Thickness(0,0,10,0)}; var install=new Button(){Content="下载并更新"};
             buttons.Children.Add(later); buttons.Children.Add(install);
             later.Click+=delegate { dialog.DialogResult=false; }; install.Click+=delegate { dialog.DialogResult=true; };

@@ -178,13 +178,13 @@ namespace ZaldeVia
             }
             pollTimer.Start();
             await Poll();
-            await SwitchProfileAsync();
+            await RefreshLatencyAsync();
         }
 
         async void PollTimer_Tick(object sender, EventArgs e)
         {
             await Poll();
-            await SwitchProfileAsync();
+            await RefreshLatencyAsync();
         }
 
         Profile Selected
@@ -352,7 +352,7 @@ namespace ZaldeVia
             SavePrefs();
             ClearLatency();
             Render();
-            await SwitchProfileAsync();
+            await RefreshLatencyAsync();
         }
 
         void SetMode(bool programs)
@@ -1146,7 +1146,7 @@ namespace ZaldeVia
 
         Task RestartForUpdate()
         {
-            return OnRestartUpdateAsync();
+            return RestartForUpdateAsync();
         }
 
         /// <summary>The updater may restart only while nothing runs: no action, no game session, no line.</summary>

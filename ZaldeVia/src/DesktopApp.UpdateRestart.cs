@@ -18,7 +18,7 @@ namespace ZaldeVia
         /// Restarts into the updater only when an update is ready and nothing is running; on
         /// success the window closes and the app does not redraw.
         /// </summary>
-        async Task OnRestartUpdateAsync()
+        async Task RestartForUpdateAsync()
         {
             // Guards against re-entry while a restart is underway or the app is already exiting.
             if (updateRestarting || exiting || !updateReady) return;

@@ -10,7 +10,7 @@ using System.Windows.Controls;
 
 namespace ZaldeVia {
     internal sealed partial class DesktopApp {
-        async Task SwitchProfileAsync() {
+        async Task RefreshLatencyAsync() {
             if (preview || busy || exiting || probing) return;
             Profile p = Selected;
             if (p == null || !p.Running) { ClearLatency(); RenderLatency(); return; }

@@ -38,15 +38,15 @@ namespace ZaldeVia
 
         public static LatencyResult Probe(uint expectedIndex,IPAddress target,Func<IPAddress,uint> route,Func<IPAddress,long?> ping)
         {
-            string text=target.ToString();
+            string address=target.ToString();
             // The route is checked before and after the ping, so a reply is only reported when the
             // route stayed on the tunnel for the whole measurement. A route that moved mid-ping
             // reads as "waiting" rather than as a latency.
-            if(expectedIndex==0||route(target)!=expectedIndex) return new LatencyResult{Text="未经过当前隧道",Target=text};
+            if(expectedIndex==0||route(target)!=expectedIndex) return new LatencyResult{Text="未经过当前隧道",Target=address};
             long? milliseconds=ping(target);
-            if(route(target)!=expectedIndex) return new LatencyResult{Text="等待线路就绪",Target=text};
+            if(route(target)!=expectedIndex) return new LatencyResult{Text="等待线路就绪",Target=address};
             // A round trip of 0 means under one millisecond, so it is shown as "<1 ms".
-            return new LatencyResult{Text=milliseconds.HasValue?(milliseconds.Value==0?"<1 ms":milliseconds.Value+" ms"):"暂无响应",Target=text,Milliseconds=milliseconds};
+            return new LatencyResult{Text=milliseconds.HasValue?(milliseconds.Value==0?"<1 ms":milliseconds.Value+" ms"):"暂无响应",Target=address,Milliseconds=milliseconds};
         }
 
         public static LatencyResult Measure(string adapterName)

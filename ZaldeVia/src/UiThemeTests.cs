@@ -184,32 +184,32 @@ namespace ZaldeVia {
             var text = (TextBlock)window.FindName("NoticeText");
             var panel = (Border)window.FindName("NoticePanel");
             try {
-                var suspended = new RoutingSessionStatus {
+                var routing = new RoutingSessionStatus {
                     Phase = "suspended",
                     Message = "游戏流量已暂停。"
                 };
                 // The status object is set once and mutated in place after that. Each SetNotice
                 // call re-reads the current fields from the same instance.
-                status.SetValue(app, suspended);
+                status.SetValue(app, routing);
                 set.Invoke(app, null);
-                check(text.Text == suspended.Message && panel.Visibility == Visibility.Visible,
+                check(text.Text == routing.Message && panel.Visibility == Visibility.Visible,
                     "actual notice control shows a critical routing pause");
-                suspended.Phase = "ready";
-                suspended.Message = "原线路已恢复。";
+                routing.Phase = "ready";
+                routing.Message = "原线路已恢复。";
                 set.Invoke(app, null);
                 check(text.Text == "" && panel.Visibility == Visibility.Collapsed,
                     "actual recovery clears the former pause rather than leaving a stale reconnect notice");
                 // A notice from a user action is stored first. The probe warning set next must win
                 // over it, and once the warning clears the stored notice must show again.
                 notice.SetValue(app, "诊断信息已复制。");
-                suspended.ProbeFailures = 1;
-                suspended.Message = "线路探测待确认，连接保持。";
+                routing.ProbeFailures = 1;
+                routing.Message = "线路探测待确认，连接保持。";
                 set.Invoke(app, null);
-                check(text.Text == suspended.Message,
+                check(text.Text == routing.Message,
                     "live probe warning takes precedence over an earlier user-action notice");
                 // With the phase ready and zero failures, SetNotice falls back to the stored user
                 // notice rather than the stale probe message.
-                suspended.ProbeFailures = 0;
+                routing.ProbeFailures = 0;
                 set.Invoke(app, null);
                 check(text.Text == "诊断信息已复制。" && panel.Visibility == Visibility.Visible,
                     "probe recovery preserves unrelated user-action feedback while clearing its own warning");
