@@ -220,7 +220,7 @@ namespace ZaldeVia
             // Picks the interface that currently routes to a public address; it must differ from
             // the tunnel index, otherwise DNS queries meant for the original network would loop
             // back into the tunnel.
-            int physical = (int)InterfaceRouteLease.Best("9.9.9.9");
+            int physical = (int)InterfaceRouteLease.BestInterface("9.9.9.9");
             if (physical <= 0 || physical == index || !CurrentRouteHealthy())
                 throw new InvalidOperationException(
                     "原网络 DNS 不能使用当前隧道接口。");

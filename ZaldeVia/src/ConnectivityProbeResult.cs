@@ -35,7 +35,7 @@ namespace ZaldeVia
             }
         }
 
-        internal static ConnectivityProbeResult Evaluate(ProbeWireResult wire,int? exitCode,bool deadline,
+        internal static ConnectivityProbeResult Evaluate(ProbeWireResult wire,int? exitCode,bool timedOut,
             bool tcpCaptured,bool udpCaptured,RoutingLocalHealth local)
         {
             ProbeCheckStatus tcp=wire==null?ProbeCheckStatus.NotRun:wire.Tcp;
@@ -45,7 +45,7 @@ namespace ZaldeVia
             if(local!=RoutingLocalHealth.Healthy)
                 return new ConnectivityProbeResult(ConnectivityProbeFailure.LocalState,tcp,udp,
                     LocalCode(local),LocalCode(local));
-            if(deadline)
+            if(timedOut)
                 return new ConnectivityProbeResult(ConnectivityProbeFailure.Timeout,tcp,udp,"","probe-timeout");
             // The exit code must agree with the wire verdict (0 for success, 1 for failure). Any
             // mismatch, or a missing code or result, makes the result unusable rather than a pass

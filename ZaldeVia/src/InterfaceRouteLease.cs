@@ -59,7 +59,7 @@ namespace ZaldeVia
         /// BitConverter copies the address bytes in network order into the field, which is how the
         /// native socket address expects them. Family 2 is IPv4. Any nonzero status throws.
         /// </summary>
-        internal static uint Best(string ip) { Sockaddr d = new Sockaddr { Family = 2, Address = BitConverter.ToUInt32(System.Net.IPAddress.Parse(ip).GetAddressBytes(), 0) }; uint i; uint r = GetBestInterfaceEx(ref d, out i); if (r != 0) throw new Win32Exception((int)r); return i; }
+        internal static uint BestInterface(string ip) { Sockaddr d = new Sockaddr { Family = 2, Address = BitConverter.ToUInt32(System.Net.IPAddress.Parse(ip).GetAddressBytes(), 0) }; uint i; uint r = GetBestInterfaceEx(ref d, out i); if (r != 0) throw new Win32Exception((int)r); return i; }
         internal InterfaceRouteLease(int interfaceIndex, System.Net.IPAddress address)
         {
             if (interfaceIndex < 1 || address == null || address.AddressFamily != AddressFamily.InterNetwork)
@@ -74,7 +74,7 @@ namespace ZaldeVia
             this.sourceAddress = address;
             this.adapterId = adapter.Id;
             string[] probeDestinations = { "9.9.9.9", "203.0.113.251" };
-            var baseline = probeDestinations.Select(Best).ToArray();
+            var baseline = probeDestinations.Select(BestInterface).ToArray();
             // If the tunnel already carries the general default traffic, process mode cannot be
             // told apart from global mode, so it refuses.
             if (baseline.Any(i => (int)i == interfaceIndex))
@@ -117,7 +117,7 @@ namespace ZaldeVia
                 // The route is already installed at this point, so if its high metric still wins
                 // the general probes, the catch below deletes it.
                 for (int i = 0; i < probeDestinations.Length; i++)
-                    if (Best(probeDestinations[i]) != baseline[i])
+                    if (BestInterface(probeDestinations[i]) != baseline[i])
                         throw new InvalidOperationException("进程路由改变了原网络出口，已自动撤销。");
                 var source = new Sockaddr { Family = 2, Address = BitConverter.ToUInt32(address.GetAddressBytes(), 0) };
                 var remote = new Sockaddr { Family = 2, Address = BitConverter.ToUInt32(System.Net.IPAddress.Parse("9.9.9.9").GetAddressBytes(), 0) };
@@ -152,7 +152,7 @@ namespace ZaldeVia
                         n.GetIPProperties().GetIPv4Properties().Index == interfaceIndex &&
                         n.GetIPProperties().UnicastAddresses.Any(a => a.Address.Equals(sourceAddress)));
                     return installed && DirectSelectionHealthy((uint)interfaceIndex,
-                        new[] { Best("9.9.9.9"), Best("203.0.113.251") }, usable);
+                        new[] { BestInterface("9.9.9.9"), BestInterface("203.0.113.251") }, usable);
                 }
                 catch { return false; }
             }

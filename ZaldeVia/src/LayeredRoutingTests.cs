@@ -293,7 +293,7 @@ namespace ZaldeVia
         {
             var observedSuccess = new ProbeWireResult(
                 ProbeCheckStatus.Success, ProbeCheckStatus.Success, "203.0.113.9");
-            // The first count argument is 0 for a successful wire result and 1 otherwise; the last
+            // The exit code passed is 0 for a successful wire result and 1 otherwise; the last
             // two flags say whether local TCP and UDP forwarding were observed.
             Func<ProbeWireResult, bool, bool, ConnectivityProbeResult> Eval = (wire, tcp, udp) =>
                 ConnectivityProbeResult.Evaluate(
@@ -362,20 +362,20 @@ namespace ZaldeVia
                 ConnectivityProbeResult.Evaluate(observedSuccess, 0, false, true, true, RoutingLocalHealth.Suspended).IsLocalCritical,
                 "external recovery cannot clear acknowledgement faults or deliberately suspended local policy");
 
-            // A missing wire result with a nonzero count, a successful result with count 1, and a
+            // A missing wire result with exit code 1, a successful result with exit code 1, and a
             // NotRun status all map to "probe-unavailable" and are not critical.
             var missingOneSide = ConnectivityProbeResult.Evaluate(
                 null, 1, false, false, false, RoutingLocalHealth.Healthy);
-            var inconsistentCounts = ConnectivityProbeResult.Evaluate(
+            var inconsistentExitCode = ConnectivityProbeResult.Evaluate(
                 observedSuccess, 1, false, true, true, RoutingLocalHealth.Healthy);
             var unavailableHelper = Eval(
                 new ProbeWireResult(ProbeCheckStatus.NotRun, ProbeCheckStatus.Timeout, null), false, false);
-            check(!missingOneSide.IsLocalCritical && !inconsistentCounts.IsLocalCritical && !unavailableHelper.IsLocalCritical &&
-                new[] { missingOneSide, inconsistentCounts, unavailableHelper }.All(value =>
+            check(!missingOneSide.IsLocalCritical && !inconsistentExitCode.IsLocalCritical && !unavailableHelper.IsLocalCritical &&
+                new[] { missingOneSide, inconsistentExitCode, unavailableHelper }.All(value =>
                     value.DiagnosticCode == "probe-unavailable"),
                 "missing malformed inconsistent or unattempted helper results are execution diagnostics rather than invented public-network failures");
             var allResults = new[] { publicTimeout, udpProtocol, publicBothTimeout, missing,
-                tcpCapture, udpCapture, bothCapture, missingOneSide, inconsistentCounts };
+                tcpCapture, udpCapture, bothCapture, missingOneSide, inconsistentExitCode };
             // The checks confirm the exit address from the wire result is never copied into
             // messages, and that codes contain no spaces.
             check(allResults.All(value =>

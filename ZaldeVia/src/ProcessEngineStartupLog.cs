@@ -23,7 +23,7 @@ namespace ZaldeVia
         {
             FileInfoNative info;
             if (!GetFileInformationByHandle(f.SafeFileHandle, out info))
-                throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+                throw new Win32Exception(Marshal.GetLastWin32Error());
             // The volume serial plus the file index identify the file itself, so a new file
             // created at the same path is detected.
             return info.Volume + ":" + info.IndexHigh + ":" + info.IndexLow;
@@ -56,8 +56,8 @@ namespace ZaldeVia
                     if (currentIdentity != identity || stream.Length < offset)
                     { identity = currentIdentity; offset = 0; decoder.Reset(); }
                     long remaining = stream.Length - offset;
-                    // Each read is capped at 256 KiB. The caller also caps accumulated text at 512
-                    // KiB.
+                    // More than 256 KiB of new text in one read fails the startup; the caller does the
+                    // same once the accumulated text passes 512 KiB.
                     if (remaining > 256 * 1024) throw new InvalidOperationException("分流组件启动日志异常，已撤销此次启动。");
                     if (remaining <= 0) return "";
                     stream.Position = offset;

@@ -14,7 +14,7 @@ namespace ZaldeVia
     // When its SOCKS server is loopback, its excluded transport cannot reenter WireGuard or leak directly.
     internal sealed class ProcessRoutingSession : IDisposable
     {
-        private readonly object state = new object();
+        private readonly object gate = new object();
         private InterfaceSocksProxy proxy;
         private InterfaceRouteLease route;
         private ApplicationIpv6Block ipv6;
@@ -28,7 +28,7 @@ namespace ZaldeVia
         private volatile bool ready;
         private System.Threading.Timer routeGuard;
         public event Action<string> Faulted;
-        public bool IsRunning { get { lock (state) return ready && engine != null && !engine.HasExited; } }
+        public bool IsRunning { get { lock (gate) return ready && engine != null && !engine.HasExited; } }
         public string VerifiedExit { get; private set; }
         public static ProcessRoutingSession Start(int interfaceIndex,
             System.Net.IPAddress sourceAddress, IEnumerable<string> applications)
@@ -115,7 +115,7 @@ catch { session.Dispose(); throw; }
         }
         private void VerifyConnectivity(string probe, string directory)
 {
-    string result = Path.Combine(directory, "probe-" + Guid.NewGuid().ToString("N") + ".result");
+    string resultFile = Path.Combine(directory, "probe-" + Guid.NewGuid().ToString("N") + ".result");
     // Counters are captured first, so only connections made during this probe count as evidence.
     long before = proxy.SuccessfulProbeConnections;
     long beforeUdp = proxy.SuccessfulProbeUdpPackets;
@@ -123,11 +123,11 @@ catch { session.Dispose(); throw; }
     {
         using (var process = new Process())
         {
-            process.StartInfo = new ProcessStartInfo(probe, Core.Quote(result))
+            process.StartInfo = new ProcessStartInfo(probe, Core.Quote(resultFile))
             { WorkingDirectory = directory, UseShellExecute = false, CreateNoWindow = true };
             process.Start();
             if (!process.WaitForExit(30000)) { try { process.Kill(); } catch {} throw new InvalidOperationException("指定程序的网络检查超时。已停止此次连接，请重试或查看诊断。"); }
-            string evidence = File.Exists(result) ? File.ReadAllText(result) : "";
+            string evidence = File.Exists(resultFile) ? File.ReadAllText(resultFile) : "";
             if (process.ExitCode != 0 || !evidence.StartsWith("OK ", StringComparison.Ordinal) ||
                 !evidence.EndsWith(" TCP UDP", StringComparison.Ordinal) ||
                 proxy.SuccessfulProbeConnections <= before || proxy.SuccessfulProbeUdpPackets <= beforeUdp)
@@ -138,13 +138,13 @@ catch { session.Dispose(); throw; }
             if (VerifiedExit == "unavailable") VerifiedExit = "备用检查点通过，暂未取得地址";
         }
     }
-    finally { if (File.Exists(result)) { try { File.Delete(result); } catch (IOException) {} } }
+    finally { if (File.Exists(resultFile)) { try { File.Delete(resultFile); } catch (IOException) {} } }
 }
 private void CheckDirectRoute()
 {
     string failure = null;
     Action<string> handler;
-    lock (state)
+    lock (gate)
     {
         // route is set to null after removal, so a later Dispose does not try to delete it again.
         if (!ready || route == null || route.IsDirectRouteHealthy) return;
@@ -161,7 +161,7 @@ private void CheckDirectRoute()
 }
 public void Dispose()
         {
-            lock (state)
+            lock (gate)
             {
                 ready = false;
                 // Cleanup order: the guard is stopped first, then the engine, and only then its
