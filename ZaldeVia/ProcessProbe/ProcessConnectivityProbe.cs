@@ -217,13 +217,13 @@ internal sealed class ProbeWireResult
 			ProbeCheckException checkError = error as ProbeCheckException;
 			if (checkError != null) return checkError.Status;
 			if (error is TimeoutException) return ProbeCheckStatus.Timeout;
-			SocketException socket = error as SocketException;
-			if (socket != null)
+			SocketException socketError = error as SocketException;
+			if (socketError != null)
 			{
-				if (socket.SocketErrorCode == SocketError.TimedOut) return ProbeCheckStatus.Timeout;
+				if (socketError.SocketErrorCode == SocketError.TimedOut) return ProbeCheckStatus.Timeout;
 				// These socket errors come from DNS lookups, so they map to NameResolution instead
 				// of Transport.
-				if (socket.SocketErrorCode == SocketError.HostNotFound || socket.SocketErrorCode == SocketError.NoData || socket.SocketErrorCode == SocketError.TryAgain) return ProbeCheckStatus.NameResolution;
+				if (socketError.SocketErrorCode == SocketError.HostNotFound || socketError.SocketErrorCode == SocketError.NoData || socketError.SocketErrorCode == SocketError.TryAgain) return ProbeCheckStatus.NameResolution;
 				return ProbeCheckStatus.Transport;
 			}
 			if (error is InvalidDataException || error is AuthenticationException) return ProbeCheckStatus.InvalidResponse;
@@ -271,7 +271,7 @@ internal static class StunProbe
 	}
 
 	private static int U16(byte[] data, int offset) { return (data[offset] << 8) | data[offset + 1]; }
-	private static uint U32(byte[] data, int offset) { return ((uint)data[offset] << 24) | ((uint)data[offset + 1] << 16) | ((uint)data[offset + 2] << 8) | ((uint)data[offset + 3]); }
+	private static uint U32(byte[] data, int offset) { return ((uint)data[offset] << 24) | ((uint)data[offset + 1] << 16) | ((uint)data[offset + 2] << 8) | data[offset + 3]; }
 
 	private static uint Fingerprint(byte[] data, int length)
 	{
@@ -298,44 +298,44 @@ internal static class StunProbe
 		int diff = 0;
 		for (int i = 0; i < 12; i++) diff |= data[8 + i] ^ transaction[i];
 		if (diff != 0) return false;
-		IPEndPoint xor = null;
+		IPEndPoint xorMapped = null;
 		int offset = 20;
 		while (offset < length)
 		{
 			if (length - offset < 4) return false;
-			int type = U16(data, offset), valueLength = U16(data, offset + 2), value = offset + 4;
+			int type = U16(data, offset), valueLength = U16(data, offset + 2), valueOffset = offset + 4;
 			int padded = (valueLength + 3) & ~3;
 			// Checks both raw and padded lengths against the remaining bytes, so a value of 5
 			// bytes needs 8 bytes of room.
-			if (valueLength > length - value || padded > length - value) return false;
+			if (valueLength > length - valueOffset || padded > length - valueOffset) return false;
 			if (type == 0x0020)
 			{
 				// Only a single IPv4 XOR-MAPPED-ADDRESS of length 8 is accepted; a duplicate
 				// rejects the whole message.
-				if (xor != null || valueLength != 8 || data[value] != 0 || data[value + 1] != 1) return false;
-				int port = U16(data, value + 2) ^ 0x2112;
+				if (xorMapped != null || valueLength != 8 || data[valueOffset] != 0 || data[valueOffset + 1] != 1) return false;
+				int port = U16(data, valueOffset + 2) ^ 0x2112;
 				if (port == 0) return false;
 				byte[] address = new byte[4];
 				// The address is XORed with the four cookie bytes at offsets 4 to 7, and the port
 				// with the cookie's top 16 bits.
-				for (int i = 0; i < 4; i++) address[i] = (byte)(data[value + 4 + i] ^ data[4 + i]);
-				xor = new IPEndPoint(new IPAddress(address), port);
+				for (int i = 0; i < 4; i++) address[i] = (byte)(data[valueOffset + 4 + i] ^ data[4 + i]);
+				xorMapped = new IPEndPoint(new IPAddress(address), port);
 			}
 			else if (type == 0x8028)
 			{
 				// FINGERPRINT must be the final attribute, and its CRC covers every byte before
 				// its own header.
-				if (valueLength != 4 || value + 4 != length || U32(data, value) != Fingerprint(data, offset)) return false;
+				if (valueLength != 4 || valueOffset + 4 != length || U32(data, valueOffset) != Fingerprint(data, offset)) return false;
 			}
-			offset = value + padded;
+			offset = valueOffset + padded;
 		}
-		mapped = xor;
+		mapped = xorMapped;
 		return mapped != null;
 	}
 
 	internal static IPEndPoint CheckConnectivity()
 	{
-		ProbeCheckStatus previous = ProbeCheckStatus.Unavailable;
+		ProbeCheckStatus failure = ProbeCheckStatus.Unavailable;
 		Tuple<string, int>[] endpoints = new Tuple<string, int>[] { Tuple.Create(ProcessConnectivityProbe.Setting("ProbeStunPrimary", "stun.cloudflare.com"), int.Parse(ProcessConnectivityProbe.Setting("ProbeStunPrimaryPort", "3478"))), Tuple.Create(ProcessConnectivityProbe.Setting("ProbeStunSecondary", "stun.l.google.com"), int.Parse(ProcessConnectivityProbe.Setting("ProbeStunSecondaryPort", "19302"))) };
 		foreach (Tuple<string, int> endpoint in endpoints)
 		{
@@ -347,10 +347,10 @@ internal static class StunProbe
 				// At most two IPv4 addresses per server are tried; an empty list is noted as
 				// NameResolution and the loop moves to the next server.
 				addresses = Dns.EndGetHostAddresses(lookup).Where(a => a.AddressFamily == AddressFamily.InterNetwork).Take(2).ToArray();
-				if (addresses.Length == 0) previous = ProbeWireResult.MergeFailure(previous, ProbeCheckStatus.NameResolution);
+				if (addresses.Length == 0) failure = ProbeWireResult.MergeFailure(failure, ProbeCheckStatus.NameResolution);
 			}
-			catch (SocketException error) { previous = ProbeWireResult.MergeFailure(previous, ProbeWireResult.Classify(error)); continue; }
-			catch (TimeoutException) { previous = ProbeWireResult.MergeFailure(previous, ProbeCheckStatus.Timeout); continue; }
+			catch (SocketException error) { failure = ProbeWireResult.MergeFailure(failure, ProbeWireResult.Classify(error)); continue; }
+			catch (TimeoutException) { failure = ProbeWireResult.MergeFailure(failure, ProbeCheckStatus.Timeout); continue; }
 			foreach (IPAddress address in addresses) try
 			{
 				using (UdpClient udp = new UdpClient(AddressFamily.InterNetwork))
@@ -378,12 +378,12 @@ internal static class StunProbe
 					throw new ProbeCheckException(datagramSeen ? ProbeCheckStatus.InvalidResponse : ProbeCheckStatus.Timeout);
 				}
 			}
-			catch (SocketException error) { previous = ProbeWireResult.MergeFailure(previous, ProbeWireResult.Classify(error)); }
-			catch (IOException error) { previous = ProbeWireResult.MergeFailure(previous, ProbeWireResult.Classify(error)); }
+			catch (SocketException error) { failure = ProbeWireResult.MergeFailure(failure, ProbeWireResult.Classify(error)); }
+			catch (IOException error) { failure = ProbeWireResult.MergeFailure(failure, ProbeWireResult.Classify(error)); }
 		}
 		// Every server and address failed; the merged cause starts from Unavailable, which every
 		// other failure outranks.
-		throw new ProbeCheckException(previous);
+		throw new ProbeCheckException(failure);
 	}
 }
 

@@ -7,7 +7,7 @@ namespace ZaldeVia {
         public readonly string Domain;
         public readonly IPAddress Address;
         /// <summary>
-        /// Taken from the response as given.
+        /// Taken from the response unclamped; LearnedDnsRouteCache.Learn clamps it.
         /// </summary>
         public readonly int TtlSeconds;
         /// <summary>

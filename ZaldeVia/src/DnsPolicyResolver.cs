@@ -19,23 +19,23 @@ internal sealed class DnsPolicyResolver{
  internal sealed class DnsMessage{
    internal int Id;internal int Rcode;internal bool Truncated;internal DnsQuestion Question;internal int UdpLimit=512;
    readonly List<DnsRecord> answers=new List<DnsRecord>();
-   internal static bool TryQuery(byte[] bytes,out DnsMessage message){return TryParse(bytes,false,null,out message);}
-   internal static bool TryResponse(byte[] bytes,DnsMessage request,out DnsMessage message){return TryParse(bytes,true,request,out message);}
+   internal static bool TryParseQuery(byte[] bytes,out DnsMessage message){return TryParse(bytes,false,null,out message);}
+   internal static bool TryParseResponse(byte[] bytes,DnsMessage request,out DnsMessage message){return TryParse(bytes,true,request,out message);}
    static bool TryParse(byte[] bytes,bool response,DnsMessage request,out DnsMessage message){
     // The header must have the QR bit the caller expects, opcode 0, a clear Z bit, and exactly one
     // question. Queries must carry rcode 0, no answer or authority records, and at most 16
     // additional records. The total record count is capped at 1024.
     message=null;try{if(bytes==null||bytes.Length<12||bytes.Length>65535||((bytes[2]&0x80)==0)==response||(bytes[2]&0x78)!=0||(bytes[3]&0x40)!=0||U16(bytes,4)!=1)return false;int rcode=bytes[3]&15;if(rcode>5||(!response&&rcode!=0))return false;int ac=U16(bytes,6),au=U16(bytes,8),ad=U16(bytes,10);if(ac+au+ad>1024||(!response&&(ac!=0||au!=0||ad>16)))return false;
-     int off=12;string qname=Name(bytes,ref off);Need(bytes,off,4);
+     int off=12;string qname=ReadName(bytes,ref off);Need(bytes,off,4);
      var parsed=new DnsMessage{Id=U16(bytes,0),Rcode=rcode,Truncated=(bytes[2]&2)!=0,Question=new DnsQuestion{Name=qname,Type=U16(bytes,off),Class=U16(bytes,off+2)}};
      if(qname.Length==0||parsed.Question.Class!=1)return false;off+=4;
      // A reply counts only if its id and its whole question match the request.
      if(response){if(request==null||parsed.Id!=request.Id||parsed.Question.Name!=request.Question.Name||parsed.Question.Type!=request.Question.Type||parsed.Question.Class!=request.Question.Class)return false;}
      for(int s=0;s<ac+au+ad;s++){
-      string name=Name(bytes,ref off);Need(bytes,off,10);int rtype=U16(bytes,off),rclass=U16(bytes,off+2);uint ttl=U32(bytes,off+4);int rdlen=U16(bytes,off+8);off+=10;Need(bytes,off,rdlen);int recordEnd=off+rdlen;
+      string name=ReadName(bytes,ref off);Need(bytes,off,10);int rtype=U16(bytes,off),rclass=U16(bytes,off+2);uint ttl=U32(bytes,off+4);int rdlen=U16(bytes,off+8);off+=10;Need(bytes,off,rdlen);int recordEnd=off+rdlen;
       // TTLs above int.MaxValue are stored as 0.
       var record=new DnsRecord{Name=name,Type=rtype,Class=rclass,Ttl=(int)(ttl>int.MaxValue?0:ttl)};
-      if(rtype==1&&rclass==1){if(rdlen!=4)return false;record.Address=new IPAddress(new[]{bytes[off],bytes[off+1],bytes[off+2],bytes[off+3]});}else if(rtype==28&&rclass==1&&rdlen!=16)return false;else if(rtype==5&&rclass==1){int cursor=off;record.CanonicalName=Name(bytes,ref cursor);if(cursor!=recordEnd||record.CanonicalName.Length==0)return false;}
+      if(rtype==1&&rclass==1){if(rdlen!=4)return false;record.Address=new IPAddress(new[]{bytes[off],bytes[off+1],bytes[off+2],bytes[off+3]});}else if(rtype==28&&rclass==1&&rdlen!=16)return false;else if(rtype==5&&rclass==1){int cursor=off;record.CanonicalName=ReadName(bytes,ref cursor);if(cursor!=recordEnd||record.CanonicalName.Length==0)return false;}
       else if(rtype==41){if(name.Length!=0||s<ac+au)return false;parsed.UdpLimit=Math.Max(512,Math.Min(4096,rclass));}
       // Only answer-section records are kept. Trailing bytes after the last record reject the
       // message.
@@ -73,7 +73,7 @@ internal sealed class DnsPolicyResolver{
    /// label's length byte plus the root byte, capped at 255. Labels accept only letters, digits,
    /// '-' and '_', and are lowercased, so the question names compare as exact strings.
    /// </summary>
-   static string Name(byte[] bytes,ref int offset){int cur=offset,resume=-1,wire=1;var labels=new List<string>();var seen=new HashSet<int>();while(true){Need(bytes,cur,1);if(!seen.Add(cur)||seen.Count>128)throw new FormatException("DNS compression cycle");int marker=bytes[cur++];if((marker&0xc0)==0xc0){Need(bytes,cur,1);int pointer=((marker&63)<<8)|bytes[cur++];if(pointer<12||pointer>=cur-2)throw new FormatException("invalid DNS pointer");if(resume<0)resume=cur;cur=pointer;continue;}if((marker&0xc0)!=0)throw new FormatException("invalid DNS label");if(marker==0){offset=resume<0?cur:resume;return string.Join(".",labels);}wire+=marker+1;if(wire>255)throw new FormatException("DNS name too long");Need(bytes,cur,marker);var label=new StringBuilder(marker);for(int i=0;i<marker;i++){char c=(char)bytes[cur++];if(!((c>='A'&&c<='Z')||(c>='a'&&c<='z')||(c>='0'&&c<='9')||c=='-'||c=='_'))throw new FormatException("unsupported DNS label");label.Append(char.ToLowerInvariant(c));}labels.Add(label.ToString());}}
+   static string ReadName(byte[] bytes,ref int offset){int cur=offset,resume=-1,wire=1;var labels=new List<string>();var seen=new HashSet<int>();while(true){Need(bytes,cur,1);if(!seen.Add(cur)||seen.Count>128)throw new FormatException("DNS compression cycle");int marker=bytes[cur++];if((marker&0xc0)==0xc0){Need(bytes,cur,1);int pointer=((marker&63)<<8)|bytes[cur++];if(pointer<12||pointer>=cur-2)throw new FormatException("invalid DNS pointer");if(resume<0)resume=cur;cur=pointer;continue;}if((marker&0xc0)!=0)throw new FormatException("invalid DNS label");if(marker==0){offset=resume<0?cur:resume;return string.Join(".",labels);}wire+=marker+1;if(wire>255)throw new FormatException("DNS name too long");Need(bytes,cur,marker);var label=new StringBuilder(marker);for(int i=0;i<marker;i++){char c=(char)bytes[cur++];if(!((c>='A'&&c<='Z')||(c>='a'&&c<='z')||(c>='0'&&c<='9')||c=='-'||c=='_'))throw new FormatException("unsupported DNS label");label.Append(char.ToLowerInvariant(c));}labels.Add(label.ToString());}}
    static void Need(byte[] bytes,int offset,int length){if(offset<0||length<0||offset>bytes.Length-length)throw new FormatException("truncated DNS packet");}static int U16(byte[] bytes,int offset){Need(bytes,offset,2);return (bytes[offset]<<8)|bytes[offset+1];}
    static uint U32(byte[] bytes,int offset){Need(bytes,offset,4);return ((uint)bytes[offset]<<24)|((uint)bytes[offset+1]<<16)|((uint)bytes[offset+2]<<8)|bytes[offset+3];}
  }
@@ -90,17 +90,17 @@ internal sealed class DnsPolicyResolver{
  /// Duplicates are skipped. A fifth distinct server throws instead of being dropped.
  /// </summary>
  static IPEndPoint[] CopyServers(IEnumerable<IPEndPoint> servers){var r=new List<IPEndPoint>();foreach(var endpoint in servers??Enumerable.Empty<IPEndPoint>()){if(endpoint==null||endpoint.Address.AddressFamily!=AddressFamily.InterNetwork||endpoint.Port<1)throw new ArgumentException("DNS 服务器地址无效。");if(!r.Any(other=>other.Equals(endpoint)))r.Add(new IPEndPoint(endpoint.Address,endpoint.Port));if(r.Count>4)throw new ArgumentException("每条 DNS 路由最多四个服务器。");}return r.ToArray();}
- static bool Suffix(string name,string suffix){return name.Equals(suffix,StringComparison.OrdinalIgnoreCase)||name.EndsWith("."+suffix,StringComparison.OrdinalIgnoreCase);}
- internal static bool DefaultGameDomain(string domain){return new[]{"plaync.com","ncsoft.com","ncpurple.com","nc.com"}.Any(suffix=>Suffix(domain,suffix));}
+ static bool MatchesSuffix(string name,string suffix){return name.Equals(suffix,StringComparison.OrdinalIgnoreCase)||name.EndsWith("."+suffix,StringComparison.OrdinalIgnoreCase);}
+ internal static bool DefaultGameDomain(string domain){return new[]{"plaync.com","ncsoft.com","ncpurple.com","nc.com"}.Any(suffix=>MatchesSuffix(domain,suffix));}
  internal static bool IsDirectDomain(string domain){
    if(string.Equals(domain,"update-host.example",StringComparison.OrdinalIgnoreCase))return true;
    // Single-label names and the listed local and domestic suffixes resolve directly. Matching is
    // case-insensitive on whole labels.
-   if(domain==null)return false;if(domain.IndexOf('.')<0||new[]{"cn","lan","local","home.arpa","localhost"}.Any(suffix=>Suffix(domain,suffix)))return true;
-   if(new[]{"baidu.com","qq.com","taobao.com","tmall.com","jd.com","alipay.com"}.Any(suffix=>Suffix(domain,suffix)))return true;
+   if(domain==null)return false;if(domain.IndexOf('.')<0||new[]{"cn","lan","local","home.arpa","localhost"}.Any(suffix=>MatchesSuffix(domain,suffix)))return true;
+   if(new[]{"baidu.com","qq.com","taobao.com","tmall.com","jd.com","alipay.com"}.Any(suffix=>MatchesSuffix(domain,suffix)))return true;
    // Reverse names for private, loopback and link-local ranges stay off the tunnel.
-   if(Suffix(domain,"10.in-addr.arpa")||Suffix(domain,"168.192.in-addr.arpa")||Suffix(domain,"127.in-addr.arpa")||Suffix(domain,"254.169.in-addr.arpa"))return true;
-   for(int i=16;i<=31;i++)if(Suffix(domain,i+".172.in-addr.arpa"))return true;return false;
+   if(MatchesSuffix(domain,"10.in-addr.arpa")||MatchesSuffix(domain,"168.192.in-addr.arpa")||MatchesSuffix(domain,"127.in-addr.arpa")||MatchesSuffix(domain,"254.169.in-addr.arpa"))return true;
+   for(int i=16;i<=31;i++)if(MatchesSuffix(domain,i+".172.in-addr.arpa"))return true;return false;
  }
  internal byte[] HandleUdp(byte[] query){return Handle(query,false);}
  /// <summary>
@@ -111,7 +111,7 @@ internal sealed class DnsPolicyResolver{
  byte[] Handle(byte[] query,bool tcp){
    // Malformed or oversized queries get SERVFAIL with no question echoed. UDP input is capped at
    // 4096 bytes, TCP input at 65535.
-   DnsMessage request;if(query==null||query.Length>(tcp?65535:4096)||!DnsMessage.TryQuery(query,out request))return Failure(query,null);
+   DnsMessage request;if(query==null||query.Length>(tcp?65535:4096)||!DnsMessage.TryParseQuery(query,out request))return Failure(query,null);
    // At most 64 lookups run at once. The extra request undoes its own increment and gets SERVFAIL,
    // so the counter never drifts.
    if(Interlocked.Increment(ref active)>64){Interlocked.Decrement(ref active);return Failure(query,request);}
@@ -121,7 +121,7 @@ internal sealed class DnsPolicyResolver{
      // SERVFAIL (2) and REFUSED (5) move on to the next server, while NXDOMAIN and success are
      // returned as they are. A UDP answer larger than the client's EDNS limit is replaced by an
      // empty truncated reply, so the client retries over TCP.
-     try{var raw=Exchange(query,endpoint,factory,tcp,direct);DnsMessage response;if(!DnsMessage.TryResponse(raw,request,out response))continue;if(response.Rcode==2||response.Rcode==5)continue;if(!tcp&&raw.Length>request.UdpLimit)return Truncated(query,request);if(learns&&learned!=null&&response.Rcode==0&&!response.Truncated)foreach(var address in response.LearnedAddresses())learned(address);return raw;}
+     try{var raw=Exchange(query,endpoint,factory,tcp,direct);DnsMessage response;if(!DnsMessage.TryParseResponse(raw,request,out response))continue;if(response.Rcode==2||response.Rcode==5)continue;if(!tcp&&raw.Length>request.UdpLimit)return Truncated(query,request);if(learns&&learned!=null&&response.Rcode==0&&!response.Truncated)foreach(var address in response.LearnedAddresses())learned(address);return raw;}
      catch(SocketException){}catch(IOException){}catch(ObjectDisposedException){}catch(TimeoutException){}
    }return Failure(query,request);}catch{return Failure(query,request);}finally{Interlocked.Decrement(ref active);}
  }
@@ -140,7 +140,7 @@ internal sealed class DnsPolicyResolver{
      // Datagrams that fail to match the query's id and question are dropped while the remaining
      // time counts down, so a stray packet cannot end the wait early. Whatever part of the timeout
      // is left is applied to each Receive.
-     if(!tcp){if(socket.Send(query)!=query.Length)throw new IOException("DNS datagram truncated");var timer=Stopwatch.StartNew();var buffer=new byte[4096];DnsMessage request;if(!DnsMessage.TryQuery(query,out request))throw new IOException("Invalid DNS question");while(timer.ElapsedMilliseconds<timeout){socket.ReceiveTimeout=Math.Max(1,timeout-(int)timer.ElapsedMilliseconds);int length=socket.Receive(buffer);var candidate=new byte[length];Array.Copy(buffer,candidate,length);DnsMessage response;if(DnsMessage.TryResponse(candidate,request,out response))return candidate;}throw new TimeoutException();}
+     if(!tcp){if(socket.Send(query)!=query.Length)throw new IOException("DNS datagram truncated");var timer=Stopwatch.StartNew();var buffer=new byte[4096];DnsMessage request;if(!DnsMessage.TryParseQuery(query,out request))throw new IOException("Invalid DNS question");while(timer.ElapsedMilliseconds<timeout){socket.ReceiveTimeout=Math.Max(1,timeout-(int)timer.ElapsedMilliseconds);int length=socket.Receive(buffer);var candidate=new byte[length];Array.Copy(buffer,candidate,length);DnsMessage response;if(DnsMessage.TryParseResponse(candidate,request,out response))return candidate;}throw new TimeoutException();}
      // A TCP reply shorter than a 12-byte header is rejected before the body is read.
      using(var stream=new NetworkStream(socket,false)){stream.WriteByte((byte)(query.Length>>8));stream.WriteByte((byte)query.Length);stream.Write(query,0,query.Length);stream.Flush();int high=stream.ReadByte(),low=stream.ReadByte();if(high<0||low<0)throw new EndOfStreamException();int length=(high<<8)|low;if(length<12)throw new IOException("invalid DNS TCP message");byte[] response=ReadExactly(stream,length);if(response==null)throw new EndOfStreamException();return response;}
    }

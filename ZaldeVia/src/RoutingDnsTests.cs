@@ -37,16 +37,16 @@ namespace ZaldeVia {
             stream.Write(n, 0, n.Length); Put16(stream, type); Put16(stream, 1); Put32(stream, ttl); Put16(stream, data.Length); stream.Write(data, 0, data.Length); return stream.ToArray();
         }
         private static byte[] Answer(byte[] query, params byte[][] records) {
-            DnsPolicyResolver.DnsMessage request; if (!DnsPolicyResolver.DnsMessage.TryQuery(query, out request)) throw new Exception("invalid test query");
+            DnsPolicyResolver.DnsMessage request; if (!DnsPolicyResolver.DnsMessage.TryParseQuery(query, out request)) throw new Exception("invalid test query");
             // Reuses the query layout so ID and question echo the request. Flags 0x8180 set QR, RD
             // and RA with RCODE 0, and ANCOUNT takes the record count.
             var stream = new MemoryStream(); var header = Query(request.Question.Name, request.Question.Type, false); header[2] = 0x81; header[3] = 0x80; header[6] = (byte)(records.Length >> 8); header[7] = (byte)records.Length; stream.Write(header, 0, header.Length);
             foreach (var record in records) stream.Write(record, 0, record.Length); return stream.ToArray();
         }
         private static byte[] A(byte[] query, uint ttl = 300, string ip = "203.0.113.42") { return Answer(query, Record(null, 1, ttl, IPAddress.Parse(ip).GetAddressBytes())); }
-        private static bool Response(byte[] query, byte[] answer, out DnsPolicyResolver.DnsMessage parsed) {
+        private static bool TryParseAnswer(byte[] query, byte[] answer, out DnsPolicyResolver.DnsMessage parsed) {
             parsed = null; DnsPolicyResolver.DnsMessage request;
-            return DnsPolicyResolver.DnsMessage.TryQuery(query, out request) && DnsPolicyResolver.DnsMessage.TryResponse(answer, request, out parsed);
+            return DnsPolicyResolver.DnsMessage.TryParseQuery(query, out request) && DnsPolicyResolver.DnsMessage.TryParseResponse(answer, request, out parsed);
         }
         /// <summary>
         /// SERVFAIL means QR set and RCODE 2. Shorter arrays or missing responses never count as
@@ -61,54 +61,54 @@ namespace ZaldeVia {
         private static void ParserTests(Action<bool, string> check) {
             DnsPolicyResolver.DnsMessage message;
             var query = Query("LineageClassic.PlayNC.com");
-            check(DnsPolicyResolver.DnsMessage.TryQuery(query, out message) && message.Question.Name == "lineageclassic.plaync.com" && message.Question.Type == 1, "DNS question normalizes labels without using system DNS cache");
+            check(DnsPolicyResolver.DnsMessage.TryParseQuery(query, out message) && message.Question.Name == "lineageclassic.plaync.com" && message.Question.Type == 1, "DNS question normalizes labels without using system DNS cache");
             // Tries every proper prefix, from 0 to length-1 bytes, so each field boundary is cut
             // at least once.
-            check(Enumerable.Range(0, query.Length).All(length => !DnsPolicyResolver.DnsMessage.TryQuery(query.Take(length).ToArray(), out message)), "every truncated DNS question is rejected without an out-of-bounds read");
+            check(Enumerable.Range(0, query.Length).All(length => !DnsPolicyResolver.DnsMessage.TryParseQuery(query.Take(length).ToArray(), out message)), "every truncated DNS question is rejected without an out-of-bounds read");
             // QDCOUNT becomes 2.
             var corrupt = (byte[])query.Clone(); corrupt[5] = 2;
-            check(!DnsPolicyResolver.DnsMessage.TryQuery(corrupt, out message), "multi-question DNS requests are rejected instead of mixing routing policies");
+            check(!DnsPolicyResolver.DnsMessage.TryParseQuery(corrupt, out message), "multi-question DNS requests are rejected instead of mixing routing policies");
             // Overwrites the first label with a pointer to offset 12, which is the pointer itself.
             corrupt = (byte[])query.Clone(); corrupt[12] = 0xc0; corrupt[13] = 12;
-            check(!DnsPolicyResolver.DnsMessage.TryQuery(corrupt, out message), "self-referencing DNS compression pointer is rejected");
+            check(!DnsPolicyResolver.DnsMessage.TryParseQuery(corrupt, out message), "self-referencing DNS compression pointer is rejected");
             // Pointer to offset 14, which lies ahead of the name being read.
             corrupt = (byte[])query.Clone(); corrupt[12] = 0xc0; corrupt[13] = 14;
-            check(!DnsPolicyResolver.DnsMessage.TryQuery(corrupt, out message), "forward DNS compression pointer is rejected");
+            check(!DnsPolicyResolver.DnsMessage.TryParseQuery(corrupt, out message), "forward DNS compression pointer is rejected");
             // Label "a" at 12, then a pointer at 14 back to 12, so the walk repeats forever unless
             // it is bounded.
             corrupt = (byte[])query.Clone(); corrupt[12] = 1; corrupt[13] = (byte)'a'; corrupt[14] = 0xc0; corrupt[15] = 12;
-            check(!DnsPolicyResolver.DnsMessage.TryQuery(corrupt, out message), "backward DNS compression cycle is rejected within a bounded walk");
+            check(!DnsPolicyResolver.DnsMessage.TryParseQuery(corrupt, out message), "backward DNS compression cycle is rejected within a bounded walk");
             // Four 63-byte labels expand to 4 * (1 + 63) + 1 = 257 bytes, two more than the
             // 255-byte limit.
             var longName = Query(new string('a', 63) + "." + new string('b', 63) + "." + new string('c', 63) + "." + new string('d', 63));
-            check(!DnsPolicyResolver.DnsMessage.TryQuery(longName, out message), "expanded DNS names exceeding the 255-byte wire limit are rejected");
+            check(!DnsPolicyResolver.DnsMessage.TryParseQuery(longName, out message), "expanded DNS names exceeding the 255-byte wire limit are rejected");
             var valid = A(query, 300, "203.0.113.42");
             DnsPolicyResolver.DnsMessage parsed;
-            check(Response(query, valid, out parsed) && parsed.LearnedAddresses().Length == 1 && parsed.LearnedAddresses()[0].TtlSeconds == 300, "compressed DNS A answer retains public IPv4 and TTL");
+            check(TryParseAnswer(query, valid, out parsed) && parsed.LearnedAddresses().Length == 1 && parsed.LearnedAddresses()[0].TtlSeconds == 300, "compressed DNS A answer retains public IPv4 and TTL");
             corrupt = (byte[])valid.Clone(); corrupt[1] ^= 1;
-            check(!Response(query, corrupt, out parsed), "DNS response must match request transaction ID");
+            check(!TryParseAnswer(query, corrupt, out parsed), "DNS response must match request transaction ID");
             // Clearing the high flag bit turns the reply back into a query.
             corrupt = (byte[])valid.Clone(); corrupt[2] &= 0x7f;
-            check(!Response(query, corrupt, out parsed), "DNS upstream query cannot masquerade as an answer");
+            check(!TryParseAnswer(query, corrupt, out parsed), "DNS upstream query cannot masquerade as an answer");
             // RCODE 15 in the low nibble.
             corrupt = (byte[])valid.Clone(); corrupt[3] = 0x8f;
-            check(!Response(query, corrupt, out parsed), "invalid DNS query response code is rejected");
-            check(!Response(Query("other.plaync.com"), valid, out parsed), "DNS answer must echo the exact question and type");
+            check(!TryParseAnswer(query, corrupt, out parsed), "invalid DNS query response code is rejected");
+            check(!TryParseAnswer(Query("other.plaync.com"), valid, out parsed), "DNS answer must echo the exact question and type");
             // The last record is an A with 4 data bytes, so RDLENGTH sits 6 and 5 bytes from the
             // end. Setting it to 8 claims 4 bytes past the packet end.
             corrupt = (byte[])valid.Clone(); corrupt[corrupt.Length - 6] = 0; corrupt[corrupt.Length - 5] = 8;
-            check(!Response(query, corrupt, out parsed), "DNS resource data length cannot exceed the packet");
+            check(!TryParseAnswer(query, corrupt, out parsed), "DNS resource data length cannot exceed the packet");
             // CNAME TTL 30 then A TTL 300: the learned lease is min(30, 300) = 30. The record for
             // an unrelated owner must be ignored even though it is an A.
             var chain = Answer(query, Record(null, 5, 30, Name("edge.game.example")), Record("edge.game.example", 1, 300, IPAddress.Parse("203.0.113.55").GetAddressBytes()), Record("unrelated.example", 1, 5, IPAddress.Parse("198.51.100.9").GetAddressBytes()));
-            check(Response(query, chain, out parsed) && parsed.LearnedAddresses().Length == 1 && parsed.LearnedAddresses()[0].Address.ToString() == "203.0.113.55" && parsed.LearnedAddresses()[0].TtlSeconds == 30, "DNS learning follows only the question CNAME chain and shortest TTL");
+            check(TryParseAnswer(query, chain, out parsed) && parsed.LearnedAddresses().Length == 1 && parsed.LearnedAddresses()[0].Address.ToString() == "203.0.113.55" && parsed.LearnedAddresses()[0].TtlSeconds == 30, "DNS learning follows only the question CNAME chain and shortest TTL");
             var loop = Answer(query, Record(null, 5, 30, Name("alias.example")), Record("alias.example", 5, 60, Name("lineageclassic.plaync.com")));
-            check(Response(query, loop, out parsed) && parsed.LearnedAddresses().Length == 0, "CNAME loops cannot create a learned route");
+            check(TryParseAnswer(query, loop, out parsed) && parsed.LearnedAddresses().Length == 0, "CNAME loops cannot create a learned route");
             // 2147483649 is 0x80000001, so the high bit is set.
-            check(Response(query, A(query, 2147483649), out parsed) && parsed.LearnedAddresses()[0].TtlSeconds == 0, "DNS TTL high bit is treated as zero rather than a negative or permanent lease");
-            check(Response(query, A(query, 30, "192.168.2.1"), out parsed) && parsed.LearnedAddresses().Length == 0, "game DNS private addresses do not create broad tunnel routes");
+            check(TryParseAnswer(query, A(query, 2147483649), out parsed) && parsed.LearnedAddresses()[0].TtlSeconds == 0, "DNS TTL high bit is treated as zero rather than a negative or permanent lease");
+            check(TryParseAnswer(query, A(query, 30, "192.168.2.1"), out parsed) && parsed.LearnedAddresses().Length == 0, "game DNS private addresses do not create broad tunnel routes");
             var edns = Query("example.com", 1, true);
-            check(DnsPolicyResolver.DnsMessage.TryQuery(edns, out parsed) && parsed.UdpLimit == 4096, "EDNS UDP payload size is parsed with the relay limit");
+            check(DnsPolicyResolver.DnsMessage.TryParseQuery(edns, out parsed) && parsed.UdpLimit == 4096, "EDNS UDP payload size is parsed with the relay limit");
             check(DnsPolicyResolver.DefaultGameDomain("login.plaync.com") && !DnsPolicyResolver.DefaultGameDomain("plaync.com.evil.example") && !DnsPolicyResolver.DefaultGameDomain("notplaync.com"), "game-domain matching uses DNS label boundaries");
             check(DnsPolicyResolver.IsDirectDomain("www.example.cn") && DnsPolicyResolver.IsDirectDomain("printer.lan") && DnsPolicyResolver.IsDirectDomain("2.1.168.192.in-addr.arpa") && !DnsPolicyResolver.IsDirectDomain("www.example.cn.evil.com"), "direct DNS suffix and private reverse rules use complete labels");
         }

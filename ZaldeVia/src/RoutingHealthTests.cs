@@ -207,7 +207,7 @@ namespace ZaldeVia
                 HealthCode = "probe-udp-timeout", LastHealthUtc = nowUtc.Ticks, RecoveryAfterUtc = 0 };
             System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(RoutingSessionStatus));
             string xml;
-            using (System.IO.StringWriter writer = new System.IO.StringWriter()) { serializer.Serialize(writer, warning); xml = writer.ToString(); }
+            using (StringWriter writer = new StringWriter()) { serializer.Serialize(writer, warning); xml = writer.ToString(); }
             RoutingSessionStatus loaded;
             using (StringReader reader = new StringReader(xml)) loaded = (RoutingSessionStatus)serializer.Deserialize(reader);
             check(loaded.Phase == "ready" && loaded.ProbeFailures == 2 && loaded.HealthCode == warning.HealthCode

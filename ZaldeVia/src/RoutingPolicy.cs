@@ -283,7 +283,7 @@ namespace ZaldeVia
                         using (var output = new MemoryStream()) {
                             var buffer = new byte[8192];
                             int read;
-                            var timer = System.Diagnostics.Stopwatch.StartNew();
+                            var timer = Stopwatch.StartNew();
                             while ((read = stream.Read(buffer, 0, buffer.Length)) > 0) {
                                 // The 30 s total limit is only checked between reads. A single
                                 // stalled read is bounded by ReadWriteTimeout.

@@ -129,16 +129,16 @@ namespace ZaldeVia {
                     new[] { IPAddress.Parse("192.0.2.54") })) &&
                   !snapshot.SameAs(new PhysicalDnsSnapshot(7, "adapter-two", local, new[] { dns })),
                 "DNS-server changes and recycled interface indexes invalidate the resolver independently");
-            var exceededGuard = true;
+            var extraServersAccepted = true;
             try {
                 // Eight DNS addresses go to a constructor that the check expects to accept them;
                 // an ArgumentException here counts as a failure.
                 new DnsPolicyResolver(type => Bound(type), type => Bound(type),
                     Enumerable.Range(1, 8).Select(n => IPAddress.Parse("192.0.2." + n)),
-                    (Action<DnsLearnedAddress>)null, (Func<string, bool>)null);
+                    null, null);
             }
-            catch (ArgumentException) { exceededGuard = false; }
-            check(exceededGuard, "physical networks advertising more than four DNS addresses do not fail the whole routing session");
+            catch (ArgumentException) { extraServersAccepted = false; }
+            check(extraServersAccepted, "physical networks advertising more than four DNS addresses do not fail the whole routing session");
             var directFactories = 0;
             // For a loopback DNS endpoint the factory must never be called; directFactories stays
             // 0 and the socket is bound to loopback.

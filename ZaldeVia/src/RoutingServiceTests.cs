@@ -89,7 +89,7 @@ namespace ZaldeVia
             var endpointPublicKey = Convert.ToBase64String(
                 Enumerable.Repeat<byte>(9, 32).ToArray());
             // The peer reuses privateKey as its PublicKey; the validator is expected to accept
-            // this, so key pairing is evidently not checked.
+            // this, so key pairing is not checked.
             var layered =
                 "[Interface]\nPrivateKey = " + privateKey + "\nAddress = 192.0.2.2/32\n" +
                 "[Peer]\nPublicKey = " + privateKey + "\nAllowedIPs = 0.0.0.0/0\nEndpoint = 192.0.2.1:28082\n";
