@@ -15,7 +15,7 @@ namespace ZaldeVia
             // Every key shares the fill byte 19 and differs only in bytes 5 and 6, which hold the
             // low 16 bits of the value. Values from 0 to 65535 therefore give distinct keys, while
             // values 65536 apart give the same key.
-            var bytes = Enumerable.ToArray(Enumerable.Repeat((byte)19, 32));
+            var bytes = Enumerable.Repeat((byte)19, 32).ToArray();
             bytes[5] = (byte)value;
             bytes[6] = (byte)(value >> 8);
             return Convert.ToBase64String(bytes);

@@ -70,12 +70,12 @@ namespace ZaldeVia
         private static void TrustTests(Action<bool, string> check, LineCodeTrust trust, byte[] key, RSA rsa)
         {
             LineCodeTrust parsed = LineCodeTrust.ParseXml(trust.ToXml());
-            check(parsed.KeyId == trust.KeyId && parsed.DecryptionKey.SequenceEqual(key) && parsed.PublicKey.Modulus.SequenceEqual(rsa.ExportParameters(false).Modulus), "strict trust XML round trips only key ID shared AES key and RSA public parameters");
+            check(parsed.KeyId == trust.KeyId && parsed.EncryptionKey.SequenceEqual(key) && parsed.PublicKey.Modulus.SequenceEqual(rsa.ExportParameters(false).Modulus), "strict trust XML round trips only key ID shared AES key and RSA public parameters");
             check(!trust.ToXml().Contains("<D>") && !trust.ToXml().Contains("<P>"), "client trust serialization contains no RSA signing private parameters");
             // The returned arrays are changed on purpose; the next check confirms the trust object
             // still holds its original values.
-            byte[] exposedKey = trust.DecryptionKey; exposedKey[0] ^= 1; var exposedPublic = trust.PublicKey; exposedPublic.Modulus[0] ^= 1;
-            check(trust.DecryptionKey.SequenceEqual(key) && trust.PublicKey.Modulus.SequenceEqual(rsa.ExportParameters(false).Modulus), "trust accessors return defensive copies instead of mutable key storage");
+            byte[] exposedKey = trust.EncryptionKey; exposedKey[0] ^= 1; var exposedPublic = trust.PublicKey; exposedPublic.Modulus[0] ^= 1;
+            check(trust.EncryptionKey.SequenceEqual(key) && trust.PublicKey.Modulus.SequenceEqual(rsa.ExportParameters(false).Modulus), "trust accessors return defensive copies instead of mutable key storage");
             check(Rejects(() => LineCodeTrust.Create("../unsafe", key, rsa.ExportParameters(false))) && Rejects(() => LineCodeTrust.Create("test", new byte[31], rsa.ExportParameters(false))) && Rejects(() => LineCodeTrust.Create("test", key, rsa.ExportParameters(true))), "trust rejects unsafe IDs incorrect AES size and accidental signing private material");
             string xml = trust.ToXml();
             // Each substitution makes one targeted edit to otherwise valid XML: a version bump, an
@@ -120,17 +120,17 @@ namespace ZaldeVia
             // Adding "A" leaves extra data after the envelope, and dropping two characters cuts
             // the signature short.
             check(Rejects(() => LineCodes.Read(code + "A", trust)) && Rejects(() => LineCodes.Read(code.Substring(0, code.Length - 2), trust)), "line-code parser rejects trailing bytes and truncated envelopes");
-            // trust.DecryptionKey returns a copy, so flipping a bit here builds a separate trust
+            // trust.EncryptionKey returns a copy, so flipping a bit here builds a separate trust
             // object without changing the original one.
-            byte[] wrongKey = trust.DecryptionKey; wrongKey[0] ^= 1; LineCodeTrust wrongDecrypt = LineCodeTrust.Create(trust.KeyId, wrongKey, trust.PublicKey);
+            byte[] wrongKey = trust.EncryptionKey; wrongKey[0] ^= 1; LineCodeTrust wrongDecrypt = LineCodeTrust.Create(trust.KeyId, wrongKey, trust.PublicKey);
             check(Rejects(() => LineCodes.Read(code, wrongDecrypt)), "authenticated signature alone cannot accept ciphertext under a different decryption key");
             using (RSACryptoServiceProvider other = new RSACryptoServiceProvider(2048))
             {
                 other.PersistKeyInCsp = false;
-                LineCodeTrust wrongSigner = LineCodeTrust.Create(trust.KeyId, trust.DecryptionKey, other.ExportParameters(false));
+                LineCodeTrust wrongSigner = LineCodeTrust.Create(trust.KeyId, trust.EncryptionKey, other.ExportParameters(false));
                 check(Rejects(() => LineCodes.Read(code, wrongSigner)) && Rejects(() => LineCodes.Issue(config, "Test", id, trust, other)), "client rejects substituted signing public key and issuer rejects mismatched signing identity");
             }
-            LineCodeTrust wrongId = LineCodeTrust.Create("other-key-id", trust.DecryptionKey, trust.PublicKey);
+            LineCodeTrust wrongId = LineCodeTrust.Create("other-key-id", trust.EncryptionKey, trust.PublicKey);
             check(Rejects(() => LineCodes.Read(code, wrongId)), "code key ID cannot silently select an external replacement trust key");
             check(Rejects(() => LineCodes.Issue(config, "../escape", id, trust, rsa)) && Rejects(() => LineCodes.Issue(config, "CON", id, trust, rsa)) && Rejects(() => LineCodes.Issue(config, "Test", Guid.Empty.ToString("N"), trust, rsa)), "issuer rejects unsafe configuration names and empty line identities");
             check(Rejects(() => LineCodes.Issue(config + "PostUp = bad\n", "Test", id, trust, rsa)) && Rejects(() => LineCodes.Issue(config + new string('x', 65536), "Test", id, trust, rsa)), "issuer enforces existing WireGuard validation and bounded configuration size");
@@ -183,8 +183,8 @@ namespace ZaldeVia
         private static byte[] Payload(string config, string name, string id)
         {
             MemoryStream stream = new MemoryStream(); stream.WriteByte(1);
-            foreach (string value in new[] { id, name }) { byte[] bytes = Encoding.UTF8.GetBytes(value); U16(stream, bytes.Length); stream.Write(bytes, 0, bytes.Length); }
-            byte[] configBytes = Encoding.UTF8.GetBytes(config); U32(stream, configBytes.Length); stream.Write(configBytes, 0, configBytes.Length);
+            foreach (string value in new[] { id, name }) { byte[] bytes = Encoding.UTF8.GetBytes(value); Write16(stream, bytes.Length); stream.Write(bytes, 0, bytes.Length); }
+            byte[] configBytes = Encoding.UTF8.GetBytes(config); Write32(stream, configBytes.Length); stream.Write(configBytes, 0, configBytes.Length);
             return stream.ToArray();
         }
         /// <summary>
@@ -201,11 +201,11 @@ namespace ZaldeVia
             // The header written here is the 22 bytes that the offsets in the tests rely on: 8
             // magic bytes, 2 version bytes, the key ID length, nonce size 12, tag size 16, a zero
             // field, the payload length and the signature length.
-            envelope.Write(magic, 0, 8); envelope.WriteByte(1); envelope.WriteByte(1); U16(envelope, keyId.Length); envelope.WriteByte(12); envelope.WriteByte(16); U16(envelope, 0); U32(envelope, payload.Length); U16(envelope, rsa.KeySize / 8);
+            envelope.Write(magic, 0, 8); envelope.WriteByte(1); envelope.WriteByte(1); Write16(envelope, keyId.Length); envelope.WriteByte(12); envelope.WriteByte(16); Write16(envelope, 0); Write32(envelope, payload.Length); Write16(envelope, rsa.KeySize / 8);
             envelope.Write(keyId, 0, keyId.Length); envelope.Write(nonce, 0, nonce.Length);
             // Everything written so far (header, key ID and nonce) is bound in as associated data.
             // The signature then covers that data plus the ciphertext and tag.
-            byte[] tag; byte[] cipher = LineCodeCrypto.Encrypt(trust.DecryptionKey, nonce, payload, envelope.ToArray(), out tag);
+            byte[] tag; byte[] cipher = LineCodeCrypto.Encrypt(trust.EncryptionKey, nonce, payload, envelope.ToArray(), out tag);
             envelope.Write(cipher, 0, cipher.Length); envelope.Write(tag, 0, tag.Length);
             byte[] signature = rsa.SignData(envelope.ToArray(), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1); envelope.Write(signature, 0, signature.Length);
             return "JNET1:" + LineCodes.Encode(envelope.ToArray());
@@ -223,7 +223,7 @@ namespace ZaldeVia
         /// <summary>
         /// Values are written big-endian and silently truncated to 16 or 32 bits.
         /// </summary>
-        private static void U16(Stream stream, int value) { stream.WriteByte((byte)(value >> 8)); stream.WriteByte((byte)value); }
-        private static void U32(Stream stream, int value) { stream.WriteByte((byte)(value >> 24)); stream.WriteByte((byte)(value >> 16)); stream.WriteByte((byte)(value >> 8)); stream.WriteByte((byte)value); }
+        private static void Write16(Stream stream, int value) { stream.WriteByte((byte)(value >> 8)); stream.WriteByte((byte)value); }
+        private static void Write32(Stream stream, int value) { stream.WriteByte((byte)(value >> 24)); stream.WriteByte((byte)(value >> 16)); stream.WriteByte((byte)(value >> 8)); stream.WriteByte((byte)value); }
     }
 }

@@ -20,7 +20,7 @@ namespace ZaldeVia
         /// Clones are returned so callers can clear their copy, as Issue and Read do, without
         /// wiping the stored key.
         /// </summary>
-        internal byte[] DecryptionKey { get { return (byte[])key.Clone(); } }
+        internal byte[] EncryptionKey { get { return (byte[])key.Clone(); } }
         internal RSAParameters PublicKey
         {
             get { return new RSAParameters { Modulus = (byte[])modulus.Clone(), Exponent = (byte[])exponent.Clone() }; }
@@ -43,7 +43,7 @@ namespace ZaldeVia
             if (string.IsNullOrEmpty(keyId) || !System.Text.RegularExpressions.Regex.IsMatch(keyId, "\\A[A-Za-z0-9_-]{1,64}\\z") ||
                 encryptionKey == null || encryptionKey.Length != 32 || publicKey.Modulus == null || publicKey.Modulus.Length < 256 ||
                 publicKey.Modulus.Length > 512 || publicKey.Modulus[0] == 0 || publicKey.Exponent == null ||
-                !System.Linq.Enumerable.SequenceEqual(publicKey.Exponent, new byte[] { 1, 0, 1 }) ||
+                !publicKey.Exponent.SequenceEqual(new byte[] { 1, 0, 1 }) ||
                 publicKey.D != null || publicKey.P != null || publicKey.Q != null || publicKey.DP != null ||
                 publicKey.DQ != null || publicKey.InverseQ != null)
             {
@@ -217,15 +217,15 @@ namespace ZaldeVia
                 // The private key must match the embedded public key. Otherwise the issued code
                 // would carry a signature that no reader trusting this material accepts.
                 RSAParameters exported = privateRsa.ExportParameters(false); RSAParameters expected = trust.PublicKey;
-                if (!Enumerable.SequenceEqual(exported.Modulus, expected.Modulus) || !Enumerable.SequenceEqual(exported.Exponent, expected.Exponent)) throw new System.Security.Cryptography.CryptographicException();
-                byte[] nonce = FreshNonce(trust.KeyId), idBytes = Encoding.ASCII.GetBytes(trust.KeyId);
+                if (!exported.Modulus.SequenceEqual(expected.Modulus) || !exported.Exponent.SequenceEqual(expected.Exponent)) throw new System.Security.Cryptography.CryptographicException();
+                byte[] nonce = FreshNonce(trust.KeyId), keyIdBytes = Encoding.ASCII.GetBytes(trust.KeyId);
                 byte[] aad;
                 using (MemoryStream aadStream = new MemoryStream())
                 {
                     aadStream.Write(Magic, 0, Magic.Length);
                     aadStream.WriteByte(1);
                     aadStream.WriteByte(1);
-                    Write16(aadStream, idBytes.Length);
+                    Write16(aadStream, keyIdBytes.Length);
                     aadStream.WriteByte(12);
                     aadStream.WriteByte(16);
                     Write16(aadStream, 0);
@@ -233,11 +233,11 @@ namespace ZaldeVia
                     // cipherLength that Read checks against the total size.
                     Write32(aadStream, plain.Length);
                     Write16(aadStream, expected.Modulus.Length);
-                    aadStream.Write(idBytes, 0, idBytes.Length);
+                    aadStream.Write(keyIdBytes, 0, keyIdBytes.Length);
                     aadStream.Write(nonce, 0, nonce.Length);
                     aad = aadStream.ToArray();
                 }
-                encryptionKey = trust.DecryptionKey;
+                encryptionKey = trust.EncryptionKey;
                 byte[] tag;
                 byte[] cipher = LineCodeCrypto.Encrypt(encryptionKey, nonce, plain, aad, out tag);
                 using (MemoryStream signedStream = new MemoryStream())
@@ -282,19 +282,19 @@ namespace ZaldeVia
                 if (!code.StartsWith(Prefix, StringComparison.Ordinal)) throw new FormatException();
                 byte[] signed = Decode(code.Substring(Prefix.Length));
                 int offset = 0;
-                if (!Enumerable.SequenceEqual(Take(signed, ref offset, 8), Magic) || Byte(signed, ref offset) != 1 || Byte(signed, ref offset) != 1) throw new FormatException();
-                int idLength = Read16(signed, ref offset), nonceLength = Byte(signed, ref offset), tagLength = Byte(signed, ref offset);
+                if (!Take(signed, ref offset, 8).SequenceEqual(Magic) || Read8(signed, ref offset) != 1 || Read8(signed, ref offset) != 1) throw new FormatException();
+                int keyIdLength = Read16(signed, ref offset), nonceLength = Read8(signed, ref offset), tagLength = Read8(signed, ref offset);
                 int reserved = Read16(signed, ref offset), cipherLength = Read32(signed, ref offset), modulusLength = Read16(signed, ref offset);
-                // The fixed header is 8 magic + 1 version + 1 suite + 2 id length + 1 nonce length
+                // The fixed header is 8 magic + 1 version + 1 suite + 2 key id length + 1 nonce length
                 // + 1 tag length + 2 reserved + 4 cipher length + 2 modulus length = 22 bytes. An
                 // exact total length leaves no trailing bytes. The cap of
                 // MaximumConfigurationBytes + 128 = 65600 matches the input limit in
                 // LineCodeCrypto.Transform.
-                if (idLength < 1 || idLength > 64 || nonceLength != 12 || tagLength != 16 || reserved != 0 || cipherLength < 1 ||
+                if (keyIdLength < 1 || keyIdLength > 64 || nonceLength != 12 || tagLength != 16 || reserved != 0 || cipherLength < 1 ||
                     cipherLength > MaximumConfigurationBytes + 128 || modulusLength != trust.PublicKey.Modulus.Length ||
-                    signed.Length != 22 + idLength + nonceLength + cipherLength + tagLength + modulusLength) throw new FormatException();
-                string id = StrictUtf8.GetString(Take(signed, ref offset, idLength));
-                if (!id.Equals(trust.KeyId, StringComparison.Ordinal)) throw new System.Security.Cryptography.CryptographicException();
+                    signed.Length != 22 + keyIdLength + nonceLength + cipherLength + tagLength + modulusLength) throw new FormatException();
+                string keyId = StrictUtf8.GetString(Take(signed, ref offset, keyIdLength));
+                if (!keyId.Equals(trust.KeyId, StringComparison.Ordinal)) throw new System.Security.Cryptography.CryptographicException();
                 byte[] nonce = Take(signed, ref offset, nonceLength);
                 // The AAD is the header, key id and nonce, exactly as Issue builds it. Changing
                 // the header in either place without the other makes every tag check fail.
@@ -307,9 +307,9 @@ namespace ZaldeVia
                 // The reader takes signature length from modulusLength, which must equal the
                 // trusted modulus length, so Issue must produce a signature of exactly that size.
                 using (RSA rsa = RSA.Create()) { rsa.ImportParameters(trust.PublicKey); if (!rsa.VerifyData(signedBody, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) throw new System.Security.Cryptography.CryptographicException(); }
-                encryptionKey = trust.DecryptionKey;
+                encryptionKey = trust.EncryptionKey;
                 plain = LineCodeCrypto.Decrypt(encryptionKey, nonce, cipher, aad, tag);
-                int plainOffset = 0; if (Byte(plain, ref plainOffset) != 1) throw new FormatException();
+                int plainOffset = 0; if (Read8(plain, ref plainOffset) != 1) throw new FormatException();
                 string itemId = NormalizeId(ReadString(plain, ref plainOffset, 32));
                 string name = ValidateName(ReadString(plain, ref plainOffset, 32));
                 int length = Read32(plain, ref plainOffset);
@@ -451,17 +451,17 @@ namespace ZaldeVia
         }
         private static void Write16(Stream stream, int value) { stream.WriteByte((byte)(value >> 8)); stream.WriteByte((byte)value); }
         private static void Write32(Stream stream, int value) { stream.WriteByte((byte)(value >> 24)); stream.WriteByte((byte)(value >> 16)); stream.WriteByte((byte)(value >> 8)); stream.WriteByte((byte)value); }
-        private static int Byte(byte[] bytes, ref int offset) { if (offset < 0 || offset >= bytes.Length) throw new FormatException(); return bytes[offset++]; }
+        private static int Read8(byte[] bytes, ref int offset) { if (offset < 0 || offset >= bytes.Length) throw new FormatException(); return bytes[offset++]; }
         /// <summary>
         /// C# evaluates operands left to right, so the first byte read is the high byte
         /// (big-endian), matching Write16.
         /// </summary>
-        private static int Read16(byte[] bytes, ref int offset) { return (Byte(bytes, ref offset) << 8) | Byte(bytes, ref offset); }
+        private static int Read16(byte[] bytes, ref int offset) { return (Read8(bytes, ref offset) << 8) | Read8(bytes, ref offset); }
         /// <summary>
         /// A first byte of 0x80 or more would give a negative int, so such values are rejected
         /// instead of wrapping.
         /// </summary>
-        private static int Read32(byte[] bytes, ref int offset) { uint value = (uint)((Byte(bytes, ref offset) << 24) | (Byte(bytes, ref offset) << 16) | (Byte(bytes, ref offset) << 8) | Byte(bytes, ref offset)); if (value > int.MaxValue) throw new FormatException(); return (int)value; }
+        private static int Read32(byte[] bytes, ref int offset) { uint value = (uint)((Read8(bytes, ref offset) << 24) | (Read8(bytes, ref offset) << 16) | (Read8(bytes, ref offset) << 8) | Read8(bytes, ref offset)); if (value > int.MaxValue) throw new FormatException(); return (int)value; }
         /// <summary>
         /// Written as offset &gt; Length - count so that a huge count cannot overflow the addition.
         /// </summary>
@@ -501,11 +501,11 @@ namespace ZaldeVia
             // 65600 bound matches the largest ciphertext Read allows.
             if (key == null || key.Length != 32 || nonce == null || nonce.Length != 12 || input == null || input.Length > 65600 ||
                 aad == null || aad.Length > 1024 || tag == null || tag.Length != 16) throw new System.Security.Cryptography.CryptographicException("线路码加密参数无效。");
-            IntPtr algorithm = IntPtr.Zero, symmetric = IntPtr.Zero;
+            IntPtr algorithm = IntPtr.Zero, keyHandle = IntPtr.Zero;
             System.Collections.Generic.List<System.Runtime.InteropServices.GCHandle> pins = new System.Collections.Generic.List<System.Runtime.InteropServices.GCHandle>();
             // The output is at least one byte, so a pinned buffer always exists. An empty input
             // returns a fresh empty array.
-            byte[] output = new byte[Math.Max(1, input.Length)], materialCopy = (byte[])key.Clone();
+            byte[] output = new byte[Math.Max(1, input.Length)], keyCopy = (byte[])key.Clone();
             try
             {
                 Check(BCryptOpenAlgorithmProvider(out algorithm, "AES", "Microsoft Primitive Provider", 0));
@@ -513,7 +513,7 @@ namespace ZaldeVia
                 Check(BCryptSetProperty(algorithm, "ChainingMode", mode, mode.Length, 0));
                 // The key is passed as a copy so the caller's array is untouched, and the copy is
                 // cleared in finally.
-                Check(BCryptGenerateSymmetricKey(algorithm, out symmetric, IntPtr.Zero, 0, materialCopy, materialCopy.Length, 0));
+                Check(BCryptGenerateSymmetricKey(algorithm, out keyHandle, IntPtr.Zero, 0, keyCopy, keyCopy.Length, 0));
                 AuthInfo info = new AuthInfo
                 {
                     Size = System.Runtime.InteropServices.Marshal.SizeOf(typeof(AuthInfo)), Version = 1, Nonce = Pin(nonce, pins), NonceLength = nonce.Length,
@@ -521,8 +521,8 @@ namespace ZaldeVia
                 };
                 int written;
                 int status = encrypt
-                    ? BCryptEncrypt(symmetric, input, input.Length, ref info, IntPtr.Zero, 0, output, input.Length, out written, 0)
-                    : BCryptDecrypt(symmetric, input, input.Length, ref info, IntPtr.Zero, 0, output, input.Length, out written, 0);
+                    ? BCryptEncrypt(keyHandle, input, input.Length, ref info, IntPtr.Zero, 0, output, input.Length, out written, 0)
+                    : BCryptDecrypt(keyHandle, input, input.Length, ref info, IntPtr.Zero, 0, output, input.Length, out written, 0);
                 Check(status);
                 // GCM does not change the length, so anything else means the call misbehaved.
                 if (written != input.Length) throw new System.Security.Cryptography.CryptographicException("线路码加密失败。");
@@ -531,12 +531,12 @@ namespace ZaldeVia
             catch { Array.Clear(output, 0, output.Length); throw new System.Security.Cryptography.CryptographicException("线路码加密验证失败。"); }
             finally
             {
-                if (symmetric != IntPtr.Zero) BCryptDestroyKey(symmetric);
+                if (keyHandle != IntPtr.Zero) BCryptDestroyKey(keyHandle);
                 if (algorithm != IntPtr.Zero) BCryptCloseAlgorithmProvider(algorithm, 0);
                 // The pins must stay until after the BCrypt call, because the native side reads
                 // the nonce, AAD and tag through these addresses.
                 foreach (System.Runtime.InteropServices.GCHandle pin in pins) if (pin.IsAllocated) pin.Free();
-                Array.Clear(materialCopy, 0, materialCopy.Length);
+                Array.Clear(keyCopy, 0, keyCopy.Length);
             }
         }
         private static IntPtr Pin(byte[] bytes, System.Collections.Generic.List<System.Runtime.InteropServices.GCHandle> pins)

@@ -67,14 +67,14 @@ namespace ZaldeVia{
    return rule.Name==desired.Name&&rule.Grouping==Group&&(SameProgram(rule.Program,desired.Program)||legacyRule)&&
           rule.Direction==Inbound&&rule.Protocol==desired.Protocol&&rule.Action==Allow&&
           string.IsNullOrEmpty(rule.ServiceName);}
-  static bool Any(string value){return string.IsNullOrEmpty(value)||value=="*";}
+  static bool IsAny(string value){return string.IsNullOrEmpty(value)||value=="*";}
   internal static bool Matches(Rule rule,Rule desired){
    Array interfaces=rule.Interfaces as Array;
    // Owned alone accepts the ProxiFyre path. Repeating SameProgram against the desired program
    // makes that rule fail to match, so Ensure updates it.
    return Owned(rule,desired)&&SameProgram(rule.Program,desired.Program)&&rule.Enabled&&rule.Profiles==AllProfiles&&
-          !rule.EdgeTraversal&&Any(rule.LocalPorts)&&Any(rule.RemotePorts)&&
-          Any(rule.LocalAddresses)&&Any(rule.RemoteAddresses)&&
+          !rule.EdgeTraversal&&IsAny(rule.LocalPorts)&&IsAny(rule.RemotePorts)&&
+          IsAny(rule.LocalAddresses)&&IsAny(rule.RemoteAddresses)&&
           string.IsNullOrEmpty(rule.ServiceName)&&string.Equals(rule.InterfaceTypes,"All",StringComparison.OrdinalIgnoreCase)&&
           (rule.Interfaces==null||rule.Interfaces==DBNull.Value||(interfaces!=null&&interfaces.Length==0));}
   static IList<Rule> Audit(IList<Rule> rules,string program){

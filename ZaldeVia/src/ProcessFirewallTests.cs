@@ -48,8 +48,8 @@ static class ProcessFirewallTests
         // A non-GUID inside the braces must not match, so a rule a user named alike stays enabled.
         var friendly = block.Copy(); friendly.Name = "TCP Query User{invalid}" + program;
         check(!ProcessFirewall.IsAutomaticQueryBlock(friendly, program), "friendly or malformed Query User rule never auto-disabled");
-        var manual = block.Copy(); manual.Protocol = 17;
-        check(!ProcessFirewall.IsAutomaticQueryBlock(manual, program), "automatic rule name must agree with protocol");
+        var mismatched = block.Copy(); mismatched.Protocol = 17;
+        check(!ProcessFirewall.IsAutomaticQueryBlock(mismatched, program), "automatic rule name must agree with protocol");
         using (var s = new Store { Rules = { block.Copy() } })
         {
             ProcessFirewall.Ensure(s, program);

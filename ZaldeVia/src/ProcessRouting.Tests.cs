@@ -105,7 +105,7 @@ namespace ZaldeVia
                 try {
                     // The first delegate fails the tunnel path and the second counts direct
                     // sockets bound to loopback. Both server lists point at the fake server, and
-                    // 1000 is passed as the final argument.
+                    // the resolver times out after 1000 ms.
                     proxy.DnsResolver = new DnsPolicyResolver(
                         type => { throw new SocketException(10050); },
                         type => { Interlocked.Increment(ref directCalls); Socket socket = new Socket(AddressFamily.InterNetwork, type, type == SocketType.Stream ? ProtocolType.Tcp : ProtocolType.Udp); socket.Bind(new IPEndPoint(IPAddress.Loopback, 0)); return socket; },

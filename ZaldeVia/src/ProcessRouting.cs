@@ -330,8 +330,8 @@ namespace ZaldeVia
             {
                 string hash = item.Value;
                 string relative = item.Key;
-                // Keys from Manifest already passed these checks. This repeats them for the
-                // directory passed in here.
+                // Keys from Manifest already passed these checks. They are repeated here before a
+                // key is combined with the directory.
                 if (relative.Length == 0 || Path.IsPathRooted(relative) || relative.Split(new[]{'\\','/'}).Any(x => x == ".."))
                     throw new InvalidOperationException("进程组件清单路径无效。");
                 string path = Path.GetFullPath(Path.Combine(directory, relative));

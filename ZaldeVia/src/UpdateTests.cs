@@ -37,28 +37,28 @@ internal static class UpdateTests {
             // Flipping the low bit of the middle payload byte keeps the length and the Base64 form
             // valid, so only the signature check can catch the change.
             var p = Convert.FromBase64String(parsed.payload); p[p.Length / 2] ^= 1; parsed.payload = Convert.ToBase64String(p);
-            check(Reject(new Action(() => UpdatePolicy.Verify(UpdatePolicy.Json(parsed), publicKey, DateTime.UtcNow, true))), "update rejects modified metadata with an unchanged signature");
-            using (var other = new RSACryptoServiceProvider(3072)) { other.PersistKeyInCsp = false; check(Reject(new Action(() => UpdatePolicy.Verify(envelope, other.ToXmlString(false), DateTime.UtcNow, true))), "update rejects a signature from an unrelated publisher key"); }
+            check(Reject(() => UpdatePolicy.Verify(UpdatePolicy.Json(parsed), publicKey, DateTime.UtcNow, true)), "update rejects modified metadata with an unchanged signature");
+            using (var other = new RSACryptoServiceProvider(3072)) { other.PersistKeyInCsp = false; check(Reject(() => UpdatePolicy.Verify(envelope, other.ToXmlString(false), DateTime.UtcNow, true)), "update rejects a signature from an unrelated publisher key"); }
             // Each variant is re-signed with the genuine key, so the signature stays valid and
             // only the one altered field can cause the rejection.
-            Action<string, Action<Release>> set = (name, change) => { var r = Good(); change(r); check(Reject(new Action(() => UpdatePolicy.Verify(Signed(r, rsa), publicKey, DateTime.UtcNow, true))), name); };
-            set("update rejects expired signed metadata", r => r.expires = DateTime.UtcNow.AddSeconds(-1).ToString("O"));
-            set("update rejects metadata from a future clock", r => { r.published = DateTime.UtcNow.AddHours(1).ToString("O"); r.expires = DateTime.UtcNow.AddDays(1).ToString("O"); });
-            set("update rejects a different product", r => r.product = "other");
-            set("stable client rejects a preview-channel manifest", r => r.channel = "preview");
-            set("update rejects oversized packages before download", r => r.size = UpdatePolicy.MaxPackage + 1);
-            set("update rejects an unrecognized launcher requirement", r => r.minLauncher = "2.0.0.0");
-            set("update rejects insecure HTTP", r => r.url = r.url.Replace("https:", "http:"));
-            set("update rejects a foreign download host", r => r.url = r.url.Replace("update-host.example", "example.com"));
-            set("update rejects a signed URL for a different version", r => r.url = r.url.Replace("1.5.6.0", "1.5.7.0"));
-            set("update rejects credentials in a download URL", r => r.url = r.url.Replace("https://", "https://user@"));
-            set("update rejects a URL with a query string", r => r.url += "?download=1");
-            set("update rejects invalid hash syntax", r => r.sha256 = "xx");
-            set("update rejects invalid version syntax", r => r.version = "1.5.6/../7");
+            Action<string, Action<Release>> rejectsChange = (name, change) => { var r = Good(); change(r); check(Reject(() => UpdatePolicy.Verify(Signed(r, rsa), publicKey, DateTime.UtcNow, true)), name); };
+            rejectsChange("update rejects expired signed metadata", r => r.expires = DateTime.UtcNow.AddSeconds(-1).ToString("O"));
+            rejectsChange("update rejects metadata from a future clock", r => { r.published = DateTime.UtcNow.AddHours(1).ToString("O"); r.expires = DateTime.UtcNow.AddDays(1).ToString("O"); });
+            rejectsChange("update rejects a different product", r => r.product = "other");
+            rejectsChange("stable client rejects a preview-channel manifest", r => r.channel = "preview");
+            rejectsChange("update rejects oversized packages before download", r => r.size = UpdatePolicy.MaxPackage + 1);
+            rejectsChange("update rejects an unrecognized launcher requirement", r => r.minLauncher = "2.0.0.0");
+            rejectsChange("update rejects insecure HTTP", r => r.url = r.url.Replace("https:", "http:"));
+            rejectsChange("update rejects a foreign download host", r => r.url = r.url.Replace("update-host.example", "example.com"));
+            rejectsChange("update rejects a signed URL for a different version", r => r.url = r.url.Replace("1.5.6.0", "1.5.7.0"));
+            rejectsChange("update rejects credentials in a download URL", r => r.url = r.url.Replace("https://", "https://user@"));
+            rejectsChange("update rejects a URL with a query string", r => r.url += "?download=1");
+            rejectsChange("update rejects invalid hash syntax", r => r.sha256 = "xx");
+            rejectsChange("update rejects invalid version syntax", r => r.version = "1.5.6/../7");
             // A revision equal to the highest one seen is still accepted. Only a strictly lower
             // revision is treated as a replay.
             check(UpdatePolicy.IsNewer(Good(), "1.5.5.0", new UpdateState { highestRevision = 6 }), "update accepts the current signed revision when it offers a newer application");
-            check(Reject(new Action(() => UpdatePolicy.IsNewer(Good(), "1.5.5.0", new UpdateState { highestRevision = 7 }))), "update refuses a replayed lower release revision");
+            check(Reject(() => UpdatePolicy.IsNewer(Good(), "1.5.5.0", new UpdateState { highestRevision = 7 })), "update refuses a replayed lower release revision");
             check(!UpdatePolicy.IsNewer(Good(), "1.5.6.0", new UpdateState()), "same-version release is not applied again");
             check(!UpdatePolicy.IsNewer(Good(), "1.5.7.0", new UpdateState()), "online metadata cannot downgrade a newer client");
             check(!UpdatePolicy.IsNewer(Good(), "1.5.5.0", new UpdateState { failed = "1.5.6.0" }), "a failed release is not repeatedly installed after local rollback");
@@ -72,12 +72,12 @@ internal static class UpdateTests {
         // dot segments, reserved device names, trailing dot or space, NUL, or the reserved
         // metadata names in any letter case.
         string[] malicious = { "../evil.exe", "/evil.exe", "a/../../evil.exe", @"a\evil.exe", @"a:evil.exe", "a//b", "a/./b", "a/../b", "a/CON.txt", "COM1.exe", "a/name.", "a/name ", "a\0b", "release.json", "files.json", "Release.JSON", "FILES.JSON" };
-        foreach (var path in malicious) check(Reject(new Action(() => UpdateFiles.RelativePath(path))), "update rejects unsafe archive path " + path.Replace("\0", "[NUL]"));
+        foreach (var path in malicious) check(Reject(() => UpdateFiles.RelativePath(path)), "update rejects unsafe archive path " + path.Replace("\0", "[NUL]"));
         check(UpdateFiles.RelativePath("runtime/process/组件.dll") == "runtime/process/组件.dll", "update accepts a Chinese file name within a safe relative path");
         ArchiveTests(check);
         check(UpdatePolicy.PublicKey().Contains("<Modulus>") && !UpdatePolicy.PublicKey().Contains("<D>"), "client embeds only the update public key");
         check(DnsPolicyResolver.IsDirectDomain("update-host.example") && !DnsPolicyResolver.IsDirectDomain("update-host.example.evil.example"), "update host DNS uses the physical resolver without trusting lookalike domains");
-        check(Reject(new Action(() => ProcessRouting.ValidateApplications(new[] { @"C:\Apps\elvivel.exe" }, false))) && Reject(new Action(() => ProcessRouting.ValidateApplications(new[] { @"C:\Apps\ZaldeVia.Launcher.exe" }, false))), "client and updater cannot be added to their own game routing rules");
+        check(Reject(() => ProcessRouting.ValidateApplications(new[] { @"C:\Apps\elvivel.exe" }, false)) && Reject(() => ProcessRouting.ValidateApplications(new[] { @"C:\Apps\ZaldeVia.Launcher.exe" }, false)), "client and updater cannot be added to their own game routing rules");
         // The input C:\a b\ ends in one backslash. It is doubled to two so that the closing quote
         // is not read as escaped.
         check(UpdatePolicy.Quote("C:\\a b\\") == "\"C:\\a b\\\\\"", "updater quotes executable paths and trailing backslashes safely");
@@ -127,19 +127,19 @@ internal static class UpdateTests {
             // executable must be present.
             foreach (var names in new[] { new[] { "../escape.exe" }, new[] { "a.exe", "A.exe" }, new[] { "a", "a/b.dll" }, new[] { "files.json" }, new[] { "runtime/a.dll" } }) {
                 var bad = package(names); var badDest = Path.Combine(root, Guid.NewGuid().ToString("N"));
-                check(Reject(new Action(() => UpdateFiles.ExtractCore(bad, badDest, p => Directory.CreateDirectory(p)))), "update rejects archive traversal, collisions, reserved metadata or missing executable: " + string.Join(",", names));
+                check(Reject(() => UpdateFiles.ExtractCore(bad, badDest, p => Directory.CreateDirectory(p))), "update rejects archive traversal, collisions, reserved metadata or missing executable: " + string.Join(",", names));
             }
             // The traversal entry would have resolved to root\escape.exe if extraction had written
             // outside its destination.
             check(!File.Exists(Path.Combine(root, "escape.exe")), "malformed archive cannot write outside its staging directory");
-            var fileInfo = new FileInfo(good); var rel = Good(); rel.size = fileInfo.Length; rel.sha256 = UpdatePolicy.Hash(good);
+            var rel = Good(); rel.size = new FileInfo(good).Length; rel.sha256 = UpdatePolicy.Hash(good);
             // VerifyPackage throws on a mismatch, so check(true) is reached only when both size
             // and hash match.
             UpdatePolicy.VerifyPackage(good, rel); check(true, "update checks both signed package size and SHA-256");
             // One byte is overwritten in place, so the length is unchanged and only the SHA-256
             // comparison can fail.
             using (var stream = new FileStream(good, FileMode.Open, FileAccess.Write)) { stream.Position = stream.Length / 2; stream.WriteByte(127); }
-            check(Reject(new Action(() => UpdatePolicy.VerifyPackage(good, rel))), "corrupted downloaded package is rejected before extraction");
+            check(Reject(() => UpdatePolicy.VerifyPackage(good, rel)), "corrupted downloaded package is rejected before extraction");
         } finally { Directory.Delete(root, true); }
     }
 
